@@ -164,7 +164,7 @@ namespace Orca.Core.Compute
                     travelled += length;
                     // The low two bits of TriangleKind hold the reflection kind and the higher
                     // bits the material index; transparent hits do not absorb.
-                    if (hitIndex < hitCount && (materialKind & 3) != (int)ReflectionKind.Transparent)
+                    if (hitIndex < hitCount && (materialKind & 3) != (int)ReflectionKind.Transmission)
                     {
                         Material material = scene.MaterialOf(materialKind >> 2);
                         for (int band = 0; band < bandCount; band++)

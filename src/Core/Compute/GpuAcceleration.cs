@@ -6,7 +6,7 @@ namespace Orca.Core.Compute
   public static class GpuAcceleration
   {
     /// <summary>
-    /// Backend None turns off every CUDA path, whatever Enabled says.
+    /// Backend Cpu turns off every CUDA path, whatever Enabled says.
     /// </summary>
     public static ComputeBackend Backend { get; set; }
     /// <summary>Master enable flag. When false every kernel runs its CPU path,
@@ -48,8 +48,8 @@ namespace Orca.Core.Compute
 
     internal static bool ShouldUseCuda(int sampleCount)
     {
-      // Backend None disables CUDA even when Enabled is true.
-      if (!Enabled || Backend == ComputeBackend.None) return false;
+      // Backend Cpu disables CUDA even when Enabled is true.
+      if (!Enabled || Backend == ComputeBackend.Cpu) return false;
 
       if (!IsCudaAvailable) return false;
 

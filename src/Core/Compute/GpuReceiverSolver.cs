@@ -17,7 +17,7 @@ namespace Orca.Core.Compute
     {
       GpuResidentTrace resident = trace.ResidentTrace as GpuResidentTrace;
       return resident != null && resident.Handle != IntPtr.Zero && GpuAcceleration.Enabled
-        && GpuAcceleration.Backend != ComputeBackend.None
+        && GpuAcceleration.Backend != ComputeBackend.Cpu
         && GpuAcceleration.IsCudaAvailable;
     }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using Orca.Core.Geometry;
 
 namespace Orca.Core.Sampling;

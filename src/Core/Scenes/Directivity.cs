@@ -1,3 +1,4 @@
+using System;
 using Orca.Core.Geometry;
 using Orca.Core.Sampling;
 
@@ -86,7 +87,7 @@ public sealed class Directivity
     public double EnergyWeight(Vec3 arrivalDirection)
     {
         // Omni skips the dot product; any pattern not handled in PressureGain also evaluates to 1.
-        if (Pattern == DirectivityPattern.Omni) return 1.0;
+        if (Pattern == DirectivityPattern.Monopole) return 1.0;
         Vec3 axis = Axis;
         // Assumes arrivalDirection has unit length; otherwise cosTheta and the weight scale with
         // its length.

@@ -1,3 +1,4 @@
+using System;
 namespace Orca.Core.Scenes;
 
 /// <summary>

@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
 namespace Orca.Core.Signal;
 
 /// <summary>

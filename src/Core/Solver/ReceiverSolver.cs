@@ -63,7 +63,7 @@ public static class ReceiverSolver
         // The negated comparison also rejects NaN, which a plain radius <= 0 test would let
         // through.
         if (!(radius > 0.0)) throw new ArgumentOutOfRangeException(nameof(radius));
-        if (sourceDirectivity is not null && sourceDirectivity.Pattern == DirectivityPattern.Omnidirectional)
+        if (sourceDirectivity is not null && sourceDirectivity.Pattern == DirectivityPattern.Monopole)
             sourceDirectivity = null; // identical pressure to no directivity — skip the per-ray cost
 
         int bandCount = trace.Bands.Count;
@@ -404,7 +404,7 @@ public static class ReceiverSolver
             var value = input.Length == 1 ? input[0] : input[b];
             // Omnidirectional entries become null so the per-arrival weighting skips them. If
             // every band ends up null, the method returns null.
-            if (value is not null && value.Pattern == DirectivityPattern.Omnidirectional)
+            if (value is not null && value.Pattern == DirectivityPattern.Monopole)
                 value = null;
             normalized[b] = value;
             any |= value is not null;

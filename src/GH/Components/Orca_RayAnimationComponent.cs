@@ -434,7 +434,7 @@ namespace Orca.GH.Components
                 _airPerSec[i] = _trace.AirAttenuationPerUnit[i] * _trace.SpeedOfSoundUnits;
 
             Directivity? sd = _trace.SourceDirectivity;
-            bool weighDir = sd is not null && sd.Pattern != DirectivityPattern.Isotropic;
+            bool weighDir = sd is not null && sd.Pattern != DirectivityPattern.Monopole;
 
             RayPath[] paths = _trace.Paths;
 
