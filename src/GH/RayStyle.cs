@@ -8,19 +8,6 @@ using Rhino.Geometry;
 namespace Orca.GH
 {
     /// <summary>
-    /// How the ray animation is drawn.
-    /// <list type="bullet">
-    /// <item><description><see cref="Tail"/>: each frame draws its ray sub-paths with a fading tail.</description></item>
-    /// <item><description><see cref="Dot"/>: up to MaxRays rays moving from the source.</description></item>
-    /// <item><description><see cref="Still"/>: the trajectories drawn in full, no animation.</description></item>
-    /// </list>
-    /// </summary>
-    public enum RayDrawStyle { Tail, Dot, Still }
-
-    /// <summary>What the ray colour maps: the bounce order or the pressure level of its path.</summary>
-    public enum RayColorMode { Order, Pressure }
-
-    /// <summary>
     /// The ray animation's display settings.
     /// </summary>
     internal sealed class RayStyle
@@ -38,13 +25,13 @@ namespace Orca.GH
         /// Orders above this are not listed separately in order-colour mode.
         /// </summary>
         public int MaxOrder = 8;             // highest bounce order listed
-        public double PowerRangeDb = 60;     // pressure-mode dynamic range below the peak [dB]
+        public double PowerRangeDb = 60;     // power-mode dynamic range below the peak [dB]
         /// <summary>
         /// Multiplier on simulated time per played second; 0.005 shows 5 ms of sound per second of
         /// animation.
         /// </summary>
         public double PlaybackSpeed = 0.005;
-        public int MaxRays = 2000;           // Dot: max rays alive at once
+        public int MaxRays = 2000;           // max rays drawn at once
 
         /// <summary>The ColorMap mapped to its palette ("gray", otherwise jet), so a
         /// bad/null colour-map name can't crash the drawing.</summary>

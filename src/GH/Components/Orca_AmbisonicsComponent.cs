@@ -95,7 +95,7 @@ namespace Orca.GH.Components
                 // The trace's source directivity is passed through, so each arrival is weighted by
                 // it before the spherical-harmonic encoding.
                 response = ReceiverSolver.Detect(trace,
-                    GhConvert.ToVec3(rp), radius, null, trace.SourceDirectivity);
+                    GhConvert.ToVec3(rp), radius, (Orca.Core.Scenes.Directivity)null, trace.SourceDirectivity);
                 var synth = new AmbisonicsSynthesizer { SampleRate = fs };
                 foa = synth.Synthesize(response,
                     new Orca.Core.Geometry.Vec3(fwd.X, fwd.Y, fwd.Z));

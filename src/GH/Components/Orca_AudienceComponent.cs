@@ -282,7 +282,7 @@ namespace Orca.GH.Components
             // Returns 0 when the input is wired, which clears _autoSeatCount so a later equal
             // value is treated as manual.
             if (p == null || p.SourceCount > 0) return 0;
-            GH_Integer current = p.PersistentData.get_FirstItem(false);
+            GH_Integer current = p.PersistentData.FirstItem(false);
             // Persistent data is rewritten only when the value differs, so an unchanged
             // recommendation leaves the input as it is.
             if (current == null || current.Value != value)

@@ -109,7 +109,7 @@ namespace Orca.GH.Components
             try
             {
                 // No source directivity is passed here, unlike the Ambisonics component.
-                response = ReceiverSolver.Detect(trace, GhConvert.ToVec3(rp), radius, null, null);
+                response = ReceiverSolver.Detect(trace, GhConvert.ToVec3(rp), radius, (Orca.Core.Scenes.Directivity)null, null);
                 stereo = new BinauralSynthesizer().Synthesize(response,
                     new Orca.Core.Geometry.Vec3(fwd.X, fwd.Y, fwd.Z));
             }

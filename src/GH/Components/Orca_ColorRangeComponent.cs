@@ -8,7 +8,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Parameters;
 using Orca.Core.Field;
-using Orca.GH.Resources;
 using Rhino.Geometry;
 
 namespace Orca.GH.Components

@@ -5,7 +5,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Orca.Core.Geometry;
 using Orca.Core.Scenes;
-using Orca.GH.Resources;
 
 namespace Orca.GH.Components
 {

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Text;
 using Grasshopper.Kernel;
 using Orca.Core.Compute;
-using Orca.GH.Resources;
 
 namespace Orca.GH.Components
 {

@@ -114,7 +114,7 @@ namespace Orca.GH.Components
             var p = Params.Input[index] as Param_Integer;
             // A linked input takes precedence and is never overwritten.
             if (p == null || p.SourceCount > 0) return 0;
-            var cur = p.PersistentData.get_FirstItem(false);
+            var cur = p.PersistentData.FirstItem(false);
             // Persistent data is replaced only when the value differs, so an unchanged value
             // leaves the field as it is.
             if (cur == null || cur.Value != value)

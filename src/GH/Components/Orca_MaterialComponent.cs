@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.GUI.Base;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Orca.Core.Acoustics;
 using Orca.Core.Scenes;
-using Orca.GH.Resources;
 
 namespace Orca.GH.Components
 {

@@ -599,7 +599,7 @@ namespace Orca.GH.Components
             if (param is null) return 0.0;
             if (param.SourceCount > 0) return 0.0;   // 入力で置き換わる Param には書かない
 
-            GH_Number? first = param.PersistentData.get_FirstItem(false);
+            GH_Number? first = param.PersistentData.FirstItem(false);
             // Persistent data is only rewritten when the value changes, which avoids needless
             // edits to the document.
             if (first is null || first.Value != value)
