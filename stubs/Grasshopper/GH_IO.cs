@@ -9,6 +9,7 @@ namespace GH_IO.Serialization
         void SetInt32(string itemName, int itemValue);
         void SetDouble(string itemName, double itemValue);
         void SetString(string itemName, string itemValue);
+        void SetBoolean(string itemName, bool itemValue);
         GH_IWriter CreateChunk(string chunkName, int chunkIndex);
     }
 
@@ -17,6 +18,8 @@ namespace GH_IO.Serialization
         bool TryGetInt32(string itemName, ref int itemValue);
         bool TryGetDouble(string itemName, ref double itemValue);
         bool TryGetString(string itemName, ref string itemValue);
+        bool ItemExists(string itemName);
+        bool GetBoolean(string itemName);
         GH_IReader FindChunk(string chunkName, int chunkIndex);
     }
 
@@ -33,6 +36,7 @@ namespace GH_IO.Serialization
         public void SetInt32(string itemName, int itemValue) => _items[itemName] = itemValue;
         public void SetDouble(string itemName, double itemValue) => _items[itemName] = itemValue;
         public void SetString(string itemName, string itemValue) => _items[itemName] = itemValue;
+        public void SetBoolean(string itemName, bool itemValue) => _items[itemName] = itemValue;
 
         public GH_IWriter CreateChunk(string chunkName, int chunkIndex)
             => _chunks[chunkName + ":" + chunkIndex] = new GH_Chunk(chunkName);
@@ -40,6 +44,10 @@ namespace GH_IO.Serialization
         public bool TryGetInt32(string itemName, ref int itemValue) => TryGet(itemName, ref itemValue);
         public bool TryGetDouble(string itemName, ref double itemValue) => TryGet(itemName, ref itemValue);
         public bool TryGetString(string itemName, ref string itemValue) => TryGet(itemName, ref itemValue);
+        public bool ItemExists(string itemName) => _items.ContainsKey(itemName);
+
+        /// <summary>Throws when the item is absent or not a boolean; check with ItemExists first.</summary>
+        public bool GetBoolean(string itemName) => (bool)_items[itemName];
 
         public GH_IReader FindChunk(string chunkName, int chunkIndex)
             => _chunks.TryGetValue(chunkName + ":" + chunkIndex, out var chunk) ? chunk : null;

@@ -17,8 +17,8 @@ using Rhino.Geometry;
 
 namespace Grasshopper.Kernel
 {
-    public enum GH_ParamAccess { item, list, tree }
-    public enum GH_Exposure { hidden, primary, secondary, tertiary }
+    public enum GH_ParamAccess { item, list }
+    public enum GH_Exposure { hidden, primary, secondary }
     public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
     public enum GH_LoadingInstruction { Proceed, Abort }
 
@@ -238,7 +238,6 @@ namespace Grasshopper.Kernel
 
         internal GH_ParamManager(GH_Component owner, List<IGH_Param> list) { _owner = owner; _list = list; }
 
-        public int ParamCount => _list.Count;
         public IGH_Param this[int index] => _list[index];
 
         public int AddParameter(IGH_Param parameter)

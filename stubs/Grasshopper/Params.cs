@@ -33,7 +33,7 @@ namespace Grasshopper.Kernel.Data
 
 namespace Grasshopper.Kernel
 {
-    public enum GH_Conversion { Primary, Secondary, Both }
+    public enum GH_Conversion { Primary, Secondary }
 
     public interface IGH_Param : IGH_DocumentObject
     {

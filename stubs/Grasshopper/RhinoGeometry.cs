@@ -47,7 +47,6 @@ namespace Rhino.Geometry
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator *(Vector3d v, double s) => new Vector3d(v.X * s, v.Y * s, v.Z * s);
-        public static Vector3d operator *(double s, Vector3d v) => v * s;
 
         internal static double Dot(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
         internal Vector3d Unit() { double l = Length; return l > 0 ? this * (1.0 / l) : this; }
@@ -100,7 +99,7 @@ namespace Rhino.Geometry
 
         public BoundingBox(IEnumerable<Point3d> points) : this(Point3d.Unset, Point3d.Unset)
         {
-            foreach (var p in points) Union(new BoundingBox(p, p));
+            foreach (var p in points) Union(p);
         }
 
         public Point3d Min { get; set; }
@@ -109,6 +108,8 @@ namespace Rhino.Geometry
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
 
         /// <summary>Grows this box to hold <paramref name="other"/>; an invalid box takes the other as it is.</summary>
+        public void Union(Point3d point) => Union(new BoundingBox(point, point));
+
         public void Union(BoundingBox other)
         {
             if (!other.IsValid) return;
@@ -120,7 +121,6 @@ namespace Rhino.Geometry
 
     public class Polyline : List<Point3d>
     {
-        public Polyline() { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
 
         public double Length

@@ -164,14 +164,13 @@ namespace Rhino.Geometry
         public int C { get; set; }
         public int D { get; set; }
         public bool IsQuad => C != D;
-        public bool IsTriangle => C == D;
     }
 
     public sealed class MeshVertexList : IEnumerable<Point3d>
     {
         internal readonly List<Point3d> Items = new List<Point3d>();
         public int Count => Items.Count;
-        public Point3d this[int index] { get => Items[index]; set => Items[index] = value; }
+        public Point3d this[int index] => Items[index];
         public int Add(Point3d vertex) { Items.Add(vertex); return Items.Count - 1; }
         public Point3d[] ToPoint3dArray() => Items.ToArray();
         public IEnumerator<Point3d> GetEnumerator() => Items.GetEnumerator();
@@ -182,7 +181,7 @@ namespace Rhino.Geometry
     {
         internal readonly List<MeshFace> Items = new List<MeshFace>();
         public int Count => Items.Count;
-        public MeshFace this[int index] { get => Items[index]; set => Items[index] = value; }
+        public MeshFace this[int index] => Items[index];
         public int AddFace(int a, int b, int c) { Items.Add(new MeshFace(a, b, c)); return Items.Count - 1; }
         public int AddFace(int a, int b, int c, int d) { Items.Add(new MeshFace(a, b, c, d)); return Items.Count - 1; }
         public IEnumerator<MeshFace> GetEnumerator() => Items.GetEnumerator();
