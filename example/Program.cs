@@ -104,7 +104,7 @@ namespace OrcaExample
             Wire(d.Room, 0, d.ReverbTime, 0);
             Set(d.ReverbTime, 1, new GH_Point(new Point3d(5, 4, 1.5)));
 
-            d.Report = d.Add(new Orca_ReportComponent(), 3, 1);
+            d.Report = d.Add(new Orca_ReportComponent(), 4, 1);
             Wire(d.Ir, 0, d.Report, 0);
             Set(d.Report, 1, new GH_String(outFolder));
             Set(d.Report, 3, new GH_Boolean(true));
@@ -156,7 +156,7 @@ namespace OrcaExample
 
         public void RenderCanvas(string pngPath)
         {
-            using (var canvas = new GH_Canvas { Document = Document, Width = 1100, Height = 800 })
+            using (var canvas = new GH_Canvas { Document = Document, Width = 1400, Height = 800 })
             using (var bitmap = new Bitmap(canvas.Width, canvas.Height))
             using (var graphics = Graphics.FromImage(bitmap))
             {
