@@ -45,6 +45,10 @@ namespace Orca.Tests
         }
     }
 
+    /// <summary>
+    /// Tests that use the stand-in's global state (active document and canvas) run one at a time,
+    /// sharing the solved box room.
+    /// </summary>
     [CollectionDefinition("Document")]
     public sealed class DocumentCollection : ICollectionFixture<SolvedBoxRoom> { }
 
