@@ -111,9 +111,13 @@ namespace OrcaExample
             return d;
         }
 
-        /// <summary>A button press on the Solver: Run is true for one solution, then false again.</summary>
+        /// <summary>
+        /// A button press on the Solver, in a document solved up to then: Run is true for one
+        /// solution, then false again.
+        /// </summary>
         public void PressRun()
         {
+            Document.NewSolution(false);
             Set(Solver, 3, new GH_Boolean(true));
             Document.NewSolution(false);
             Set(Solver, 3, new GH_Boolean(false));
