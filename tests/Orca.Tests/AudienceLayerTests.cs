@@ -16,9 +16,6 @@ using Xunit;
 
 namespace Orca.Tests
 {
-    [CollectionDefinition("Document")]
-    public class DocumentCollection { }
-
     [Collection("Document")]
     public class AudienceLayerTests
     {
