@@ -110,7 +110,7 @@ namespace Orca.GH.Components
             {
                 // No source directivity is passed here, unlike the Ambisonics component.
                 response = ReceiverSolver.Detect(trace, GhConvert.ToVec3(rp), radius, (Orca.Core.Scenes.Directivity)null, null);
-                stereo = new BinauralSynthesizer().Synthesize(response,
+                stereo = new BinauralSynthesizer { SampleRate = settings?.SampleRate ?? 48000 }.Synthesize(response,
                     new Orca.Core.Geometry.Vec3(fwd.X, fwd.Y, fwd.Z));
             }
             catch (Exception ex)

@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using Grasshopper;
 using Grasshopper.Kernel;
+using Orca.Core.Acoustics;
 using Orca.Core.Signal;
 
 namespace Orca.GH.Components
 {
     /// <summary>
     /// Writes signals and text lists to files: signals go to WAV
-    /// (16-bit PCM + metadata), text lines (e.g. an indexTable) to CSV.
+    /// (16-bit PCM + metadata), an indexTable or text lines to CSV.
     /// The file name is resolved from a template by substituting the
     /// metadata tokens. Files are written only while Save is True
     /// (intended use: connect a Button and click it on demand);
@@ -25,7 +26,7 @@ namespace Orca.GH.Components
 
         public Orca_SignalExportComponent()
             : base("Orca Signal Out", "OrcaSigOut",
-                   "Writes signals or tables to files. Mono/stereo Signal / IR / Stereo IR go to WAV (16-bit PCM with embedded metadata, multiple allowed); a list of text lines (e.g. the indexTable of Orca IR) goes to CSV. The file name is a template whose metadata tokens are replaced dynamically: #NAME #KIND #SRCPOS #RECPOS #ORIENT #RADIUS #FS #DUR and #<property> (e.g. #RayCount). Files are written only while Save is True (button recommended).",
+                   "Writes signals or tables to files. Mono/stereo Signal / IR / Stereo IR go to WAV (16-bit PCM with embedded metadata, multiple allowed); the indexTable of Orca IR (or a list of text lines) goes to CSV. The file name is a template whose metadata tokens are replaced dynamically: #NAME #KIND #SRCPOS #RECPOS #ORIENT #RADIUS #FS #DUR and #<property> (e.g. #RayCount). Files are written only while Save is True (button recommended).",
                    "Orca", "06_Utility")
         {
         }
@@ -43,7 +44,7 @@ namespace Orca.GH.Components
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
             pManager.AddGenericParameter("Signal", "Signal",
-                "Content to write (multiple allowed). Mono/stereo Signal / IR / Stereo IR / WAV path go to WAV; a list of text lines (indexTable) goes to CSV.",
+                "Content to write (multiple allowed). Mono/stereo Signal / IR / Stereo IR / WAV path go to WAV; an indexTable (or a list of text lines) goes to CSV.",
                 GH_ParamAccess.list);
             pManager.AddTextParameter("Folder", "Folder",
                 "Output folder (defaults to the GH document folder, else the temp folder).",
@@ -89,12 +90,13 @@ namespace Orca.GH.Components
                 folder = !string.IsNullOrEmpty(doc) ? Path.GetDirectoryName(doc) : Path.GetTempPath();
             }
 
-            // Content counts as a table only if every input is text; the first non-text item sends
-            // the whole list down the WAV path.
+            // Content counts as a table only if every input is text or an index table (written as
+            // its CSV lines); the first other item sends the whole list down the WAV path.
             var lines = new List<string>(inputs.Count);
             bool allText = true;
             foreach (object io in inputs)
             {
+                if (GhConvert.Unwrap<IndexTable>(io) is IndexTable table) { lines.AddRange(table.ToCsvLines()); continue; }
                 string ts = AsString(io);
                 if (ts == null) { allText = false; break; }
                 lines.Add(ts);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Grasshopper;
 using Grasshopper.Kernel;
+using Orca.Core.Acoustics;
 using Orca.Core.Signal;
 using Rhino.Geometry;
 
@@ -19,7 +20,7 @@ namespace Orca.GH.Components
 
         public Orca_SignalImportComponent()
             : base("Orca Signal In", "OrcaSigIn",
-                   "Reads a signal from a file. WAV by default (PCM 16/24/32-bit and IEEE float; multichannel is mixed down to mono). A .csv path is read as an indexTable (list of text lines). Pick the signal kind via right-click (default: dry source). The name defaults to the file name.",
+                   "Reads a signal from a file. WAV by default (PCM 16/24/32-bit and IEEE float; multichannel is mixed down to mono). A .csv path (as Orca Signal Out writes it) is read back as an indexTable. Pick the signal kind via right-click (default: dry source). The name defaults to the file name.",
                    "Orca", "06_Utility")
         {
         }
@@ -46,7 +47,7 @@ namespace Orca.GH.Components
         {
             pManager.AddGenericParameter("Signal", "Signal", "The signal read (for .wav).", GH_ParamAccess.item);
             pManager.AddTextParameter("Info", "Info", "Signal info.", GH_ParamAccess.item);
-            pManager.AddTextParameter("indexTable", "Table", "The table read (for .csv; a list of text lines, same format as the indexTable of Orca IR).", GH_ParamAccess.list);
+            pManager.AddGenericParameter("indexTable", "Table", "The table read (for .csv; the indexTable of Orca IR as Orca Signal Out wrote it).", GH_ParamAccess.item);
         }
 
         protected override void AppendAdditionalComponentMenuItems(System.Windows.Forms.ToolStripDropDown menu)
@@ -114,7 +115,7 @@ namespace Orca.GH.Components
                 }
                 // "CSV" replaces the kind label because kind does not apply to a table.
                 Message = "CSV";
-                DA.SetDataList(2, lines);
+                DA.SetData(2, IndexTable.FromCsvLines(lines));
                 DA.SetData(1, Path.GetFileName(path) + "\nCSV: " + lines.Length + " lines (indexTable output)");
                 return;
             }
