@@ -56,8 +56,8 @@ public sealed class TraceResult
     public Orca.Core.Scenes.AudienceInfo[]? ElementAudience { get; set; }
 
     /// <summary>
-    /// Optional per-triangle effective acoustic receiving area, in square meters. Indexed
-    /// parallel to <see cref="Scene"/>'s triangle list.
+    /// Optional per-element effective acoustic receiving area, in square meters. Indexed
+    /// parallel to <see cref="Scene"/>'s materials (one slot per element).
     /// </summary>
     public double[]? EffectiveAreasM2 { get; set; }
 
