@@ -52,9 +52,10 @@ namespace Orca.Tests
             c.Attributes.RespondToMouseDown(null, new GH_CanvasMouseEvent(e));
         }
 
-        // The player under the body: a 20 px button row, then a 16 px seek bar, with 3 px gaps.
-        static void ClickButton(GH_Component anim, int button) => Click(anim, (2 * button + 1) / 6f, 3 + 16 + 3 + 10);
-        static void ClickSeek(GH_Component anim, float fraction) => Click(anim, fraction, 3 + 8);
+        // The player under the body: the button row's middle 37 px above the bottom, then the time
+        // text and the seek bar 8 px above the bottom.
+        static void ClickButton(GH_Component anim, int button) => Click(anim, (2 * button + 1) / 6f, 37);
+        static void ClickSeek(GH_Component anim, float fraction) => Click(anim, fraction, 8);
 
         [Fact]
         public void RayAnimShowsAStillFrameAndPlaysFromThePlayer()

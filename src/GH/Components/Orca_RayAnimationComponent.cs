@@ -20,7 +20,7 @@ namespace Orca.GH.Components
     /// 受け取り、ビューポートにワイヤ描画でアニメーション再生する。
     /// 再生/停止/リセットはコンポーネント上の Play / Stop / Reset ボタンで行う。
     /// </summary>
-    public class Orca_RayAnimationComponent : GH_Component
+    public class Orca_RayAnimationComponent : GH_Component, UI.IPlayerOwner
     {
         private sealed class RayPolyline
         {

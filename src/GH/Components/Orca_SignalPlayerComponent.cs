@@ -10,7 +10,7 @@ using Orca.Core.Signal;
 
 namespace Orca.GH.Components
 {
-    public class Orca_SignalPlayerComponent : GH_Component
+    public class Orca_SignalPlayerComponent : GH_Component, IPlayerOwner
     {
         private const int UiTimerIntervalMs = 50;
 

@@ -1,180 +1,35 @@
-using System;
-using System.Drawing;
-using Grasshopper.GUI;
-using Grasshopper.GUI.Canvas;
-using Grasshopper.Kernel;
-using Grasshopper.Kernel.Attributes;
 using Orca.GH.Components;
 
 namespace Orca.GH.UI
 {
     /// <summary>
-    /// Orca Signal Player attributes: a row of Play, Stop and Reset buttons under the component
-    /// and below it a seek bar with the playback time. Clicks go to the component, which owns the
-    /// player; the drawing only reads its state.
+    /// Orca Signal Player attributes: Play, Stop and Reset buttons under the component, the
+    /// playback time and a seek bar.
     /// </summary>
-    internal sealed class SignalPlayerAttributes : GH_ComponentAttributes
+    internal sealed class SignalPlayerAttributes : PlayerAttributes
     {
-        private const float ButtonHeight = 20f;
-        private const float ButtonGap = 3f;
-        private const float TimeTextHeight = 12f;
-        private const float SeekHeight = 10f;
-        /// <summary>The seek track is drawn thinner than its click area, centred in it.</summary>
-        private const float TrackHeight = 4f;
-        private static readonly Color LabelColor = Color.FromArgb(85, 90, 98);
-        private static readonly Color ActiveColor = Color.FromArgb(235, 150, 45);
-        private static readonly Color InactiveColor = Color.FromArgb(125, 128, 134);
-        private static readonly Color TrackColor = Color.FromArgb(220, 223, 228);
-
         private readonly Orca_SignalPlayerComponent _owner;
-        private RectangleF _play;
-        private RectangleF _stop;
-        private RectangleF _reset;
-        private RectangleF _time;
-        private RectangleF _seek;
 
         public SignalPlayerAttributes(Orca_SignalPlayerComponent owner)
-            : base(owner)
+            : base(owner, owner)
         {
             _owner = owner;
         }
 
         /// <summary>
-        /// Grows the base bounds downward for the button row, the time text and the seek bar, each
-        /// 3 px in from the sides.
-        /// </summary>
-        protected override void Layout()
-        {
-            base.Layout();
-            RectangleF b = Bounds;
-            float left = b.X + 3f;
-            float width = b.Width - 6f;
-            float buttonW = (width - 2f * ButtonGap) / 3f;
-            float y = b.Bottom + 2f;
-            _play = new RectangleF(left, y, buttonW, ButtonHeight);
-            _stop = new RectangleF(left + buttonW + ButtonGap, y, buttonW, ButtonHeight);
-            _reset = new RectangleF(left + 2f * (buttonW + ButtonGap), y, buttonW, ButtonHeight);
-            _time = new RectangleF(left, _play.Bottom + 2f, width, TimeTextHeight);
-            _seek = new RectangleF(left, _time.Bottom, width, SeekHeight);
-
-            b.Height = _seek.Bottom + 3f - b.Y;
-            Bounds = b;
-        }
-
-        protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
-        {
-            base.Render(canvas, graphics, channel);
-            if (channel != GH_CanvasChannel.Objects) return;
-
-            // Uses the same conditions as the click test, so a grey control never responds.
-            bool enabled = _owner.HasSignal && !Owner.Locked;
-            bool playing = enabled && _owner.IsPlaying;
-
-            // The Play button turns dark while playing; Stop is only lit while there is something to
-            // stop.
-            RenderButton(graphics, _play, playing ? GH_Palette.Black : enabled ? GH_Palette.Grey : GH_Palette.White);
-            RenderButton(graphics, _stop, enabled ? GH_Palette.Grey : GH_Palette.White);
-            RenderButton(graphics, _reset, enabled ? GH_Palette.Grey : GH_Palette.White);
-
-            using (var brush = new SolidBrush(enabled ? ActiveColor : InactiveColor))
-            {
-                // Play: a triangle 9 px wide and 10 px tall.
-                PointF c = Centre(_play);
-                graphics.FillPolygon(brush, new[]
-                {
-                    new PointF(c.X - 4f, c.Y - 5f),
-                    new PointF(c.X - 4f, c.Y + 5f),
-                    new PointF(c.X + 5f, c.Y),
-                });
-            }
-            using (var brush = new SolidBrush(playing ? ActiveColor : InactiveColor))
-            {
-                // Stop: an 8 px square.
-                PointF c = Centre(_stop);
-                graphics.FillRectangle(brush, c.X - 4f, c.Y - 4f, 8f, 8f);
-            }
-            using (var brush = new SolidBrush(enabled ? ActiveColor : InactiveColor))
-            {
-                // Reset: a bar and a triangle pointing back to the start.
-                PointF c = Centre(_reset);
-                graphics.FillRectangle(brush, c.X - 5f, c.Y - 5f, 2f, 10f);
-                graphics.FillPolygon(brush, new[]
-                {
-                    new PointF(c.X + 5f, c.Y - 5f),
-                    new PointF(c.X + 5f, c.Y + 5f),
-                    new PointF(c.X - 3f, c.Y),
-                });
-            }
-
-            double max = enabled ? _owner.MaxTime : 0.0;
-            double now = enabled ? _owner.CurrentTime : 0.0;
-            using (var font = new Font("Segoe UI", 6f))
-            using (var brush = new SolidBrush(LabelColor))
-            using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-            {
-                string text = enabled ? FormatTime(now) + " / " + FormatTime(max) : "No signal";
-                graphics.DrawString(text, font, brush, _time, format);
-            }
-
-            // The track with the played part filled and a handle at the position.
-            float fraction = max > 0.0 ? (float)Math.Max(0.0, Math.Min(1.0, now / max)) : 0f;
-            var track = new RectangleF(_seek.X, _seek.Y + (_seek.Height - TrackHeight) / 2f, _seek.Width, TrackHeight);
-            using (GH_Capsule capsule = GH_Capsule.CreateCapsule(track, GH_Palette.White, 2, 0))
-            {
-                capsule.Render(graphics, false, Owner.Locked, false);
-            }
-            using (var brush = new SolidBrush(enabled ? ActiveColor : TrackColor))
-            {
-                if (fraction > 0f) graphics.FillRectangle(brush, track.X, track.Y, track.Width * fraction, track.Height);
-                float hx = track.X + track.Width * fraction;
-                graphics.FillEllipse(brush, hx - 4f, _seek.Y + _seek.Height / 2f - 4f, 8f, 8f);
-            }
-        }
-
-        /// <summary>
-        /// Re-checks lock and signal at click time, since either may have changed since the last
+        /// Re-checked at click time, since the lock or the signal may have changed since the last
         /// render.
         /// </summary>
-        public override GH_ObjectResponse RespondToMouseDown(GH_Canvas sender, GH_CanvasMouseEvent e)
-        {
-            if (e.Button == System.Windows.Forms.MouseButtons.Left && !Owner.Locked && _owner.HasSignal)
-            {
-                PointF p = e.CanvasLocation;
-                if (_play.Contains(p))
-                {
-                    _owner.Play();
-                    return GH_ObjectResponse.Handled;
-                }
-                if (_stop.Contains(p))
-                {
-                    _owner.StopPlayback();
-                    return GH_ObjectResponse.Handled;
-                }
-                if (_reset.Contains(p))
-                {
-                    _owner.ResetPlayback();
-                    return GH_ObjectResponse.Handled;
-                }
-                if (_seek.Contains(p))
-                {
-                    // The click's place along the bar, e.g. a quarter of the way seeks to 25 %.
-                    _owner.SeekFraction((p.X - _seek.X) / _seek.Width);
-                    return GH_ObjectResponse.Handled;
-                }
-            }
-            // Clicks elsewhere fall through so normal selection and dragging keep working.
-            return base.RespondToMouseDown(sender, e);
-        }
+        protected override bool Enabled => _owner.HasSignal && !Owner.Locked;
 
-        private void RenderButton(Graphics graphics, RectangleF box, GH_Palette palette)
-        {
-            using (GH_Capsule capsule = GH_Capsule.CreateTextCapsule(box, box, palette, string.Empty, 2, 0))
-            {
-                capsule.Render(graphics, Selected, Owner.Locked, false);
-            }
-        }
+        protected override string TimeText =>
+            Enabled ? FormatTime(_owner.CurrentTime) + " / " + FormatTime(_owner.MaxTime) : "No signal";
 
-        private static PointF Centre(RectangleF r) => new PointF(r.X + r.Width / 2f, r.Y + r.Height / 2f);
+        /// <summary>Stop is only lit while there is something to stop.</summary>
+        protected override bool StopLit => Enabled && _owner.IsPlaying;
+
+        /// <summary>Without a signal, or while locked, the handle rests at the start.</summary>
+        protected override double Fraction => Enabled ? base.Fraction : 0.0;
 
         /// <summary>Minutes and seconds, e.g. 75.5 s shows as 1:15.5.</summary>
         private static string FormatTime(double seconds)
