@@ -72,6 +72,20 @@ namespace Orca.Tests
             Assert.Same(material, room.Material);
             // The Brep box is meshed into its six faces, all facing the same way round.
             Assert.True(room.Mesh.Faces.Count >= 6);
+
+            // The absorption bar graph shows on its white panel under the component body.
+            string png = Path.Combine(Path.GetTempPath(), "orca-material-" + Guid.NewGuid().ToString("N") + ".png");
+            doc.RenderCanvas(png);
+            var b = doc.Material.Attributes.Bounds;
+            using (var bitmap = new System.Drawing.Bitmap(png))
+            {
+                int white = 0, total = 0;
+                for (int y = (int)b.Bottom - 80; y < (int)b.Bottom - 10; y++)
+                    for (int x = (int)b.Left + 10; x < (int)b.Right - 10; x++, total++)
+                        if (bitmap.GetPixel(x, y).GetBrightness() > 0.95f) white++;
+                Assert.True(white > total / 3);
+            }
+            File.Delete(png);
         }
 
         [Fact]

@@ -116,9 +116,9 @@ namespace Orca.GH.UI
         {
             base.Render(canvas, g, channel);
 
-            // Drawn on the Wires channel, after the base call, so the panel and diagram sit on top
-            // of whatever base.Render drew on that channel.
-            if (channel != GH_CanvasChannel.Wires)
+            // Drawn on the Objects channel, after the base call, so the panel and diagram sit on
+            // top of the component body that base.Render drew on that channel.
+            if (channel != GH_CanvasChannel.Objects)
                 return;
 
             using (GH_Capsule capsule = GH_Capsule.CreateCapsule(_panel, GH_Palette.White, 3, 0))
