@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
@@ -19,19 +18,6 @@ namespace Orca.Tests
     [Collection("Document")]
     public class AudienceLayerTests
     {
-        static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "orca-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
-        static T Out<T>(GH_Component component, int output) where T : class
-            => component.Params.Output[output].VolatileData.AllData(true).Select(g => g.ScriptVariable()).OfType<T>().First();
-
-        static double[] Numbers(GH_Component component, int output)
-            => component.Params.Output[output].VolatileData.AllData(true).Select(g => (double)g.ScriptVariable()).ToArray();
-
         static ExampleDocument Build(string folder)
         {
             var d = ExampleDocument.Build(folder);
@@ -57,10 +43,10 @@ namespace Orca.Tests
         [Fact]
         public void AudienceBlockLowersTheReverbTimeAndReachesTheIrMetadata()
         {
-            string folder = NewFolder();
+            string folder = Canvas.NewFolder();
             var d = Build(folder);
             d.Document.NewSolution(false);
-            double[] without = Numbers(d.ReverbTime, 0);
+            double[] without = Canvas.Outs<double>(d.ReverbTime, 0).ToArray();
 
             var audience = d.Add(new Orca_AudienceComponent(), 1, 0);
             ExampleDocument.Set(audience, 0, new GH_Mesh(Block(false)));
@@ -72,20 +58,20 @@ namespace Orca.Tests
 
             // Auto seat count ceil(24 / 0.6) = 40, written back into the SeatCount input.
             Assert.Equal(40, ((Param_Integer)audience.Params.Input[2]).PersistentData.FirstItem(false).Value);
-            Assert.Contains("24.0 m2", Out<string>(audience, 1));
-            double[] with = Numbers(d.ReverbTime, 0);
+            Assert.Contains("24.0 m2", Canvas.Out<string>(audience, 1));
+            double[] with = Canvas.Outs<double>(d.ReverbTime, 0).ToArray();
             Assert.Equal(6, with.Length);
             for (int b = 0; b < 6; b++) Assert.True(with[b] < 0.95 * without[b], $"band {b}: {with[b]:f2} vs {without[b]:f2} s");
 
-            var trace = Out<TraceResult>(d.Solver, 0);
+            var trace = Canvas.Out<TraceResult>(d.Solver, 0);
             Assert.Equal(new[] { "RO1", "Audience", "Audience_sides" }, trace.ElementNames);
-            var ir = Out<ImpulseResponse>(d.Ir, 0);
+            var ir = Canvas.Out<ImpulseResponse>(d.Ir, 0);
             // 40 upholstered seats at 0.13 m2 and 30 seated persons at 0.12 m2 give a = 8.8 / 24 at 125 Hz.
             Assert.StartsWith("n=Audience;a=0.37/", ir.Metadata.Properties["Room2"]);
             Assert.Contains(";seatN=40;seatA=5.2/8.8/11.2/12.0/12.0/12.0;persN=30;persA=3.6/3.6/3.9/3.9/3.6/3.3", ir.Metadata.Properties["Room2"]);
             Assert.DoesNotContain("seatN", ir.Metadata.Properties["Room1"]);
 
-            string html = File.ReadAllText(Out<string>(d.Report, 0));
+            string html = File.ReadAllText(Canvas.Out<string>(d.Report, 0));
             Assert.Contains("<tr><td>Audience (seats)</td><td>40</td><td>5.2</td>", html);
             Assert.Contains("<tr><td>Audience (persons)</td><td>30</td><td>3.6</td>", html);
         }
@@ -100,7 +86,7 @@ namespace Orca.Tests
             ExampleDocument.Set(audience, 0, new GH_Mesh(Block(true)));
             document.NewSolution(false);
             // The top face, not the bottom one of the same size whose normal now points up.
-            var effective = Out<Orca.GH.RoomElement>(audience, 0);
+            var effective = Canvas.Out<Orca.GH.RoomElement>(audience, 0);
             Assert.Equal("Audience", effective.Name);
             Assert.Equal(1, effective.Mesh.Faces.Count);
             Assert.All(effective.Mesh.Vertices, v => Assert.Equal(0.5, v.Z));
@@ -109,7 +95,7 @@ namespace Orca.Tests
         [Fact]
         public void LayerPickedFromTheMenuNamesTheRoomElement()
         {
-            string folder = NewFolder();
+            string folder = Canvas.NewFolder();
             var d = Build(folder);
             RhinoDoc doc = RhinoDoc.ActiveDoc;
             var hall = new Layer { Name = "Hall" };
@@ -125,18 +111,14 @@ namespace Orca.Tests
             var layerGeometry = d.Add(new Orca_LayerGeometryComponent(), 0, 4);
             ExampleDocument.Set(layerGeometry, 0, new GH_Boolean(true));
             ExampleDocument.Wire(layerGeometry, 0, d.Room, 0);
-            using (var menu = new ToolStripDropDown())
-            {
-                layerGeometry.AppendMenuItems(menu);
-                menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Hall").PerformClick();
-            }
+            Canvas.ClickMenu(layerGeometry, "Hall");
             d.PressRun();
 
             var goo = (IGH_GeometricGoo)layerGeometry.Params.Output[0].VolatileData.AllData(true).Single();
             Assert.Equal(id, goo.ReferenceID);
             Assert.Equal("Hall\n1 object(s)", layerGeometry.Message);
-            Assert.Equal(new[] { "Hall_Walls" }, Out<TraceResult>(d.Solver, 0).ElementNames);
-            Assert.StartsWith("n=Hall_Walls;a=0.15/", Out<ImpulseResponse>(d.Ir, 0).Metadata.Properties["Room1"]);
+            Assert.Equal(new[] { "Hall_Walls" }, Canvas.Out<TraceResult>(d.Solver, 0).ElementNames);
+            Assert.StartsWith("n=Hall_Walls;a=0.15/", Canvas.Out<ImpulseResponse>(d.Ir, 0).Metadata.Properties["Room1"]);
         }
     }
 }

@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
-using Grasshopper.GUI;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Orca.Core.Acoustics;
@@ -29,33 +27,19 @@ namespace Orca.Tests
         readonly ExampleDocument _d;
         public RayDisplayTests(SolvedRoom room) { _d = room.D; }
 
-        static string TempFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "orca-" + Guid.NewGuid().ToString("N"))).FullName;
-
         static ExampleDocument Solved(bool mapReverb)
         {
-            var d = Build(TempFolder());
+            var d = Build(Canvas.NewFolder());
             Set(d.Solver, 2, new GH_Integer(3000));
             if (mapReverb) Set(d.Settings, 3, new GH_Boolean(true));
             d.PressRun();
             return d;
         }
 
-        static IGH_Goo[] Out(GH_Component c, int output) => c.Params.Output[output].VolatileData.AllData(true).ToArray();
-        static string Text(GH_Component c, int output) => Out(c, output).Single().ToString();
-
-        /// <summary>A left mouse-down at a fraction of the component's width, a distance above its bottom edge.</summary>
-        static void Click(GH_Component c, float xFraction, float aboveBottom)
-        {
-            c.Attributes.PerformLayout();
-            RectangleF b = c.Attributes.Bounds;
-            var e = new MouseEventArgs(MouseButtons.Left, 1, (int)Math.Round(b.X + xFraction * b.Width), (int)Math.Round(b.Bottom - aboveBottom), 0);
-            c.Attributes.RespondToMouseDown(null, new GH_CanvasMouseEvent(e));
-        }
-
         // The player under the body: the button row's middle 37 px above the bottom, then the time
         // text and the seek bar 8 px above the bottom.
-        static void ClickButton(GH_Component anim, int button) => Click(anim, (2 * button + 1) / 6f, 37);
-        static void ClickSeek(GH_Component anim, float fraction) => Click(anim, fraction, 8);
+        static void ClickButton(GH_Component anim, int button) => Canvas.Click(anim, (2 * button + 1) / 6f, 37);
+        static void ClickSeek(GH_Component anim, float fraction) => Canvas.Click(anim, fraction, 8);
 
         [Fact]
         public void RayAnimShowsAStillFrameAndPlaysFromThePlayer()
@@ -66,13 +50,13 @@ namespace Orca.Tests
                 Wire(_d.Solver, 0, anim, 0);
                 Set(anim, 2, new GH_Number(10));
                 _d.Document.NewSolution(false);
-                string info = Text(anim, 0);
+                string info = Canvas.Text(anim, 0);
                 Assert.Contains("drawing up to 2,000 of 3,000", info);
                 Assert.Contains("still frame at t = 10 ms", info);
                 Assert.Equal("Still t=10 ms", anim.Message);
                 Assert.Equal(0.010, anim.CurrentTime, 9);
                 // Auto Tmax is the trace's latest end time in whole ms, written back as the default.
-                var trace = (Orca.Core.Solver.TraceResult)((GH_ObjectWrapper)Out(_d.Solver, 0).Single()).Value;
+                var trace = Canvas.Outs<Orca.Core.Solver.TraceResult>(_d.Solver, 0).Single();
                 Assert.Equal(Math.Ceiling(trace.MaxEndTime * 1000.0) / 1000.0, anim.MaxTime, 9);
                 Assert.Equal($"Tmax {anim.MaxTime * 1000:0}ms", anim.Params.Input[1].NickName);
                 // The still frame's rays are cached once the solution ends: they stay in the room.
@@ -86,7 +70,7 @@ namespace Orca.Tests
                 Set(anim, 2);
                 _d.Document.NewSolution(false);
                 Assert.False(anim.IsStatic);
-                _d.RenderCanvas(Path.Combine(TempFolder(), "anim.png"));
+                _d.RenderCanvas(Path.Combine(Canvas.NewFolder(), "anim.png"));
                 ClickButton(anim, 0);
                 Assert.True(anim.IsPlaying);
                 ClickSeek(anim, 0.75f);
@@ -109,7 +93,7 @@ namespace Orca.Tests
             {
                 Wire(_d.Solver, 0, anim, 0);
                 _d.Document.NewSolution(false);
-                Assert.Contains("Style: RayStyle(Tail, size 3, tail 0.5ms, Order/jet, speed x0.005, max 2000 rays)", Text(anim, 0));
+                Assert.Contains("Style: RayStyle(Tail, size 3, tail 0.5ms, Order/jet, speed x0.005, max 2000 rays)", Canvas.Text(anim, 0));
 
                 Wire(style, 0, anim, 3);
                 Set(style, 0, new GH_String("point"));
@@ -118,7 +102,7 @@ namespace Orca.Tests
                 Set(style, 6, new GH_Number(0.02));
                 Set(style, 7, new GH_Integer(100));
                 _d.Document.NewSolution(false);
-                string info = Text(anim, 0);
+                string info = Canvas.Text(anim, 0);
                 Assert.Contains("drawing up to 100 of 3,000", info);
                 Assert.Contains("playback (speed x0.02)", info);
                 Assert.Contains("Style: RayStyle(Point, size 3, tail 0.5ms, Mono/gray, speed x0.02, max 100 rays)", info);
@@ -128,7 +112,7 @@ namespace Orca.Tests
                 Set(anim, 3, new GH_String("jet"));
                 _d.Document.NewSolution(false);
                 Assert.Contains("Orca Ray Style", anim.RuntimeMessages(GH_RuntimeMessageLevel.Warning).Single());
-                Assert.Contains("Order/jet", Text(anim, 0));
+                Assert.Contains("Order/jet", Canvas.Text(anim, 0));
             }
             finally
             {
@@ -157,8 +141,8 @@ namespace Orca.Tests
             var probe = AddProbe(_d, "SPL");
             try
             {
-                var mesh = ((GH_Mesh)Out(probe, 0).Single()).Value;
-                double[] values = Out(probe, 1).Select(g => ((GH_Number)g).Value).ToArray();
+                var mesh = Canvas.Outs<Mesh>(probe, 0).Single();
+                double[] values = Canvas.Outs<double>(probe, 1).ToArray();
                 Assert.Equal(mesh.Vertices.Count, values.Length);
                 Assert.Equal(mesh.Vertices.Count, mesh.VertexColors.Count);
                 // 90 dB in a box with 15 % absorption: about 79 dB diffuse, more near the source.
@@ -169,8 +153,8 @@ namespace Orca.Tests
                 // Jet: red at the loud end, blue at the quiet end.
                 Color hot = mesh.VertexColors[near], cold = mesh.VertexColors[far];
                 Assert.True(hot.R > hot.B && cold.B > cold.R, $"{hot} / {cold}");
-                Assert.NotEmpty(Out(probe, 3));
-                string info = Text(probe, 2);
+                Assert.NotEmpty(Canvas.Outs<object>(probe, 3));
+                string info = Canvas.Text(probe, 2);
                 Assert.StartsWith("SPL @ 1000 Hz", info);
                 Assert.Matches(@"Range \S+ \(auto\) to \S+ \(auto\)", info);
                 Assert.Contains($"Valid vertices {values.Length}/{values.Length}", info);
@@ -187,13 +171,13 @@ namespace Orca.Tests
                 var probe = AddProbe(_d, metric);
                 try
                 {
-                    Assert.Empty(Out(probe, 1));
+                    Assert.Empty(Canvas.Outs<object>(probe, 1));
                     Assert.Contains($"{metric.ToUpperInvariant()} needs reverberation-time mapping",
                         probe.RuntimeMessages(GH_RuntimeMessageLevel.Error).Single());
                 }
                 finally { _d.Document.RemoveObject(probe, false); }
 
-                double[] values = Out(AddProbe(mapped, metric), 1).Select(g => ((GH_Number)g).Value).ToArray();
+                double[] values = Canvas.Outs<double>(AddProbe(mapped, metric), 1).ToArray();
                 Assert.NotEmpty(values);
                 // Sabine: 0.161 V / A = 0.161 * 240 / (268 * 0.15) = 0.96 s; Ts is a fraction of it.
                 Array.Sort(values);
@@ -208,26 +192,26 @@ namespace Orca.Tests
             var panel = _d.Add(new Orca_ColorRangeComponent(), 3, 3);
             try
             {
-                var before = ((GH_Mesh)Out(probe, 0).Single()).Value;
+                var before = Canvas.Outs<Mesh>(probe, 0).Single();
                 Set(panel, 0, new GH_Number(60));
                 Set(panel, 1, new GH_Number(100));
                 Set(panel, 15, new GH_Number(2));
                 _d.Document.NewSolution(false);
-                Assert.Equal("Fixed color ranges:\n  SPL: 60 to 100\n  T30: auto to 2", Text(panel, 0).Replace("\r", ""));
-                Assert.Contains("Range 60 (panel) to 100 (panel)", Text(probe, 2));
-                double[] values = Out(probe, 1).Select(g => ((GH_Number)g).Value).ToArray();
-                var after = ((GH_Mesh)Out(probe, 0).Single()).Value;
+                Assert.Equal("Fixed color ranges:\n  SPL: 60 to 100\n  T30: auto to 2", Canvas.Text(panel, 0).Replace("\r", ""));
+                Assert.Contains("Range 60 (panel) to 100 (panel)", Canvas.Text(probe, 2));
+                double[] values = Canvas.Outs<double>(probe, 1).ToArray();
+                var after = Canvas.Outs<Mesh>(probe, 0).Single();
                 // The quietest vertex (about 78 dB) sits low in the auto range (blue) and mid-way in 60..100 (green).
                 int i = Array.IndexOf(values, values.Min());
                 Assert.True(after.VertexColors[i].G > before.VertexColors[i].G + 100, $"{before.VertexColors[i]} / {after.VertexColors[i]}");
-                _d.RenderCanvas(Path.Combine(TempFolder(), "range.png"));
+                _d.RenderCanvas(Path.Combine(Canvas.NewFolder(), "range.png"));
 
                 // The probe's own Max input wins over the panel on its side; an inverted pair is ignored.
                 Set(probe, 5, new GH_Number(95));
                 Set(panel, 1, new GH_Number(50));
                 _d.Document.NewSolution(false);
                 Assert.Contains("SPL: Max (50) must be greater than Min (60); ignored.", panel.RuntimeMessages(GH_RuntimeMessageLevel.Warning).Single());
-                Assert.Matches(@"Range \S+ \(auto\) to 95 \(input\)", Text(probe, 2));
+                Assert.Matches(@"Range \S+ \(auto\) to 95 \(input\)", Canvas.Text(probe, 2));
             }
             finally
             {
@@ -236,17 +220,10 @@ namespace Orca.Tests
             }
         }
 
-        static void Pick(Orca_DirectivityComponent directivity, string pattern)
-        {
-            var menu = new ToolStripDropDown();
-            directivity.AppendMenuItems(menu);
-            menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text.StartsWith(pattern)).PerformClick();
-        }
-
         [Fact]
         public void CardioidAimedAwayFromTheReceiverLowersTheIrLevel()
         {
-            var d = Build(TempFolder());
+            var d = Build(Canvas.NewFolder());
             Set(d.Solver, 2, new GH_Integer(3000));
             var directivity = d.Add(new Orca_DirectivityComponent(), 3, 3);
             // From the receiver (7, 5.5, 1.2) to the source (2.5, 2, 1.5): the source faces away.
@@ -258,21 +235,21 @@ namespace Orca.Tests
             string[] names = { "Monopole", "Dipole", "Cardioid" };
             for (int i = 0; i < 3; i++)
             {
-                Pick(directivity, names[i]);
+                Canvas.ClickMenu(directivity, names[i]);
                 Assert.Equal(names[i], directivity.Message);
-                Assert.Equal(names[i], ((Directivity)((GH_ObjectWrapper)Out(directivity, 0).Single()).Value).Pattern.ToString());
-                Assert.EndsWith(weights[i], Text(directivity, 1));
+                Assert.Equal(names[i], Canvas.Outs<Directivity>(directivity, 0).Single().Pattern.ToString());
+                Assert.EndsWith(weights[i], Canvas.Text(directivity, 1));
             }
 
             double Level()
             {
                 d.PressRun();
-                var ir = (ImpulseResponse)((GH_ObjectWrapper)Out(d.Ir, 0).Single()).Value;
+                var ir = Canvas.Outs<ImpulseResponse>(d.Ir, 0).Single();
                 return 10 * Math.Log10(ir.Samples.Sum(v => (double)v * v));
             }
             double cardioid = Level();
-            Assert.Contains("source directivity: Cardioid", Text(d.Ir, 3));
-            Pick(directivity, "Monopole");
+            Assert.Contains("source directivity: Cardioid", Canvas.Text(d.Ir, 3));
+            Canvas.ClickMenu(directivity, "Monopole");
             double omni = Level();
             // The direct sound is gone and the rays carry a third of the omni power on average.
             Assert.True(cardioid < omni - 3, $"IR energy {cardioid - omni:f1} dB vs omni");
@@ -281,7 +258,7 @@ namespace Orca.Tests
         [Fact]
         public void ViewDirectivityDrawsLobesAtTheSourceAndReceiver()
         {
-            var d = Build(TempFolder());
+            var d = Build(Canvas.NewFolder());
             var directivity = d.Add(new Orca_DirectivityComponent(), 3, 3);
             Wire(directivity, 0, d.Source, 1);
             var view = d.Add(new Orca_ViewDirectivityComponent(), 3, 4);
@@ -289,7 +266,7 @@ namespace Orca.Tests
             Wire(d.Receiver, 0, view, 0);
             d.Document.NewSolution(false);
 
-            Mesh[] lobes = Out(view, 0).Select(g => ((GH_Mesh)g).Value).ToArray();
+            Mesh[] lobes = Canvas.Outs<Mesh>(view, 0).ToArray();
             Assert.Equal(2, lobes.Length);
             var source = new Point3d(2.5, 2, 1.5);
             var receiver = new Point3d(7, 5.5, 1.2);
@@ -300,7 +277,7 @@ namespace Orca.Tests
             Assert.True(r.Min() < 0.01);
             // The receiver has no directivity: a 0.5 m sphere.
             Assert.All(lobes[1].Vertices, v => Assert.Equal(0.5, v.DistanceTo(receiver), 6));
-            string info = Text(view, 1);
+            string info = Canvas.Text(view, 1);
             Assert.Contains("source: Cardioid @(2.5, 2, 1.5)", info);
             Assert.Contains("receiver: Monopole (omni) @(7, 5.5, 1.2)", info);
         }

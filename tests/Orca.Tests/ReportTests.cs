@@ -17,8 +17,8 @@ namespace Orca.Tests
         readonly SolvedExample _x;
         public ReportTests(SolvedExample x) { _x = x; }
 
-        IndexTable Table => (IndexTable)SolvedExample.Out(_x.Doc.Ir, 2);
-        IndexTable SecondTable => (IndexTable)SolvedExample.Out(_x.SecondIr, 2);
+        IndexTable Table => Canvas.Out<IndexTable>(_x.Doc.Ir, 2);
+        IndexTable SecondTable => Canvas.Out<IndexTable>(_x.SecondIr, 2);
 
         static string Row(string label, double[] values, string fmt)
             => label + string.Concat(values.Select(v => "," + (double.IsNaN(v) ? "NaN" : v.ToString(fmt, CultureInfo.InvariantCulture))));
@@ -44,8 +44,8 @@ namespace Orca.Tests
             });
 
             var table = Table;
-            Assert.Equal(Path.Combine(folder, "indexTable.csv"), SolvedExample.Out(sigOut, 0));
-            var read = (IndexTable)SolvedExample.Out(sigIn, 2);
+            Assert.Equal(Path.Combine(folder, "indexTable.csv"), Canvas.Out<object>(sigOut, 0));
+            var read = Canvas.Out<IndexTable>(sigIn, 2);
             Assert.Equal(table.BandHz, read.BandHz);
             // The CSV keeps three decimals of T20/T30/MTI/STI and two of C50/G, and all the metadata.
             Assert.Equal(table.T30.Select(v => Math.Round(v, 3)), read.T30);
@@ -54,8 +54,8 @@ namespace Orca.Tests
             Assert.Equal(new Vec3(7.0, 5.5, 1.2), read.Metadata.ReceiverPosition.Value);
             Assert.Equal(table.Metadata.Properties["RTSabine"], read.Metadata.Properties["RTSabine"]);
 
-            Assert.Equal(table.T20.Select(v => Math.Round(v, 3)), SolvedExample.Outs<double>(totalize, 1));
-            var csv = File.ReadAllLines((string)SolvedExample.Out(export, 0));
+            Assert.Equal(table.T20.Select(v => Math.Round(v, 3)), Canvas.Outs<double>(totalize, 1));
+            var csv = File.ReadAllLines(Canvas.Out<string>(export, 0));
             Assert.Contains(Row("T20[1]", read.T20, "0.000"), csv);
         }
 
@@ -69,9 +69,9 @@ namespace Orca.Tests
             });
             var a = Table;
             var b = SecondTable;
-            Assert.Equal(new[] { a, b }, SolvedExample.Outs<IndexTable>(totalize, 0));
-            Assert.Equal(a.T20.Zip(b.T20, (p, q) => (p + q) / 2), SolvedExample.Outs<double>(totalize, 1));
-            Assert.Equal(a.T30.Zip(b.T30, (p, q) => (p + q) / 2), SolvedExample.Outs<double>(totalize, 2));
+            Assert.Equal(new[] { a, b }, Canvas.Outs<IndexTable>(totalize, 0));
+            Assert.Equal(a.T20.Zip(b.T20, (p, q) => (p + q) / 2), Canvas.Outs<double>(totalize, 1));
+            Assert.Equal(a.T30.Zip(b.T30, (p, q) => (p + q) / 2), Canvas.Outs<double>(totalize, 2));
             Assert.NotEqual(a.T30, b.T30);
         }
 
@@ -89,7 +89,7 @@ namespace Orca.Tests
             var a = Table;
             var b = SecondTable;
             string path = Path.Combine(folder, "indexTable.csv");
-            Assert.Equal(path, SolvedExample.Out(export, 0));
+            Assert.Equal(path, Canvas.Out<object>(export, 0));
             var csv = File.ReadAllLines(path).SkipWhile(l => l.StartsWith("#")).ToList();
             Assert.Equal(",125Hz,250Hz,500Hz,1000Hz,2000Hz,4000Hz", csv[0]);
             Assert.Equal(new[]
@@ -105,7 +105,7 @@ namespace Orca.Tests
         public void ReportIsASelfContainedHtmlWithTheIrMetrics()
         {
             // The example's Report saves into the fixture folder on the first solve.
-            string path = (string)SolvedExample.Out(_x.Doc.Report, 0);
+            string path = Canvas.Out<string>(_x.Doc.Report, 0);
             Assert.Equal(Path.Combine(_x.Folder, "orca_report.html"), path);
             string html = File.ReadAllText(path);
             Assert.Contains("<svg", html);

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Orca.Core.Acoustics;
@@ -23,14 +21,13 @@ namespace Orca.Tests
     public sealed class SolvedExample : IDisposable
     {
         public static readonly Point3d ReceiverAt = new Point3d(7.0, 5.5, 1.2);
-        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "orca-tests-" + Guid.NewGuid().ToString("N"));
+        public string Folder { get; } = Canvas.NewFolder();
         public ExampleDocument Doc { get; }
         Orca_BinauralComponent _binaural;
         Orca_IRComponent _secondIr;
 
         public SolvedExample()
         {
-            Directory.CreateDirectory(Folder);
             Doc = ExampleDocument.Build(Folder);
             ExampleDocument.Set(Doc.Solver, 2, new GH_Integer(3000));
             Doc.PressRun();
@@ -67,19 +64,6 @@ namespace Orca.Tests
             return path;
         }
 
-        public static object Out(GH_Component c, int output) => Outs<object>(c, output).First();
-
-        public static List<T> Outs<T>(GH_Component c, int output)
-            => c.Params.Output[output].VolatileData.AllData(true).Select(g => (T)g.ScriptVariable()).ToList();
-
-        /// <summary>Clicks the component's right-click menu item that starts with the label.</summary>
-        public static void Click(GH_Component c, string label)
-        {
-            var menu = new ContextMenuStrip();
-            c.AppendMenuItems(menu);
-            menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(label)).PerformClick();
-        }
-
         /// <summary>Removing the components lets them delete their preview WAVs.</summary>
         public void Dispose()
         {
@@ -94,7 +78,7 @@ namespace Orca.Tests
         readonly SolvedExample _x;
         public SignalTests(SolvedExample x) { _x = x; }
 
-        ImpulseResponse Ir => (ImpulseResponse)SolvedExample.Out(_x.Doc.Ir, 0);
+        ImpulseResponse Ir => Canvas.Out<ImpulseResponse>(_x.Doc.Ir, 0);
 
         static void Near(double expected, double actual, double tolerance) => Assert.InRange(actual, expected - tolerance, expected + tolerance);
 
@@ -102,9 +86,9 @@ namespace Orca.Tests
         public void BinauralIrIsLouderInTheEarFacingTheSource()
         {
             var bin = _x.Binaural;
-            var stereo = (StereoImpulseResponse)SolvedExample.Out(bin, 0);
-            var left = (ImpulseResponse)SolvedExample.Out(bin, 1);
-            var right = (ImpulseResponse)SolvedExample.Out(bin, 2);
+            var stereo = Canvas.Out<StereoImpulseResponse>(bin, 0);
+            var left = Canvas.Out<ImpulseResponse>(bin, 1);
+            var right = Canvas.Out<ImpulseResponse>(bin, 2);
             // The fs of Orca Settings (48 kHz), as for the IR; the ear IRs share the stereo samples.
             Assert.Equal(48000, stereo.SampleRate);
             Assert.Same(stereo.Left, left.Samples);
@@ -125,7 +109,7 @@ namespace Orca.Tests
                 ExampleDocument.Set(c, 4, new GH_String("foa"));
                 ExampleDocument.Set(c, 5, new GH_Boolean(true));
             });
-            var ch = Enumerable.Range(0, 4).Select(i => ((ImpulseResponse)SolvedExample.Out(foa, i)).Samples).ToArray();
+            var ch = Enumerable.Range(0, 4).Select(i => Canvas.Out<ImpulseResponse>(foa, i).Samples).ToArray();
             // At the direct sound (the W peak) X/Y/Z over W are the direction cosines towards the source.
             int k = Array.IndexOf(ch[0], ch[0].Max());
             var toSource = (new Vec3(2.5, 2.0, 1.5) - new Vec3(7.0, 5.5, 1.2)).Normalized();
@@ -133,7 +117,7 @@ namespace Orca.Tests
             Near(toSource.Z, ch[2][k] / ch[0][k], 0.05);
             Near(toSource.X, ch[3][k] / ch[0][k], 0.05);
 
-            string path = (string)SolvedExample.Out(foa, 4);
+            string path = Canvas.Out<string>(foa, 4);
             Assert.Equal(Path.Combine(_x.Folder, "foa.wav"), path);
             using (var reader = new BinaryReader(File.OpenRead(path)))
             {
@@ -162,7 +146,7 @@ namespace Orca.Tests
                 ExampleDocument.Set(c, 2, new GH_Boolean(true));
                 ExampleDocument.Set(c, 3, new GH_String(outPath));
             });
-            Assert.Equal(outPath, SolvedExample.Out(aur, 0));
+            Assert.Equal(outPath, Canvas.Out<object>(aur, 0));
             var (samples, fs) = WavFile.Read(outPath);
             var ir = Ir;
             Assert.Equal((dry.Length + ir.Samples.Length - 1, 48000), (samples.Length, fs));
@@ -176,13 +160,13 @@ namespace Orca.Tests
             var click = new float[100];
             click[10] = 1f;
             string clickPath = _x.WriteWav("click.wav", click);
-            var stereo = (StereoImpulseResponse)SolvedExample.Out(_x.Binaural, 0);
+            var stereo = Canvas.Out<StereoImpulseResponse>(_x.Binaural, 0);
             var conv = _x.Solved(new Orca_ConvolutionComponent(), 4, c =>
             {
                 ExampleDocument.Set(c, 0, new GH_String(clickPath));
                 ExampleDocument.Wire(_x.Binaural, 0, c, 1);
             });
-            var result = (StereoSignal)SolvedExample.Out(conv, 0);
+            var result = Canvas.Out<StereoSignal>(conv, 0);
             float a = WavFile.Read(clickPath).samples[10];
             Assert.Equal(click.Length + stereo.Left.Length - 1, result.Length);
             for (int i = 0; i < stereo.Left.Length; i += 7)
@@ -200,8 +184,8 @@ namespace Orca.Tests
             var fft = _x.Doc.Add(new Orca_FFTComponent(), 1, 2);
             ExampleDocument.Set(fft, 0, new GH_String(path));
             _x.Doc.Document.NewSolution(false);
-            var freq = SolvedExample.Outs<double>(fft, 0);
-            var mag = SolvedExample.Outs<double>(fft, 1);
+            var freq = Canvas.Outs<double>(fft, 0);
+            var mag = Canvas.Outs<double>(fft, 1);
             // 4800 samples pad to 8192: 4097 bins from 0 Hz to Nyquist.
             Assert.Equal(4097, freq.Count);
             Assert.Equal(24000.0, freq.Last());
@@ -237,9 +221,9 @@ namespace Orca.Tests
                 ("Division", "A / B", v => v / 2), ("Addition", "A + B", v => v + 2),
             })
             {
-                SolvedExample.Click(math, label);
+                Canvas.ClickMenu(math, label);
                 Assert.Equal(message, math.Message);
-                var result = (Signal)SolvedExample.Out(math, 0);
+                var result = Canvas.Out<Signal>(math, 0);
                 Assert.Equal(a.Select(v => (float)op(v)), result.Samples);
             }
         }
@@ -253,11 +237,11 @@ namespace Orca.Tests
                 ExampleDocument.Set(c, 0, new GH_String(path));
                 ExampleDocument.Wire(_x.Doc.Ir, 0, c, 1);
             });
-            var stereo = (StereoSignal)SolvedExample.Out(st, 0);
+            var stereo = Canvas.Out<StereoSignal>(st, 0);
             Assert.Equal(WavFile.Read(path).samples, stereo.Left.Samples);
             Assert.Equal(Ir.Samples, stereo.Right.Samples);
             Assert.Equal(Ir.Samples.Length, stereo.Length);
-            Assert.StartsWith($"Stereo / L 1,000 + R {Ir.Samples.Length:n0} samples", (string)SolvedExample.Out(st, 1));
+            Assert.StartsWith($"Stereo / L 1,000 + R {Ir.Samples.Length:n0} samples", Canvas.Out<string>(st, 1));
         }
 
         [Fact]
@@ -270,8 +254,8 @@ namespace Orca.Tests
             var samples = new[] { 0.5f, -0.25f, 0.125f };
             string path = _x.WriteWav("clap.wav", samples, meta);
             var sigIn = _x.Solved(new Orca_SignalImportComponent(), 7, c => ExampleDocument.Set(c, 0, new GH_String(path)));
-            SolvedExample.Click(sigIn, "Kind: Sweep");
-            var sig = (Signal)SolvedExample.Out(sigIn, 0);
+            Canvas.ClickMenu(sigIn, "Kind: Sweep");
+            var sig = Canvas.Out<Signal>(sigIn, 0);
             Assert.Equal(WavFile.Read(path).samples, sig.Samples);
             // The menu's kind replaces the stored one; everything else comes from the file.
             Assert.Equal(("Clap", SignalKind.Sweep, "Sweep"), (sig.Metadata.Name, sig.Metadata.Kind, sigIn.Message));
@@ -294,7 +278,7 @@ namespace Orca.Tests
             });
             var ir = Ir;
             string expected = Path.Combine(folder, $"ImpulseResponse_IR_48000_{Math.Round(ir.Duration * 1000)}ms_at7_5.5_1.2_3000_.wav");
-            Assert.Equal(new[] { expected }, SolvedExample.Outs<string>(sigOut, 0));
+            Assert.Equal(new[] { expected }, Canvas.Outs<string>(sigOut, 0));
             var written = Signal.FromWav(expected);
             Assert.Equal((ir.Samples.Length, "IR", SignalKind.ImpulseResponse), (written.Length, written.Metadata.Name, written.Metadata.Kind));
             Near(0.95, written.Peak(), 1e-4);
@@ -304,14 +288,14 @@ namespace Orca.Tests
         public void SignalInfoListsTheBinauralIrMetadata()
         {
             var info = _x.Solved(new Orca_SignalInfoComponent(), 9, c => ExampleDocument.Wire(_x.Binaural, 0, c, 0));
-            var stereo = (StereoImpulseResponse)SolvedExample.Out(_x.Binaural, 0);
-            Assert.Equal(("BinauralIR", "BinauralImpulseResponse"), ((string)SolvedExample.Out(info, 0), (string)SolvedExample.Out(info, 1)));
-            Assert.Equal(new Point3d(2.5, 2.0, 1.5), SolvedExample.Out(info, 2));
-            Assert.Equal(SolvedExample.ReceiverAt, SolvedExample.Out(info, 3));
-            Assert.Equal(new Vector3d(1, 0, 0), SolvedExample.Out(info, 4));
-            Assert.Equal(stereo.Metadata.ReceiverRadius.Value, (double)SolvedExample.Out(info, 5));
-            Assert.Equal((48000, stereo.Duration), ((int)SolvedExample.Out(info, 6), (double)SolvedExample.Out(info, 7)));
-            Assert.Contains("RayCount = 3000", SolvedExample.Outs<string>(info, 8));
+            var stereo = Canvas.Out<StereoImpulseResponse>(_x.Binaural, 0);
+            Assert.Equal(("BinauralIR", "BinauralImpulseResponse"), (Canvas.Out<string>(info, 0), Canvas.Out<string>(info, 1)));
+            Assert.Equal(new Point3d(2.5, 2.0, 1.5), Canvas.Out<object>(info, 2));
+            Assert.Equal(SolvedExample.ReceiverAt, Canvas.Out<object>(info, 3));
+            Assert.Equal(new Vector3d(1, 0, 0), Canvas.Out<object>(info, 4));
+            Assert.Equal(stereo.Metadata.ReceiverRadius.Value, Canvas.Out<double>(info, 5));
+            Assert.Equal((48000, stereo.Duration), (Canvas.Out<int>(info, 6), Canvas.Out<double>(info, 7)));
+            Assert.Contains("RayCount = 3000", Canvas.Outs<string>(info, 8));
         }
     }
 }
