@@ -324,7 +324,7 @@ namespace Grasshopper.Kernel
         public virtual BoundingBox ClippingBox => BoundingBox.Empty;
         public virtual void DrawViewportMeshes(IGH_PreviewArgs args) { }
         public virtual void DrawViewportWires(IGH_PreviewArgs args) { }
-        public void ExpirePreview(bool redraw) { }
+        public void ExpirePreview(bool redraw) { if (redraw) Rhino.RhinoDoc.ActiveDoc?.Views.Redraw(); }
 
         public override void CreateAttributes() => m_attributes = new GH_ComponentAttributes(this);
 
@@ -445,6 +445,14 @@ namespace Grasshopper.Kernel
         }
     }
 
+    /// <summary>What the host hands to each preview: a display that draws nothing and an 800 x 600 viewport.</summary>
+    public sealed class GH_PreviewArgs : IGH_PreviewArgs
+    {
+        public DisplayPipeline Display { get; } = new DisplayPipeline();
+        public RhinoViewport Viewport { get; } = new RhinoViewport();
+        public Color WireColour_Selected => Color.FromArgb(80, 200, 80);
+    }
+
     public sealed class GH_SolutionEventArgs : EventArgs
     {
         internal GH_SolutionEventArgs(GH_Document document) { Document = document; }
@@ -458,6 +466,27 @@ namespace Grasshopper.Kernel
     public class GH_Document
     {
         public delegate void GH_ScheduleDelegate(GH_Document document);
+
+        /// <summary>The host's open documents: here a document is open while something holds it.</summary>
+        static readonly List<WeakReference<GH_Document>> Open = new List<WeakReference<GH_Document>>();
+
+        public GH_Document() { Open.Add(new WeakReference<GH_Document>(this)); }
+
+        /// <summary>
+        /// The preview part of a viewport redraw: meshes, then wires, of each preview-capable object that
+        /// is neither hidden nor locked, in the open documents that are not solving.
+        /// </summary>
+        internal static void DrawPreviews(IGH_PreviewArgs args)
+        {
+            Open.RemoveAll(w => !w.TryGetTarget(out _));
+            foreach (var weak in Open.ToList())
+            {
+                if (!weak.TryGetTarget(out var document) || document._solving) continue;
+                var previews = document._objects.OfType<GH_Component>().Where(c => c.IsPreviewCapable && !c.Hidden && !c.Locked).ToList();
+                foreach (var c in previews) c.DrawViewportMeshes(args);
+                foreach (var c in previews) c.DrawViewportWires(args);
+            }
+        }
 
         readonly List<IGH_DocumentObject> _objects = new List<IGH_DocumentObject>();
         List<GH_ScheduleDelegate> _scheduled = new List<GH_ScheduleDelegate>();
@@ -506,6 +535,7 @@ namespace Grasshopper.Kernel
                 } while (_again);
             }
             finally { _solving = false; }
+            Rhino.RhinoDoc.ActiveDoc?.Views.Redraw();
         }
 
         /// <summary>Outside a solution the callback runs after an immediate one; the delay is not waited.</summary>

@@ -64,7 +64,8 @@ namespace Rhino
 
     public sealed class ViewTable
     {
-        public void Redraw() { }
+        /// <summary>Draws the viewports at once; what they show is Grasshopper's preview of its open documents.</summary>
+        public void Redraw() => Grasshopper.Kernel.GH_Document.DrawPreviews(new Grasshopper.Kernel.GH_PreviewArgs());
     }
 }
 
