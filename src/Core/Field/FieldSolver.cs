@@ -42,6 +42,9 @@ namespace Orca.Core.Field
         /// </summary>
         const int MaxSlabs = 16;
 
+        /// <summary>Every ray weighs the same on the resident deposits: the Field has no source directivity.</summary>
+        static readonly double[] UniformSourceWeight = { 1.0 };
+
         /// <summary>
         /// Computes the field of a point source from its traced paths.
         /// </summary>
@@ -61,9 +64,21 @@ namespace Orca.Core.Field
             BandDefinition bands, double speedOfSoundUnits, double[] airAttenuationPerUnit,
             double metersPerUnit, double sourcePowerDb, bool mapReverbTime, double gridRadius,
             double maxMemoryGb, out FieldSolverStats stats, Action<double> progress = null)
+            => Solve(scene, sourcePosition, paths, null, bands, speedOfSoundUnits, airAttenuationPerUnit,
+                metersPerUnit, sourcePowerDb, mapReverbTime, gridRadius, maxMemoryGb, out stats, progress);
+
+        /// <summary>
+        /// The field of a trace that may still be resident, when <paramref name="paths"/> is null: a
+        /// CUDA-resident trace deposits from its device handle, and the paths are materialized only
+        /// for a deposit that needs them.
+        /// </summary>
+        internal static AcousticField Solve(SoundScene scene, Vec3 sourcePosition, RayPath[] paths,
+            IResidentTrace resident, BandDefinition bands, double speedOfSoundUnits,
+            double[] airAttenuationPerUnit, double metersPerUnit, double sourcePowerDb, bool mapReverbTime,
+            double gridRadius, double maxMemoryGb, out FieldSolverStats stats, Action<double> progress = null)
         {
             if (scene == null) throw new ArgumentNullException(nameof(scene));
-            if (paths == null || paths.Length == 0) throw new ArgumentException("No paths at all.", nameof(paths));
+            if (resident == null && (paths == null || paths.Length == 0)) throw new ArgumentException("No paths at all.", nameof(paths));
             if (bands == null) throw new ArgumentNullException(nameof(bands));
             if (bands.Count != scene.BandCount)
                 throw new ArgumentException("The bands and the scene's materials have different band counts.", nameof(bands));
@@ -96,9 +111,9 @@ namespace Orca.Core.Field
             var grid = VoxelGrid.FromBounds(bounds, cellSize);
             int cellCount = grid.CellCount;
 
-            int escaped = 0, capped = 0;
-            double longest = 0;
-            foreach (var path in paths)
+            int escaped = resident?.EscapedRays ?? 0, capped = resident?.CappedRays ?? 0;
+            double longest = resident?.MaxEndTime ?? 0;
+            foreach (var path in paths ?? Array.Empty<RayPath>())
             {
                 if (path.Escaped) escaped++;
                 if (path.Capped) capped++;
@@ -153,18 +168,18 @@ namespace Orca.Core.Field
             stats.DepositFixedMilliseconds = clock.ElapsedMilliseconds;
             progress?.Invoke(0.05);
 
-            clock.Restart();
-            var segments = Segments.Pack(scene, paths, bandCount, airAttenuationPerUnit);
-            long depositMs = clock.ElapsedMilliseconds;
+            Segments segments = null;
+            long depositMs = 0;
             progress?.Invoke(0.1);
 
             // Each ray carries 1/N of the emitted energy. Dividing its chord through a cell by c and
             // the cell volume gives the time-integrated energy density per joule, which AcousticField
             // reads on an absolute SPL scale per watt: a free field gives 1 / (4 pi r^2 c).
             double cellMeters = cellSize * metersPerUnit;
-            double depositFactor = 1.0 / (paths.Length * c * cellMeters * cellMeters * cellMeters);
+            double depositFactor = 1.0 / ((paths?.Length ?? resident.RayCount) * c * cellMeters * cellMeters * cellMeters);
 
             bool tryGpu = GpuAcceleration.Enabled && GpuAcceleration.Backend != ComputeBackend.Cpu;
+            var device = tryGpu ? resident as GpuResidentTrace : null;
             SlabPlan slabs = null;
             long compressMs = 0;
             int groups = (bandCount + groupSize - 1) / groupSize;
@@ -178,12 +193,53 @@ namespace Orca.Core.Field
 
                 clock.Restart();
                 float[] histogram = null;
+                GpuTransferTiming timing = default;
+                bool onDevice = false;
+                if (device != null)
+                {
+                    // What a reflection keeps per triangle and band, as the resident receivers take it.
+                    var reflection = new double[scene.Triangles.Length * g];
+                    for (int t = 0; t < scene.Triangles.Length; t++)
+                        for (int b = 0; b < g; b++) reflection[t * g + b] = 1.0 - scene.MaterialOf(t).Absorption[bandStart + b];
+                    var air = new double[g];
+                    if (airAttenuationPerUnit != null) Array.Copy(airAttenuationPerUnit, bandStart, air, 0, g);
+                    // Rays start at unit energy and deposit from their first leg on, as the packed
+                    // segments do, so the direct sound comes with them: each cell's direct bin gets no
+                    // energy of its own.
+                    var directBins = new int[cellCount];
+                    for (int cell = 0; cell < cellCount; cell++)
+                        directBins[cell] = double.IsNaN(arrivalHints[cell]) ? -1 : binning.BinOf(arrivalHints[cell]);
+                    if (CudaFft.TryDepositResidentSummary(device.Handle, reflection, scene.Triangles.Length,
+                        air, UniformSourceWeight, g, true, 1.0, grid, binning, c, depositFactor, radius,
+                        directBins, arrivalHints, new float[(long)cellCount * g], field,
+                        bandStart, groupProgress, out GpuFieldTiming summary))
+                    {
+                        stats.DepositUsedGpu = stats.CompressUsedGpu = true;
+                        stats.DepositWorkers = 1;
+                        stats.DepositGpuUploadMilliseconds += summary.UploadMilliseconds;
+                        stats.DepositGpuComputeMilliseconds += summary.DepositMilliseconds;
+                        stats.CompressGpuComputeMilliseconds += summary.CompressMilliseconds;
+                        stats.CompressGpuDownloadMilliseconds += summary.DownloadMilliseconds;
+                        depositMs += clock.ElapsedMilliseconds;
+                        progress?.Invoke(p0 + span);
+                        continue;
+                    }
+                    onDevice = CudaFft.TryDepositResident(device.Handle, reflection, scene.Triangles.Length,
+                        air, UniformSourceWeight, g, true, 1.0, grid, binning, c, depositFactor, radius,
+                        groupProgress, out histogram, out timing);
+                }
+                if (!onDevice)
+                    segments = segments ?? Segments.Pack(scene, paths ?? resident.Materialize(), bandCount, airAttenuationPerUnit);
                 if (tryGpu)
                 {
-                    segments.Slice(bandStart, g, out float[] energies, out float[] airFactors);
-                    if (CudaFft.TryDeposit(segments.Starts, segments.Ends, segments.StartTimes,
-                        segments.Enabled, energies, airFactors, segments.Count, g, grid, binning, c,
-                        depositFactor, radius, groupProgress, out histogram, out GpuTransferTiming timing))
+                    if (!onDevice)
+                    {
+                        segments.Slice(bandStart, g, out float[] energies, out float[] airFactors);
+                        onDevice = CudaFft.TryDeposit(segments.Starts, segments.Ends, segments.StartTimes,
+                            segments.Enabled, energies, airFactors, segments.Count, g, grid, binning, c,
+                            depositFactor, radius, groupProgress, out histogram, out timing);
+                    }
+                    if (onDevice)
                     {
                         stats.DepositUsedGpu = true;
                         stats.DepositWorkers = 1;

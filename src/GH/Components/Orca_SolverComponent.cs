@@ -4,6 +4,7 @@ using System.Text;
 using Grasshopper.Kernel;
 using Orca.Core;
 using Orca.Core.Acoustics;
+using Orca.Core.Compute;
 using Orca.Core.Field;
 using Orca.Core.Geometry;
 using Orca.Core.Sampling;
@@ -30,6 +31,9 @@ namespace Orca.GH.Components
         private AcousticField _field;
         private string _info;
         private long _signature;
+
+        /// <summary>The signature without the absorption, which a resident trace is rebound across.</summary>
+        private long _traceSignature;
 
         public Orca_SolverComponent()
             : base("Orca Solver", "OrcaSolver",
@@ -101,20 +105,21 @@ namespace Orca.GH.Components
 
             // Everything the result depends on; a Run is needed whenever it changes.
             var (geometryHash, absorptionHash) = GhHash.HashRooms(rooms);
-            long signature = GhHash.Combine(geometryHash, absorptionHash);
+            long traceSignature = geometryHash;
             foreach (double v in new[] { source.Position.X, source.Position.Y, source.Position.Z,
                          source.PowerDb ?? 0.0, c, dtRays, dtField, maxGb, gridRadiusM ?? 0.0, mpu,
                          mapReverb ? 1.0 : 0.0 })
-                signature = GhHash.Add(signature, v);
-            signature = GhHash.Add(signature, rayCount);
-            signature = GhHash.Add(signature, bands.AirAttenuation);
-            signature = GhHash.Add(signature, bands.CenterFrequencies);
+                traceSignature = GhHash.Add(traceSignature, v);
+            traceSignature = GhHash.Add(traceSignature, rayCount);
+            traceSignature = GhHash.Add(traceSignature, bands.AirAttenuation);
+            traceSignature = GhHash.Add(traceSignature, bands.CenterFrequencies);
             if (source.Directivity != null)
             {
                 var axis = source.Directivity.Axis;
-                signature = GhHash.Add(GhHash.Add(GhHash.Add(GhHash.Add(signature,
+                traceSignature = GhHash.Add(GhHash.Add(GhHash.Add(GhHash.Add(traceSignature,
                     (int)source.Directivity.Pattern), axis.X), axis.Y), axis.Z);
             }
+            long signature = GhHash.Combine(traceSignature, absorptionHash);
 
             if (!run)
             {
@@ -149,17 +154,35 @@ namespace Orca.GH.Components
                 AcousticField field = null;
                 ReverberationPrediction prediction = null;
                 string fieldError = null;
+                // Backend Cpu keeps every trace off the GPU, as it keeps the receivers and the deposit.
+                bool gpuAllowed = GpuAcceleration.Backend != ComputeBackend.Cpu;
+                bool gpuFellBack = false;
+                var tracer = new RayTracer
+                {
+                    SpeedOfSound = cUnits,
+                    AirAttenuation = airUnits,
+                    SuppressGpuTrace = !gpuAllowed,
+                    GpuFallback = () => gpuFellBack = true,
+                };
                 UI.ProgressRunner.Run<object>(this, "Orca - Ray Tracing", report =>
                 {
                     report("Tracing rays", 0.0);
-                    var tracer = new RayTracer
+                    tracer.Progress = f => report("Tracing rays", 0.6 * f);
+                    // Only the absorption changed: the resident trace is bound to the new scene, whose
+                    // absorption the receivers and the deposit apply.
+                    if (_trace?.ResidentTrace != null && traceSignature == _traceSignature && signature != _signature)
+                        trace = _trace.ReboundToScene(scene);
+                    else
                     {
-                        SpeedOfSound = cUnits,
-                        AirAttenuation = airUnits,
-                        Progress = f => report("Tracing rays", 0.6 * f),
-                    };
-                    RayPath[] paths = tracer.Trace(scene, sourcePosition, FibonacciSphere.Directions(rayCount));
-                    trace = new TraceResult(scene, sourcePosition, paths, bands, cUnits, mpu, airUnits);
+                        // The resident traces first (on the device, or native for large grid scenes),
+                        // then the managed tracer.
+                        Vec3[] directions = FibonacciSphere.Directions(rayCount);
+                        IResidentTrace resident = (gpuAllowed ? GpuRayTracer.TryTraceResident(tracer, scene, sourcePosition, directions) : null)
+                            ?? (IResidentTrace)CpuNativeRayTracer.TryTrace(tracer, scene, sourcePosition, directions);
+                        trace = resident != null
+                            ? new TraceResult(scene, sourcePosition, resident, bands, cUnits, mpu, airUnits)
+                            : new TraceResult(scene, sourcePosition, tracer.Trace(scene, sourcePosition, directions), bands, cUnits, mpu, airUnits);
+                    }
 
                     report("Effective geometry", 0.6);
                     var geometry = new EffectiveGeometryCalculator().Calculate(scene.Triangles, sourcePosition, rooms.Count);
@@ -170,13 +193,16 @@ namespace Orca.GH.Components
                     report("Field", 0.7);
                     try
                     {
-                        field = FieldSolver.Solve(scene, sourcePosition, paths, bands, cUnits, airUnits, mpu,
+                        field = FieldSolver.Solve(scene, sourcePosition, trace.ResidentTrace == null ? trace.Paths : null,
+                            trace.ResidentTrace, bands, cUnits, airUnits, mpu,
                             source.PowerDb ?? 0.0, mapReverb, gridRadiusM.HasValue ? gridRadiusM.Value / mpu : 0.0,
                             maxGb, out stats, f => report("Field", 0.7 + 0.3 * f));
                     }
                     catch (InvalidOperationException ex) { fieldError = ex.Message; }
                     return null;
                 });
+                // The shared receiving window opens now, so it shows from the end of the trace on.
+                UI.ProgressRunner.PrepareAggregatedProgress("Preparing...");
 
                 trace.SourceDirectivity = source.Directivity;
                 var names = new string[rooms.Count];
@@ -197,6 +223,10 @@ namespace Orca.GH.Components
                 double rMinM = RayStatistics.MinReceiverRadius(volume, rayCount, c, dtRays);
                 trace.MinReceiverRadius = rMinM / mpu;
                 if (fieldError != null) AddRuntimeMessage(GH_RuntimeMessageLevel.Error, fieldError);
+                if (gpuFellBack)
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"The GPU trace failed (code {GpuAcceleration.LastTraceErrorCode}); the rays were traced on the CPU.");
+                if (field != null && trace.ResidentTrace is GpuResidentTrace && gpuAllowed && GpuAcceleration.Enabled && !stats.CompressUsedGpu)
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"The GPU field summary failed (code {GpuAcceleration.LastFieldSummaryErrorCode}); the Field was compressed on the CPU.");
 
                 double receiverM = settings?.ReceiverRadiusM ?? 0.30;
                 double cellM = field != null ? field.Grid.CellSize * mpu : 0.0;
@@ -205,16 +235,23 @@ namespace Orca.GH.Components
                 info.AppendLine($"Recommended rays: {RayStatistics.RecommendedRayCountForRadius(volume, receiverM, c, dtRays):n0} for a {receiverM:g3} m receiver (dt = {dtRays:g3} s)" +
                                 (field != null ? $", {RayStatistics.RecommendedRayCount(volume, cellM, c, dtField):n0} for the grid (dt = {dtField:g3} s)" : ""));
                 info.AppendLine($"Veff = {volume:n1} m3 / T Sabine = {string.Join(" / ", Array.ConvertAll(prediction.SabineSeconds, v => v.ToString("f2")))} s");
+                if (tracer.LastTraceUsedGpu)
+                    info.AppendLine($"GPU trace: upload {tracer.LastGpuUploadMilliseconds:f1} / compute {tracer.LastGpuComputeMilliseconds:f1} / download {tracer.LastGpuDownloadMilliseconds:f1} / native {tracer.LastGpuNativeMilliseconds:f1} / materialize {tracer.LastGpuMaterializeMilliseconds:f1} ms" +
+                                    $" (first pass {tracer.LastGpuFirstPassMilliseconds:f1}, prepare {tracer.LastGpuPrepareMilliseconds:f1}, compact {tracer.LastGpuCompactMilliseconds:f1}, overflow {tracer.LastGpuOverflowMilliseconds:f1} ms)" +
+                                    $"; {tracer.LastGpuVisitedCells:n0} cells visited, {tracer.LastGpuEmptyJumps:n0} empty jumps, {tracer.LastGpuTriangleTests:n0} triangle tests" +
+                                    $"; {tracer.LastGpuFixedCapacity} hits per ray fixed, {tracer.LastGpuOverflowRays:n0} rays over, at most {tracer.LastGpuMaxHitCount}{(tracer.LastGpuUsedFullSecondPass ? ", full second pass" : "")}");
                 info.AppendLine($"Refinement: {refinement.OriginalTriangleCount:n0} -> {refinement.RefinedTriangleCount:n0} triangles (target {refinement.TargetLength * mpu:g3} m)");
                 info.Append(field == null ? "Field: " + fieldError
                     : $"Grid: {field.Grid.Nx} x {field.Grid.Ny} x {field.Grid.Nz} cells of {cellM:g3} m (radius {cellM * Math.Sqrt(3.0) / 2.0:g3} m)" +
                       (stats.ReverbMapped ? ", reverberation mapped" : "") +
+                      (stats.DepositUsedGpu ? (stats.CompressUsedGpu ? ", deposited and compressed on the GPU" : ", deposited on the GPU") : "") +
                       $"; memory {stats.HistogramGb:g3} GB of {maxGb:g3} GB, {stats.DepositMilliseconds + stats.CompressMilliseconds:n0} ms");
 
                 _trace = trace;
                 _field = field;
                 _info = info.ToString();
                 _signature = signature;
+                _traceSignature = traceSignature;
             }
             catch (Exception ex)
             {
