@@ -180,6 +180,7 @@ namespace Orca.Core.Field
 
             bool tryGpu = GpuAcceleration.Enabled && GpuAcceleration.Backend != ComputeBackend.Cpu;
             var device = tryGpu ? resident as GpuResidentTrace : null;
+            int[] directBins = null;
             SlabPlan slabs = null;
             long compressMs = 0;
             int groups = (bandCount + groupSize - 1) / groupSize;
@@ -205,10 +206,13 @@ namespace Orca.Core.Field
                     if (airAttenuationPerUnit != null) Array.Copy(airAttenuationPerUnit, bandStart, air, 0, g);
                     // Rays start at unit energy and deposit from their first leg on, as the packed
                     // segments do, so the direct sound comes with them: each cell's direct bin gets no
-                    // energy of its own.
-                    var directBins = new int[cellCount];
-                    for (int cell = 0; cell < cellCount; cell++)
-                        directBins[cell] = double.IsNaN(arrivalHints[cell]) ? -1 : binning.BinOf(arrivalHints[cell]);
+                    // energy of its own. The bins are the same for every group.
+                    if (directBins == null)
+                    {
+                        directBins = new int[cellCount];
+                        for (int cell = 0; cell < cellCount; cell++)
+                            directBins[cell] = double.IsNaN(arrivalHints[cell]) ? -1 : binning.BinOf(arrivalHints[cell]);
+                    }
                     if (CudaFft.TryDepositResidentSummary(device.Handle, reflection, scene.Triangles.Length,
                         air, UniformSourceWeight, g, true, 1.0, grid, binning, c, depositFactor, radius,
                         directBins, arrivalHints, new float[(long)cellCount * g], field,
