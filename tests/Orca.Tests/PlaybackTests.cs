@@ -70,6 +70,7 @@ namespace Orca.Tests
 
             Assert.Equal(GH_ObjectResponse.Handled, Canvas.Click(player, 0.5f, 8));
             Assert.InRange(player.CurrentTime, player.MaxTime * 0.5 - 0.02, player.MaxTime * 0.5 + 0.02);
+            Assert.Contains("State: Stopped / " + Time(player.CurrentTime), Info);
 
             Assert.Equal(GH_ObjectResponse.Handled, Canvas.Click(player, 5 / 6f, 37));
             Assert.Equal(0.0, player.CurrentTime);

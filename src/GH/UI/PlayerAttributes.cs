@@ -67,6 +67,9 @@ namespace Orca.GH.UI
         protected virtual double Fraction =>
             _player.MaxTime > 0.0 ? Math.Max(0.0, Math.Min(1.0, _player.CurrentTime / _player.MaxTime)) : 0.0;
 
+        /// <summary>Called after a click on the seek bar has moved the position.</summary>
+        protected virtual void OnSeeked() { }
+
         /// <summary>
         /// Grows the base bounds downward for the button row, the time text and the seek bar, each
         /// 3 px in from the sides.
@@ -168,6 +171,7 @@ namespace Orca.GH.UI
                 {
                     // The click's place along the bar, e.g. a quarter of the way seeks to 25 %.
                     _player.SeekFraction((p.X - _seek.X) / _seek.Width);
+                    OnSeeked();
                     return GH_ObjectResponse.Handled;
                 }
             }

@@ -31,6 +31,9 @@ namespace Orca.GH.UI
         /// <summary>Without a signal, or while locked, the handle rests at the start.</summary>
         protected override double Fraction => Enabled ? base.Fraction : 0.0;
 
+        /// <summary>The Info output and the caption show the new position at once.</summary>
+        protected override void OnSeeked() => _owner.RefreshInfo();
+
         /// <summary>Minutes and seconds, e.g. 75.5 s shows as 1:15.5.</summary>
         private static string FormatTime(double seconds)
         {
