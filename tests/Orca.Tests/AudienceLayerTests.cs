@@ -119,6 +119,12 @@ namespace Orca.Tests
             Assert.Equal("Hall\n1 object(s)", layerGeometry.Message);
             Assert.Equal(new[] { "Hall_Walls" }, Canvas.Out<TraceResult>(d.Solver, 0).ElementNames);
             Assert.StartsWith("n=Hall_Walls;a=0.15/", Canvas.Out<ImpulseResponse>(d.Ir, 0).Metadata.Properties["Room1"]);
+
+            // Once the picked layer is renamed, a new load outputs nothing.
+            hall.Name = "Stage";
+            layerGeometry.ExpireSolution(true);
+            Assert.Empty(layerGeometry.Params.Output[0].VolatileData.AllData(true));
+            Assert.Contains("no longer exists", layerGeometry.RuntimeMessages(GH_RuntimeMessageLevel.Warning).Single());
         }
     }
 }

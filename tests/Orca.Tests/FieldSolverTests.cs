@@ -88,6 +88,20 @@ namespace Orca.Tests
         }
 
         [Fact]
+        public void DecayEndsAtTheLastEnergyBinDespiteARoundingResidue()
+        {
+            // Summed in double, 1 + 1e-10 + 1e-3 (floats) less each bin leaves about 7e-18.
+            var field = new AcousticField(new VoxelGrid(new Vec3(0, 0, 0), 1.0, 1, 1, 1), Bands, 1.0, C, 90.0, Source);
+            var binning = new TimeBinning();
+            var histogram = new float[binning.Count];
+            histogram[0] = 1f; histogram[1] = 1e-10f; histogram[2] = 1e-3f;
+            FieldCompressor.CompressBand(field, Band, histogram, binning, null);
+            // -30 dB is passed in the first bin; the last bin takes the rest, so -40 dB is never reached.
+            Assert.InRange(field.GetDecayTime(Band, 0, 20), 0, 0.001);
+            Assert.True(double.IsNaN(field.GetDecayTime(Band, 0, 40)));
+        }
+
+        [Fact]
         public void AMemoryCapBelowTheNeedRefusesWithTheRequiredGb()
         {
             Solve(false, 4.0, out var stats);

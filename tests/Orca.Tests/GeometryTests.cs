@@ -50,6 +50,8 @@ namespace Orca.Tests
         [Fact]
         public void VoxelVolumeOfClosedAndLeakingBox()
         {
+            // Every face of the box faces out.
+            Assert.All(Room(), t => Assert.True(Vec3.Dot(t.Normal, t.Centroid - new Vec3(5, 4, 1.5)) > 0));
             var closed = VoxelVolume.Estimate(Room(), 0.25);
             Assert.False(closed.Leaked);
             Assert.InRange(closed.Volume, 240 * 0.9, 240 * 1.1);

@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Orca.Core.Acoustics;
@@ -73,6 +75,13 @@ namespace Orca.Tests
                 _d.RenderCanvas(Path.Combine(Canvas.NewFolder(), "anim.png"));
                 ClickButton(anim, 0);
                 Assert.True(anim.IsPlaying);
+                // A re-solve while playing drops the rays; the next frame builds them again.
+                anim.ExpireSolution(true);
+                Assert.False(anim.ClippingBox.IsValid);
+                double t0 = anim.CurrentTime;
+                // The host's message loop runs the player's timer.
+                for (int i = 0; i < 50 && anim.CurrentTime == t0; i++) { Thread.Sleep(20); Application.DoEvents(); }
+                Assert.True(anim.CurrentTime > t0 && anim.ClippingBox.IsValid);
                 ClickSeek(anim, 0.75f);
                 Assert.InRange(anim.CurrentTime / anim.MaxTime, 0.72, 0.78);
                 ClickButton(anim, 1);
@@ -158,6 +167,12 @@ namespace Orca.Tests
                 Assert.StartsWith("SPL @ 1000 Hz", info);
                 Assert.Matches(@"Range \S+ \(auto\) to \S+ \(auto\)", info);
                 Assert.Contains($"Valid vertices {values.Length}/{values.Length}", info);
+
+                // Two surfaces solve twice; each outputs its own contours only.
+                int contours = Canvas.Outs<object>(probe, 3).Count;
+                Set(probe, 1, Floor(), Floor());
+                _d.Document.NewSolution(false);
+                Assert.Equal(2 * contours, Canvas.Outs<object>(probe, 3).Count);
             }
             finally { _d.Document.RemoveObject(probe, false); }
         }

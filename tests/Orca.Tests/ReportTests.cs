@@ -115,6 +115,12 @@ namespace Orca.Tests
             var table = Table;
             Assert.Contains("<tr><td>T20 [s]</td>" + string.Concat(table.T20.Select(v => $"<td>{v.ToString("0.00", CultureInfo.InvariantCulture)}</td>")) + "</tr>", html);
             Assert.Contains("STI = " + table.Sti.ToString("0.00", CultureInfo.InvariantCulture), html);
+
+            // A room spec with three absorption bands leaves the other bands' areas blank.
+            var ir = Canvas.Out<ImpulseResponse>(_x.Doc.Ir, 0);
+            var meta = ir.Metadata.Clone().Set("Room1", "n=Stage;a=0.1/0.2/0.3;S=50");
+            string stage = HtmlReport.Build(new[] { new ReportIr("IR", ir.Samples, 48000, meta) }, DateTime.Now);
+            Assert.Contains("<tr><td>Stage</td><td></td><td>5.0</td><td>10.0</td><td>15.0</td><td>-</td><td>-</td><td>-</td></tr>", stage);
         }
     }
 }

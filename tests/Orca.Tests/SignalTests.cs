@@ -7,6 +7,7 @@ using Grasshopper.Kernel.Types;
 using Orca.Core.Acoustics;
 using Orca.Core.Geometry;
 using Orca.Core.Signal;
+using Orca.Core.Solver;
 using Orca.GH.Components;
 using OrcaExample;
 using Rhino.Geometry;
@@ -96,6 +97,12 @@ namespace Orca.Tests
             Assert.Equal(("BinauralIR_L", "BinauralIR_R"), (left.Metadata.Name, right.Metadata.Name));
             // Facing +X from (7, 5.5), the source at (2.5, 2) is behind on the right (-Y).
             Assert.True(right.Peak() > 1.2 * left.Peak(), $"L {left.Peak()} / R {right.Peak()}");
+
+            // A direct arrival of inverted source polarity (a dipole's back lobe) stays inverted in both ears.
+            var inverted = new ReceiverArrival(0.01, new Vec3(1, 0, 0), 0, 0, 1.0, new float[] { 1, 1, 1, 1, 1, 1 }, -1f);
+            var ears = new BinauralSynthesizer().Synthesize(new ReceiverResponse(new Vec3(0, 0, 0), 0.5,
+                new[] { inverted }, BandDefinition.OctaveBands125To4k(), 343, 1, 1), new Vec3(1, 0, 0));
+            Assert.True(ears.Left.Min() < -ears.Left.Max() && ears.Right.Min() < -ears.Right.Max());
         }
 
         [Fact]
@@ -194,15 +201,18 @@ namespace Orca.Tests
             string png = Path.Combine(_x.Folder, "fft.png");
             _x.Doc.RenderCanvas(png);
             var box = Rectangle.Round(fft.Attributes.Bounds);
-            int blue = 0;
+            int blue = 0, white = 0;
             using (var bitmap = new Bitmap(png))
                 for (int y = box.Top; y < box.Bottom; y++)
                     for (int x = box.Left; x < box.Right; x++)
                     {
                         var c = bitmap.GetPixel(x, y);
                         if (c.B > 150 && c.B > c.R + 80) blue++;
+                        if (c.GetBrightness() > 0.95f) white++;
                     }
             Assert.True(blue > 50, "spectrum curve pixels: " + blue);
+            // The plot panel is light, so the dark grey labels and the light grid show.
+            Assert.True(white > box.Width * box.Height / 3, "light panel pixels: " + white);
         }
 
         [Fact]
@@ -250,7 +260,7 @@ namespace Orca.Tests
             var meta = new SignalMetadata("Clap", SignalKind.Recording)
             {
                 SourcePosition = new Vec3(1, 2, 3), ReceiverPosition = new Vec3(4, 5, 6), ReceiverRadius = 0.25,
-            }.Set("Hall", "Main");
+            }.Set("Hall", "Main").Set("Folder", @"C:\new\rooms");
             var samples = new[] { 0.5f, -0.25f, 0.125f };
             string path = _x.WriteWav("clap.wav", samples, meta);
             var sigIn = _x.Solved(new Orca_SignalImportComponent(), 7, c => ExampleDocument.Set(c, 0, new GH_String(path)));
@@ -262,6 +272,7 @@ namespace Orca.Tests
             Assert.Equal((new Vec3(1, 2, 3), new Vec3(4, 5, 6), 0.25),
                 (sig.Metadata.SourcePosition.Value, sig.Metadata.ReceiverPosition.Value, sig.Metadata.ReceiverRadius.Value));
             Assert.Equal(("Main", path), (sig.Metadata.Properties["Hall"], sig.Metadata.Properties["SourceFile"]));
+            Assert.Equal(@"C:\new\rooms", sig.Metadata.Properties["Folder"]);
         }
 
         [Fact]

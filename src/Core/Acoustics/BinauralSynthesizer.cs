@@ -109,7 +109,7 @@ public sealed class BinauralSynthesizer {
                 arrival.RayIndex,
                 arrival.Chord,
                 band,
-                1.0f));
+                arrival.SourceSign));
         }
 
         // Centre, radius, bands, speed of sound and ray count are carried over, so the synthesiser

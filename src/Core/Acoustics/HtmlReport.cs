@@ -648,7 +648,7 @@ namespace Orca.Core.Acoustics
                 var room0 = new double[BandHz.Length];
                 var m = room.Material;
                 for (int b = 0; b < BandHz.Length; b++)
-                    room0[b] = double.IsNaN(room.AreaM2) ? double.NaN : room.AreaM2 * m.Absorption[b];
+                    room0[b] = double.IsNaN(room.AreaM2) || b >= m.BandCount ? double.NaN : room.AreaM2 * m.Absorption[b];
                 if (double.IsNaN(room.AreaM2)) total = false;
                 AppendAreaRow(sb, room.Label, "", room0, totals);
             }

@@ -1259,7 +1259,13 @@ namespace Orca.Core.Compute
                             // first, that copy is kept and the temporary file is removed.
                             string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
                             File.WriteAllBytes(temporary, bytes);
-                            try { File.Move(temporary, path); }
+                            try
+                            {
+                                // A truncated file from an earlier extraction is replaced first.
+                                if (File.Exists(path) && new FileInfo(path).Length != bytes.Length)
+                                    File.Delete(path);
+                                File.Move(temporary, path);
+                            }
                             catch (IOException) { File.Delete(temporary); }
                         }
                         if (File.Exists(path) && LoadLibrary(path) != IntPtr.Zero)

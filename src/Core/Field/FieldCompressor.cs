@@ -50,11 +50,11 @@ namespace Orca.Core.Field
                 }
 
                 double total = 0;
-                int first = -1;
+                int first = -1, last = -1;
                 for (int i = 0; i < bins; i++)
                 {
                     double e = histogram[histBase + i * stride];
-                    if (e > 0) { total += e; if (first < 0) first = i; }
+                    if (e > 0) { total += e; last = i; if (first < 0) first = i; }
                 }
                 // A cell with no positive bin is unreached: NaN arrival and zero energies, which
                 // IsValid reads as false.
@@ -97,7 +97,10 @@ namespace Orca.Core.Field
                     decayArr[levelBase + 0] = Quantize(levelStart);
                     int written = 1;
                     double remaining = total;
-                    for (int i = first; i < bins && written < AcousticField.DecayLevelCount; i++)
+                    // The last positive bin takes the rest of the energy, so its level is minus
+                    // infinity: the loop ends before it, and a rounding residue left by the float
+                    // energies is never read as a level. The remaining levels stay NotReached.
+                    for (int i = first; i < last && written < AcousticField.DecayLevelCount; i++)
                     {
                         remaining -= histogram[histBase + i * stride];
                         // Once all energy has been subtracted the level is minus infinity, so the

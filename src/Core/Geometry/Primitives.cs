@@ -21,13 +21,13 @@ namespace Orca.Core.Geometry
 
             var tris = new List<Triangle>(12);
             // Each quad is wound a, b, c, d so its normal points outward. For -Z,
-            // (v100−v000)×(v010−v000) points along −Z.
-            AddQuad(tris, v000, v100, v110, v010, materialIndex, elementId);         // -Z
-            AddQuad(tris, v001, v011, v111, v101, materialIndex, elementId);         // +Z
-            AddQuad(tris, v000, v001, v101, v100, materialIndex, elementId);         // -Y
-            AddQuad(tris, v010, v110, v111, v011, materialIndex, elementId);         // +Y
-            AddQuad(tris, v000, v010, v011, v001, materialIndex, elementId);         // -X
-            AddQuad(tris, v100, v101, v111, v110, materialIndex, elementId);         // +X
+            // (v010−v000)×(v100−v000) points along −Z.
+            AddQuad(tris, v000, v010, v110, v100, materialIndex, elementId);         // -Z
+            AddQuad(tris, v001, v101, v111, v011, materialIndex, elementId);         // +Z
+            AddQuad(tris, v000, v100, v101, v001, materialIndex, elementId);         // -Y
+            AddQuad(tris, v010, v011, v111, v110, materialIndex, elementId);         // +Y
+            AddQuad(tris, v000, v001, v011, v010, materialIndex, elementId);         // -X
+            AddQuad(tris, v100, v110, v111, v101, materialIndex, elementId);         // +X
             return tris;
         }
 

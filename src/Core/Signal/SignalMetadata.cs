@@ -191,8 +191,13 @@ namespace Orca.Core.Signal
         /// </summary>
         private static string Escape(string s) => (s ?? "").Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n");
 
+        /// <summary>
+        /// One pass from the left, so an escaped backslash followed by n or r stays a backslash
+        /// and a letter.
+        /// </summary>
         private static string Unescape(string s) =>
-            (s ?? "").Replace("\\n", "\n").Replace("\\r", "\r").Replace("\\\\", "\\");
+            System.Text.RegularExpressions.Regex.Replace(s ?? "", @"\\[\\nr]",
+                m => m.Value == "\\n" ? "\n" : m.Value == "\\r" ? "\r" : "\\");
 
         private static string FormatVec(Vec3 v) =>
             $"{v.X.ToString("R", CultureInfo.InvariantCulture)}," +

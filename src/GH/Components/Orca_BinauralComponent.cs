@@ -77,6 +77,7 @@ namespace Orca.GH.Components
             Rhino.Geometry.Point3d rp = Rhino.Geometry.Point3d.Unset;
             if (!DA.GetData(1, ref rp))
             {
+                _audioPreview.Clear();
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Connect the listening position.");
                 return;
             }

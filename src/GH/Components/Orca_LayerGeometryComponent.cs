@@ -206,6 +206,8 @@ namespace Orca.GH.Components
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                     $"Layer '{_selectedLayerPath.Replace("::", "_")}' no longer exists. Right-click and pick a layer.");
+                // The cache is cleared, so the gone layer's geometry is not output any more.
+                _cached = new List<IGH_GeometricGoo>();
                 return;
             }
 

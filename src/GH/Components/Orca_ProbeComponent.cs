@@ -261,18 +261,22 @@ namespace Orca.GH.Components
             double step = NiceStep(rangeMax - rangeMin, 8);
             // Contours are built on the uncolored mesh with the same per-vertex values, so both
             // outputs line up vertex for vertex.
+            int firstContour = _contours.Count;
             BuildContours(mesh, pts, values, rangeMin, rangeMax, step, field.Grid.CellSize);
+            // The list collects every surface's contours for the preview; each surface outputs
+            // only its own.
+            var contours = _contours.GetRange(firstContour, _contours.Count - firstContour);
 
             string info =
                 string.Format("{0} @ {1:f0} Hz\n", metricText.ToUpperInvariant(), field.Bands.CenterFrequencies[band]) +
                 string.Format("Range {0:g6} ({1}) to {2:g6} ({3})\n", rangeMin, minSource, rangeMax, maxSource) +
                 string.Format("Values on surface {0:f2} to {1:f2}\n", surfMin, surfMax) +
-                string.Format("Valid vertices {0}/{1} / contours: {2} at step {3:g3}", validCount, pts.Length, _contours.Count, step);
+                string.Format("Valid vertices {0}/{1} / contours: {2} at step {3:g3}", validCount, pts.Length, contours.Count, step);
 
             DA.SetData(0, colored);
             DA.SetDataList(1, values);
             DA.SetData(2, info);
-            DA.SetDataList(3, _contours.ConvertAll(p => new PolylineCurve(p)));
+            DA.SetDataList(3, contours.ConvertAll(p => new PolylineCurve(p)));
         }
 
         private void BuildContours(Mesh mesh, Point3d[] pts, double[] values,

@@ -190,7 +190,7 @@ namespace Orca.GH.Components
                 if (_currentT < 0) _currentT = 0;
             }
             // Still frames build the cache once the whole solution has ended; playback defers
-            // building until Play or a seek calls EnsureCache.
+            // building until Play, a seek or the next playing frame calls EnsureCache.
             ScheduleStaticCacheAfterSolution(_static);
 
             // Message (コンポーネント上に表示) と Info 出力をステータスで共有する。
@@ -274,6 +274,8 @@ namespace Orca.GH.Components
         {
             // 再生速度 = _style.PlaybackSpeed 倍 (実時間 33 ms の進み × 速度)。
             double dt = (TimerIntervalMs / 1000.0) * Math.Max(1e-4, _style.PlaybackSpeed);
+            // A re-solve during playback leaves the cache stale; the next frame rebuilds it.
+            EnsureCache();
             _currentT += dt;
             // Reaching Tmax pins the time there and stops the timer, so the last frame stays on
             // screen.

@@ -370,8 +370,9 @@ namespace Orca.GH.Components
             double radians = RhinoMath.ToRadians(Math.Max(0.01, Math.Min(90.0, angleDegrees)));
             double minEdgeLengthUnits = 0.5;
 
-            var p = new MeshingParameters(minEdgeLengthUnits)
+            var p = new MeshingParameters
             {
+                MinimumEdgeLength = minEdgeLengthUnits,
                 GridAngle = radians,
                 RefineAngle = radians,
                 RefineGrid = true,

@@ -375,6 +375,8 @@ namespace Orca.GH.Components
             {
                 seconds = 0.0;
             }
+            // Rounded to the shown hundredths first, so 59.996 s carries into 1:00.00.
+            seconds = Math.Round(seconds, 2);
             int minutes = (int)(seconds / 60.0);
             return string.Format("{0}:{1:00.00}", minutes, seconds - minutes * 60.0);
         }

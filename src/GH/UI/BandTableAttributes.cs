@@ -95,8 +95,8 @@ namespace Orca.GH.UI
             float titleH = string.IsNullOrEmpty(_title) ? 0f : TitleH;
             // Example: title, header and 3 rows give 13 + 12 + 48 = 73 px.
             float wantH = titleH + HeaderRowH + DataRowH * _rows().Count;
-            // Clamped to the component height minus 4 px, so with many rows the lower rows draw
-            // past the grid border.
+            // Clamped to the component height minus 4 px; with many rows the rows are drawn
+            // lower than DataRowH to fit.
             wantH = Math.Min(wantH, bottom - top - 4f);
             // Centred vertically: a 73 px table on a 100 px component starts 13.5 px below the
             // top.
@@ -136,6 +136,9 @@ namespace Orca.GH.UI
             // Example: 292 px table, 56 px labels, 6 bands give 39.33 px per band.
             float colW = (_table.Width - labelColW) / nCol;
             float dataTop = _table.Y + HeaderRowH;
+            // Rows share what the clamped table height leaves under the header.
+            float rowH = rows.Count == 0 ? DataRowH
+                : Math.Min(DataRowH, (_table.Bottom - dataTop) / rows.Count);
 
             using (var pen = new Pen(GridColor))
             using (var headerFont = new Font("Segoe UI", 6f, FontStyle.Bold))
@@ -147,7 +150,7 @@ namespace Orca.GH.UI
                 g.DrawRectangle(pen, _table.X, _table.Y, _table.Width, _table.Height);
                 // A rule is drawn at the top of each data row; the first sits under the header.
                 for (int r = 0; r < rows.Count; r++)
-                    g.DrawLine(pen, _table.X, dataTop + r * DataRowH, _table.Right, dataTop + r * DataRowH);
+                    g.DrawLine(pen, _table.X, dataTop + r * rowH, _table.Right, dataTop + r * rowH);
                 g.DrawLine(pen, _table.X + labelColW, _table.Y, _table.X + labelColW, _table.Bottom);
 
                 // Band column headers (the bands).
@@ -159,11 +162,11 @@ namespace Orca.GH.UI
                 for (int r = 0; r < rows.Count; r++)
                 {
                     BandTableRow row = rows[r];
-                    float y = dataTop + r * DataRowH;
+                    float y = dataTop + r * rowH;
 
                     SizeF ls = g.MeasureString(row.Label, headerFont);
                     using (var rowBrush = new SolidBrush(row.LabelColor))
-                        g.DrawString(row.Label, headerFont, rowBrush, _table.X + 3f, y + (DataRowH - ls.Height) / 2f);
+                        g.DrawString(row.Label, headerFont, rowBrush, _table.X + 3f, y + (rowH - ls.Height) / 2f);
 
                     for (int c = 0; c < nCol; c++)
                     {
@@ -171,7 +174,7 @@ namespace Orca.GH.UI
                         // NaN and infinities print as a dash instead of the format's text for
                         // them.
                         string text = double.IsNaN(v) || double.IsInfinity(v) ? "—" : v.ToString(row.Format);
-                        DrawCell(g, text, cellFont, labelBrush, _table.X + labelColW + c * colW, y, colW, DataRowH);
+                        DrawCell(g, text, cellFont, labelBrush, _table.X + labelColW + c * colW, y, colW, rowH);
                     }
                 }
             }

@@ -101,7 +101,7 @@ namespace Orca.GH.UI
             RectangleF plot = PlotArea();
 
             // Frame.
-            using (GH_Capsule cap = GH_Capsule.CreateCapsule(_panel, GH_Palette.Black, 3, 0))
+            using (GH_Capsule cap = GH_Capsule.CreateCapsule(_panel, GH_Palette.White, 3, 0))
                 cap.Render(g, Selected, Owner.Locked, false);
 
             // Title (kind + unit) above the panel.
@@ -122,9 +122,9 @@ namespace Orca.GH.UI
                 double mx = double.NegativeInfinity;
                 for (int k = 0; k < data.Mag.Length; k++)
                     if (!double.IsNaN(data.Mag[k]) && data.Mag[k] > mx) mx = data.Mag[k];
-                yMax = NiceCeil(mx);   // snapped ceiling
-                // Example: peak -3.2 dB rounds up to -2 with NiceCeil (negative input returns 1),
-                // giving 1 to -79 dB.
+                // Snapped ceiling: a negative peak rounds up to the next 10 dB, e.g. -3.2 dB gives
+                // 0 to -80 dB.
+                yMax = mx > 0 ? NiceCeil(mx) : Math.Ceiling(mx / 10.0) * 10.0;
                 yMin = yMax - 80.0;    // fixed 80dB visible range
             }
             else
@@ -165,6 +165,7 @@ namespace Orca.GH.UI
                 using (var pen = new Pen(CurveColor, 1.1f) { LineJoin = System.Drawing.Drawing2D.LineJoin.Round })
                     g.DrawLines(pen, pts);
                 g.Clip = prev;
+                prev.Dispose();
             }
         }
 
@@ -230,8 +231,7 @@ namespace Orca.GH.UI
         /// <summary>The next 1/2/5/10 value at or above <paramref name="v"/>.</summary>
         static double NiceCeil(double v)
         {
-            // Non-positive values return 1; in dB mode that makes any negative peak's ceiling 1
-            // dB.
+            // Non-positive values return 1; a dB plot snaps its non-positive peaks itself.
             if (v <= 0) return 1.0;
             double p = Math.Pow(10, Math.Floor(Math.Log10(v)));
             double c = v / p;

@@ -278,6 +278,7 @@ namespace Orca.GH.UI
                     g.DrawLines(pen, pts);
                 }
                 g.Clip = oldClip;
+                oldClip.Dispose();
             }
 
             DrawTimeAxis(g, plot, maxSec);
@@ -340,6 +341,7 @@ namespace Orca.GH.UI
                     DrawRegression(g, m?.T30Line, T30LineColor, plot, maxSec);
                     g.Clip = oldClip;
                 }
+                oldClip.Dispose();
             }
             DrawTimeAxis(g, plot, maxSec);
         }
