@@ -31,17 +31,17 @@ namespace Orca.Core.Acoustics
         ? forward.Normalized()
         : new Vec3(1.0, 0.0, 0.0);
       Vec3 up = new Vec3(0.0, 0.0, 1.0);
-      Vec3 left = Vec3.Cross(x, up);
+      Vec3 right = Vec3.Cross(x, up);
       // When forward is vertical, the cross product with +Z is zero, so +Y is used as up instead.
-      if (left.LengthSquared < 1e-12)
+      if (right.LengthSquared < 1e-12)
       {
         up = new Vec3(0.0, 1.0, 0.0);
-        left = Vec3.Cross(x, up);
+        right = Vec3.Cross(x, up);
       }
-      left = left.Normalized();
-      Vec3 right = -left;
-      // x × (−left) gives the up axis that is used for the Z channel.
-      Vec3 y = Vec3.Cross(x, right);
+      right = right.Normalized();
+      Vec3 left = -right;
+      // x × left gives the up axis that is used for the Z channel.
+      Vec3 zAxis = Vec3.Cross(x, left);
 
       IrSynthesizer synth = new IrSynthesizer
       {
@@ -52,8 +52,8 @@ namespace Orca.Core.Acoustics
 
       // W is not scaled, so it keeps every arrival at full weight.
       ImpulseResponse w = synth.Synthesize(ScaleByHarmonic(response, null));
-      ImpulseResponse yy = synth.Synthesize(ScaleByHarmonic(response, right));
-      ImpulseResponse z = synth.Synthesize(ScaleByHarmonic(response, y));
+      ImpulseResponse yy = synth.Synthesize(ScaleByHarmonic(response, left));
+      ImpulseResponse z = synth.Synthesize(ScaleByHarmonic(response, zAxis));
       ImpulseResponse xx = synth.Synthesize(ScaleByHarmonic(response, x));
 
       // The channels can come out with different lengths, and all are zero-padded to the longest.
@@ -71,8 +71,8 @@ namespace Orca.Core.Acoustics
       List<ReceiverArrival> arrivals = new List<ReceiverArrival>(response.Arrivals.Count);
       foreach (ReceiverArrival arrival in response.Arrivals)
       {
-        Vec3 arrivalVersMic = -arrival.Direction;
-        double projection = Vec3.Dot(arrivalVersMic, axis.Value);
+        Vec3 arrivalDirection = -arrival.Direction;
+        double projection = Vec3.Dot(arrivalDirection, axis.Value);
         // The harmonic is squared because the energies are powers: an arrival 60° off axis keeps
         // 0.25 of its energy.
         double harmonic = projection * projection;

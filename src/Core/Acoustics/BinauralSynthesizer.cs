@@ -96,9 +96,9 @@ public sealed class BinauralSynthesizer {
             // 0, A = 0.5) keeps a quarter of its band energy.
             var energyScale = amplitude * amplitude;
 
-            var band = new float[arrival.BandEnergies.Length];
-            for (var j = 0; j < band.Length; j++)
-                band[j] = (float)(arrival.BandEnergies[j] * energyScale);
+            var bandEnergies = new float[arrival.BandEnergies.Length];
+            for (var j = 0; j < bandEnergies.Length; j++)
+                bandEnergies[j] = (float)(arrival.BandEnergies[j] * energyScale);
 
             // The direction is kept unnegated so the copy still carries the travel direction, like
             // the input; only the band energies change.
@@ -108,7 +108,7 @@ public sealed class BinauralSynthesizer {
                 arrival.ReflectionOrder,
                 arrival.RayIndex,
                 arrival.Chord,
-                band,
+                bandEnergies,
                 arrival.SourceSign));
         }
 

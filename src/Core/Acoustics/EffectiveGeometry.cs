@@ -305,12 +305,12 @@ public sealed class EffectiveGeometryCalculator {
 
                 var start = Scaled(hits[h - 1].Position);
                 var end = Scaled(hits[h].Position);
-                var measuredBetween = new Vec3(end.X - start.X, end.Y - start.Y, end.Z - start.Z);
-                var measuredLength = Math.Sqrt(measuredBetween.LengthSquared);
-                if (measuredLength > 0.0) {
+                var gridDelta = new Vec3(end.X - start.X, end.Y - start.Y, end.Z - start.Z);
+                var gridLength = Math.Sqrt(gridDelta.LengthSquared);
+                if (gridLength > 0.0) {
                     // Grid-space traversal lengths are converted back to world length by this
                     // ratio, since each axis is stretched differently.
-                    var scale = physicalLength / measuredLength;
+                    var scale = physicalLength / gridLength;
                     var traversal = VoxelTraversal.Begin(grid, start, end);
                     while (traversal.Next(out var cell, out var enter, out var leave))
                         pathLengthPerCell[cell] += (leave - enter) * scale;

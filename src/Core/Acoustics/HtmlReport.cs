@@ -629,7 +629,7 @@ namespace Orca.Core.Acoustics
             foreach (double hz in BandHz) sb.Append("<th>A ").Append(BandLabel(hz)).Append(" [m&#178;]</th>");
             sb.Append("</tr>\n");
             var totals = new double[BandHz.Length];
-            bool total = true;
+            bool totalKnown = true;
             foreach (var room in rooms)
             {
                 // Audience rooms skip the face-based S eff × a row. Their seat and person rows are
@@ -645,16 +645,16 @@ namespace Orca.Core.Acoustics
                             room.PersonCount.ToString("n0", CultureInfo.InvariantCulture), room.PersonArea, totals);
                     continue;
                 }
-                var room0 = new double[BandHz.Length];
+                var absorptionAreas = new double[BandHz.Length];
                 var m = room.Material;
                 for (int b = 0; b < BandHz.Length; b++)
-                    room0[b] = double.IsNaN(room.AreaM2) || b >= m.BandCount ? double.NaN : room.AreaM2 * m.Absorption[b];
-                if (double.IsNaN(room.AreaM2)) total = false;
-                AppendAreaRow(sb, room.Label, "", room0, totals);
+                    absorptionAreas[b] = double.IsNaN(room.AreaM2) || b >= m.BandCount ? double.NaN : room.AreaM2 * m.Absorption[b];
+                if (double.IsNaN(room.AreaM2)) totalKnown = false;
+                AppendAreaRow(sb, room.Label, "", absorptionAreas, totals);
             }
             // The total is shown only when every non-audience room has a known area. Audience rows
             // never block it.
-            if (total)
+            if (totalKnown)
             {
                 sb.Append("<tr><th>Total</th><th></th>");
                 foreach (double t in totals) sb.Append("<th>").Append(t.ToString("0.0", CultureInfo.InvariantCulture)).Append("</th>");

@@ -72,11 +72,11 @@ namespace Orca.Core.Acoustics
             }
             if (kernel == null) return (float[])ir.Clone();
 
-            var widened = new float[kernel.Length];
-            for (int i = 0; i < kernel.Length; i++) widened[i] = (float)kernel[i];
+            var floatKernel = new float[kernel.Length];
+            for (int i = 0; i < kernel.Length; i++) floatKernel[i] = (float)kernel[i];
             // The kernel has 2*halfLength+1 taps for a symmetric FIR, so its group delay is
             // halfLength samples.
-            float[] filtered = Convolution.Convolve(ir, widened, null);
+            float[] filtered = Convolution.Convolve(ir, floatKernel, null);
             var output = new float[ir.Length];
             for (int i = 0; i < output.Length; i++)
             {
@@ -169,11 +169,11 @@ namespace Orca.Core.Acoustics
             if (slope >= 0.0)
                 return new DecayRegressionFit(double.NaN, null);
             double intercept = (sy - slope * sx) / n;
-            // endX and endY are the times at columns a and b, the two ends of the drawn line.
-            double endX = a * dt;
-            double endY = b * dt;
-            var line = new DecayRegressionLine(endX, endY,
-                (float)(slope * endX + intercept), (float)(slope * endY + intercept));
+            // timeA and timeB are the times at columns a and b, the two ends of the drawn line.
+            double timeA = a * dt;
+            double timeB = b * dt;
+            var line = new DecayRegressionLine(timeA, timeB,
+                (float)(slope * timeA + intercept), (float)(slope * timeB + intercept));
             // Example: a slope of -30 dB/s gives 2 s.
             return new DecayRegressionFit(-60.0 / slope, line);
         }

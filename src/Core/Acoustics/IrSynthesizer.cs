@@ -31,16 +31,16 @@ namespace Orca.Core.Acoustics
                 return new ImpulseResponse(new float[1], fs);
 
             // Long enough to hold the latest arrival, since arrivals are read as ordered by time.
-            int dirLen = (int)Math.Ceiling(arrivals[arrivals.Count - 1].Time * fs) + 1;
+            int pulseLength = (int)Math.Ceiling(arrivals[arrivals.Count - 1].Time * fs) + 1;
             int delay = FilterHalfLength;
             // Extra room for the filter delay that gets removed later.
-            int irLength = dirLen + delay;
+            int irLength = pulseLength + delay;
             int bandCount = response.Bands.Count;
             var output = new double[irLength];
 
             for (int j = 0; j < bandCount; j++)
             {
-                var pulses = new double[dirLen];
+                var pulses = new double[pulseLength];
                 bool any = false;
 
                 // Place each arrival at its nearest sample; odd reflection orders flip the sign.
@@ -53,7 +53,7 @@ namespace Orca.Core.Acoustics
                     int d = (int)Math.Round(arrival.Time * fs);
                     // Rounding can land one past the end, so the index is clamped to the last
                     // sample.
-                    if (d >= dirLen) d = dirLen - 1;
+                    if (d >= pulseLength) d = pulseLength - 1;
                     double signed = ((arrival.ReflectionOrder & 1) == 1 ? -energy : energy) * arrival.SourceSign;
                     pulses[d] += signed;
                     any = true;
@@ -73,11 +73,11 @@ namespace Orca.Core.Acoustics
                 var conv = Convolution.Convolve(pulses, squared, null);
                 for (int k = 0; k < irLength; k++)
                 {
-                    // conv is dirLen+fir.Length-1 long, which covers irLength+delay when
-                    // fir.Length exceeds delay.
-                    double star = conv[k + delay];
+                    // conv is pulseLength+fir.Length-1 long, which covers irLength+delay when
+                    // fir.Length exceeds twice the delay.
+                    double convolved = conv[k + delay];
                     // The signed square root turns energy back into pressure amplitude.
-                    output[k] += star >= 0.0 ? Math.Sqrt(star) : -Math.Sqrt(-star);
+                    output[k] += convolved >= 0.0 ? Math.Sqrt(convolved) : -Math.Sqrt(-convolved);
                 }
             }
 

@@ -56,7 +56,7 @@ namespace Orca.Core.Acoustics
                 double txmax = Math.Max(t.V0.X, Math.Max(t.V1.X, t.V2.X));
                 double tymin = Math.Min(t.V0.Y, Math.Min(t.V1.Y, t.V2.Y));
                 double tymax = Math.Max(t.V0.Y, Math.Max(t.V1.Y, t.V2.Y));
-                // Truncation agrees with Mark's floor because the coordinates are at or above
+                // Truncation acts as a floor, as in Mark, because the coordinates are at or above
                 // origin plus one cell.
                 int ix0 = Math.Max(0, (int)((txmin - originX) / cell));
                 int ix1 = Math.Min(nx - 1, (int)((txmax - originX) / cell));
@@ -80,7 +80,7 @@ namespace Orca.Core.Acoustics
             // Each cell joins the queue at most once, so nx*ny slots are always enough.
             var queue = new int[nx * ny];
             int head = 0, tail = 0;
-            // The corner columns are seeded by the row loop, so the column loop skips the first
+            // The corner cells are seeded by the row loop, so the column loop skips the first
             // and last rows.
             for (int ix = 0; ix < nx; ix++) { Seed(ix, 0); Seed(ix, ny - 1); }
             for (int iy = 1; iy < ny - 1; iy++) { Seed(0, iy); Seed(nx - 1, iy); }

@@ -22,13 +22,13 @@ namespace Orca.Core.Acoustics
 
             // A non-positive scale falls back to 1 unit per metre.
             double metersPerUnit = response.MetersPerUnit > 0.0 ? response.MetersPerUnit : 1.0;
-            double referenceMeters = 10.0 / metersPerUnit;
+            double referenceDistance = 10.0 / metersPerUnit;
             double radius = response.Radius;
             // Reference energy for the same source at 10 m; distance is in model units, so 10 m is
             // divided by metres per unit.
             double pointSourceEnergy = MeanSourceGainSquared(response) * response.RayCount
                                         * radius * radius * radius
-                                        / (3.0 * referenceMeters * referenceMeters);
+                                        / (3.0 * referenceDistance * referenceDistance);
             if (!(pointSourceEnergy > 0.0)) return result;
 
             var numerator = new double[bands];
@@ -71,8 +71,8 @@ namespace Orca.Core.Acoustics
             int bands = response.Bands.Count;
             mtiPerBand = new double[bands];
             for (int j = 0; j < bands; j++) mtiPerBand[j] = double.NaN;
-            var octaveIndex = new double[StiBandHz.Length];
-            for (int k = 0; k < octaveIndex.Length; k++) octaveIndex[k] = double.NaN;
+            var octaveMti = new double[StiBandHz.Length];
+            for (int k = 0; k < octaveMti.Length; k++) octaveMti[k] = double.NaN;
 
             var arrivals = response.Arrivals;
             for (int j = 0; j < bands; j++)
@@ -105,9 +105,9 @@ namespace Orca.Core.Acoustics
                 double mti = transmissionSum / ModulationFrequencies.Length;
                 mtiPerBand[j] = mti;
                 // When two bands match one octave, the later band overwrites it.
-                octaveIndex[index] = mti;
+                octaveMti[index] = mti;
             }
-            return SpeechTransmission.CombineMti(octaveIndex);
+            return SpeechTransmission.CombineMti(octaveMti);
         }
 
         static int StiBandIndex(double centerHz)

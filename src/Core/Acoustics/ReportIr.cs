@@ -33,7 +33,7 @@ public readonly struct ReportIr {
     /// Initializes an entry with default metadata.
     /// </summary>
     public ReportIr(string name, float[] samples, int sampleRate)
-        : this(name, samples, sampleRate, (SignalMetadata?)null) {
+        : this(name, samples, sampleRate, null) {
     }
 
     /// <summary>

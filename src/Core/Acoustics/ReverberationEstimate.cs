@@ -11,7 +11,7 @@ namespace Orca.Core.Acoustics
     public static class ReverberationEstimate
     {
         /// <summary>24 ln10 / c.</summary>
-        public static double Coefficient(double speedOfSound = 343.0)
+        public static double Coefficient(double speedOfSound = AcousticConstants.SpeedOfSound)
         {
             if (!(speedOfSound > 0.0)) throw new ArgumentOutOfRangeException(nameof(speedOfSound));
             // Example: with c = 343 this is about 0.161.
@@ -20,7 +20,7 @@ namespace Orca.Core.Acoustics
 
         public static double Sabine(double volumeM3, double absorptionAreaM2,
                                     double airAttenuationPerMeter = 0.0,
-                                    double speedOfSound = 343.0)
+                                    double speedOfSound = AcousticConstants.SpeedOfSound)
         {
             if (!(volumeM3 > 0.0)) throw new ArgumentOutOfRangeException(nameof(volumeM3));
             // Air absorption adds 4mV to the absorption area.
@@ -32,7 +32,7 @@ namespace Orca.Core.Acoustics
         public static double Eyring(double volumeM3, double surfaceAreaM2,
                                     double meanAbsorption,
                                     double airAttenuationPerMeter = 0.0,
-                                    double speedOfSound = 343.0)
+                                    double speedOfSound = AcousticConstants.SpeedOfSound)
         {
             if (!(volumeM3 > 0.0)) throw new ArgumentOutOfRangeException(nameof(volumeM3));
             if (!(surfaceAreaM2 > 0.0)) throw new ArgumentOutOfRangeException(nameof(surfaceAreaM2));
@@ -50,7 +50,7 @@ namespace Orca.Core.Acoustics
             IReadOnlyList<Material> materials,
             BandDefinition bands,
             double metersPerUnit,
-            double speedOfSound = 343.0)
+            double speedOfSound = AcousticConstants.SpeedOfSound)
         {
             if (!(effectiveVolumeUnits3 > 0.0)) throw new ArgumentOutOfRangeException(nameof(effectiveVolumeUnits3));
             if (effectiveAreasUnits2 == null) throw new ArgumentNullException(nameof(effectiveAreasUnits2));

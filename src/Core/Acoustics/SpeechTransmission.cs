@@ -23,7 +23,7 @@ namespace Orca.Core.Acoustics
             { 0.085, 0.078, 0.065, 0.011, 0.047, 0.095 };
 
         // ============================================================
-        // IEC 60268-16 label-noise handling.
+        // IEC 60268-16 level and noise handling.
         // ============================================================
 
         // Reception threshold (dB SPL) for octave bands 125 Hz - 8 kHz
@@ -111,10 +111,10 @@ namespace Orca.Core.Acoustics
             if (mtf == null || mtf.Length != OctaveBandHz.Length)
                 throw new ArgumentException($"MTF must have {OctaveBandHz.Length} band rows.", nameof(mtf));
 
-            // Label-noise correction is on if either level array is given, and then both are
+            // Level and noise correction is on if either level array is given, and then both are
             // required; with neither, every factor stays 1.
-            bool labelNoise = totalLevelsDb != null || noiseLevelsDb != null;
-            if (labelNoise)
+            bool levelCorrection = totalLevelsDb != null || noiseLevelsDb != null;
+            if (levelCorrection)
             {
                 if (totalLevelsDb == null || noiseLevelsDb == null
                     || totalLevelsDb.Length != OctaveBandHz.Length
@@ -124,30 +124,30 @@ namespace Orca.Core.Acoustics
 
             int n = OctaveBandHz.Length;
 
-            // ---- Label-noise correction factor per band (IEC 60268-16) ----
-            var labelFactors = new double[n];
-            for (int b = 0; b < n; b++) labelFactors[b] = 1.0;
+            // ---- Level and noise correction factor per band (IEC 60268-16) ----
+            var levelFactors = new double[n];
+            for (int b = 0; b < n; b++) levelFactors[b] = 1.0;
 
-            if (labelNoise)
+            if (levelCorrection)
             {
                 for (int b = 0; b < n; b++)
                 {
-                    double iLpf = Math.Pow(10.0, totalLevelsDb[b] / 10.0);
+                    double iTotal = Math.Pow(10.0, totalLevelsDb[b] / 10.0);
                     double iNoise = Math.Pow(10.0, noiseLevelsDb[b] / 10.0);
 
                     // Term A.
-                    double notMasked = Math.Max(0.0, iLpf - iNoise);
+                    double notMasked = Math.Max(0.0, iTotal - iNoise);
                     // The share of intensity above the noise level, from 0 to 1. For example, 70
                     // dB total with 60 dB noise gives 0.9.
-                    double termA = iLpf > 0.0 ? notMasked / iLpf : 0.0;
+                    double termA = iTotal > 0.0 ? notMasked / iTotal : 0.0;
 
                     double termB = 0.0;
                     // The 125 Hz band has nothing below it to mask it, so it gets only the
                     // reception threshold term.
                     if (b > 0)
                     {
-                        double lowerBelow = totalLevelsDb[b - 1];
-                        double maskDb = AuditoryMaskingLevelDb(lowerBelow);
+                        double levelBelowDb = totalLevelsDb[b - 1];
+                        double maskDb = AuditoryMaskingLevelDb(levelBelowDb);
                         termB = Math.Pow(10.0, maskDb / 10.0)
                                 * Math.Pow(10.0, totalLevelsDb[b - 1] / 10.0);
                     }
@@ -155,8 +155,8 @@ namespace Orca.Core.Acoustics
 
                     // Masking and threshold intensities reduce the factor; adding them to the
                     // signal intensity keeps it under 1.
-                    double termD = iLpf > 0.0 ? iLpf / (iLpf + termB + termC) : 0.0;
-                    labelFactors[b] = termA * termD;
+                    double termD = iTotal > 0.0 ? iTotal / (iTotal + termB + termC) : 0.0;
+                    levelFactors[b] = termA * termD;
                 }
             }
 
@@ -169,7 +169,7 @@ namespace Orca.Core.Acoustics
 
                 double sum = 0.0;
                 for (int m = 0; m < row.Length; m++)
-                    sum += TransmissionIndex(row[m] * labelFactors[b]);
+                    sum += TransmissionIndex(row[m] * levelFactors[b]);
                 // An empty row gives 0/0, which is NaN, and CombineMti then leaves that band out
                 // like a skipped one.
                 mtiPerBand[b] = sum / row.Length;
