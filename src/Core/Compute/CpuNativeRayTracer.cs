@@ -65,11 +65,11 @@ namespace Orca.Core.Compute
                 : new double[scene.BandCount];
             // Converts the decay limit from dB into a natural-log energy threshold, e.g. 60 dB
             // gives -13.8.
-            double decayLimitAmplitude = -Math.Abs(tracer.DecayLimitDb) / 10.0 * Math.Log(10.0);
+            double decayLimit = -Math.Abs(tracer.DecayLimitDb) / 10.0 * Math.Log(10.0);
             int capacity = EstimateCapacity(scene, logs, tracer.DecayLimitDb);
             if (!CudaFft.TryCpuTrace(grid, directionCoordinates, triangleMaterial, triangleNormals,
                 transmission, scattering, logs, air, scene.BandCount,
-                source, tracer.SpeedOfSound, decayLimitAmplitude, tracer.MinHitDistance,
+                source, tracer.SpeedOfSound, decayLimit, tracer.MinHitDistance,
                 tracer.MaxReflections, tracer.Seed, capacity,
                 Math.Min(Environment.ProcessorCount, Math.Max(1, tracer.MaxDegreeOfParallelism)),
                 tracer.Progress, out NativeCpuTraceResult native, out double milliseconds))
@@ -85,18 +85,18 @@ namespace Orca.Core.Compute
         /// </summary>
         private static int EstimateCapacity(SoundScene scene, double[] logs, double decayLimitDb)
         {
-            double maxRate = double.PositiveInfinity;
+            double minRate = double.PositiveInfinity;
             for (int b = 0; b < scene.BandCount; b++)
             {
                 double value = 0;
                 for (int m = 0; m < scene.Materials.Length; m++)
                     value += -logs[m * scene.BandCount + b] * (1.0 - scene.Materials[m].Transmission[b]);
                 value /= scene.Materials.Length;
-                if (value > 1e-12 && value < maxRate) maxRate = value;
+                if (value > 1e-12 && value < minRate) minRate = value;
             }
             // When no band loses energy, a default of 64 is used.
-            if (double.IsInfinity(maxRate)) return 64;
-            int requested = (int)Math.Ceiling((Math.Abs(decayLimitDb) / 10.0 * Math.Log(10.0)) / maxRate);
+            if (double.IsInfinity(minRate)) return 64;
+            int requested = (int)Math.Ceiling((Math.Abs(decayLimitDb) / 10.0 * Math.Log(10.0)) / minRate);
             // A 15% margin plus 8, clamped to 16..512, e.g. 100 requested gives 123.
             return Math.Max(16, Math.Min(512, (int)Math.Ceiling(requested * 1.15) + 8));
         }

@@ -42,8 +42,8 @@ namespace Orca.Core.Compute
                 double c = trace.SpeedOfSoundUnits;
                 double radiusSquared = radius * radius;
                 long completed = 0;
-                // Reports about 500 times at most; detection uses 0 to 0.92 of the range and the
-                // merge and sort use the rest.
+                // Reports progress about every 0.2% of rays; detection uses 0 to 0.92 of the range
+                // and the merge and sort use the rest.
                 int progressStride = Math.Max(1, rayCount / 500);
 
                 Parallel.For(0, rayCount, ray =>
@@ -82,9 +82,9 @@ namespace Orca.Core.Compute
             Vec3 rayDirection = resident.Directions[ray];
             // Without source directivity the gain is 1. The sign is kept separately because energy
             // uses the square.
-            double source = sourceDirectivity?.SignedPressureGain(Vec3.Dot(rayDirection, sourceDirectivity.Axis)) ?? 1.0;
-            double sourceEnergy = source * source;
-            float sourceSign = source < 0 ? -1f : 1f;
+            double sourceGain = sourceDirectivity?.SignedPressureGain(Vec3.Dot(rayDirection, sourceDirectivity.Axis)) ?? 1.0;
+            double sourceEnergy = sourceGain * sourceGain;
+            float sourceSign = sourceGain < 0 ? -1f : 1f;
             // One survival factor per band, multiplied by (1 - absorption) at each non-transparent
             // hit.
             double* survival = stackalloc double[bandCount];
@@ -102,8 +102,8 @@ namespace Orca.Core.Compute
             for (int hitIndex = 0; hitIndex <= hitCount; hitIndex++)
             {
                 Vec3 next;
-                int materialKind = 0;
-                double next_time;
+                int triangleKind = 0;
+                double nextTime;
                 if (hitIndex < hitCount)
                 {
                     PackedTraceHit hit = hits[rayBase + hitIndex];
@@ -111,14 +111,14 @@ namespace Orca.Core.Compute
                         resident.GridOrigin.X + hit.X,
                         resident.GridOrigin.Y + hit.Y,
                         resident.GridOrigin.Z + hit.Z);
-                    next_time = hit.Distance / c;
-                    materialKind = hit.TriangleKind;
+                    nextTime = hit.Distance / c;
+                    triangleKind = hit.TriangleKind;
                 }
                 else
                 {
                     int endIndex = ray * 3;
                     next = new Vec3(endPositions[endIndex], endPositions[endIndex + 1], endPositions[endIndex + 2]);
-                    next_time = endTimes[ray];
+                    nextTime = endTimes[ray];
                 }
 
                 var segment = next - current;
@@ -163,16 +163,16 @@ namespace Orca.Core.Compute
                     }
                     travelled += length;
                     // The low two bits of TriangleKind hold the reflection kind and the higher
-                    // bits the material index; transparent hits do not absorb.
-                    if (hitIndex < hitCount && (materialKind & 3) != (int)ReflectionKind.Transmission)
+                    // bits the triangle index; transparent hits do not absorb.
+                    if (hitIndex < hitCount && (triangleKind & 3) != (int)ReflectionKind.Transmission)
                     {
-                        Material material = scene.MaterialOf(materialKind >> 2);
+                        Material material = scene.MaterialOf(triangleKind >> 2);
                         for (int band = 0; band < bandCount; band++)
                             survival[band] *= (1.0 - material.Absorption[band]);
                     }
                 }
                 current = next;
-                previousTime = next_time;
+                previousTime = nextTime;
             }
             return local;
         }

@@ -462,7 +462,7 @@ namespace Orca.Core.Compute
             // grid, so no context or lock is involved.
             TriangleGridSnapshot snapshot = grid.Snapshot();
             NativeCpuTraceResult native = default(NativeCpuTraceResult);
-            double[] native_timings = new double[3];
+            double[] nativeTiming = new double[3];
             try
             {
                 Exception progressException = null;
@@ -483,7 +483,7 @@ namespace Orca.Core.Compute
                     triangleMaterials, triangleNormals, triangleMaterials.Length,
                     transmission, scattering, logAbsorption, transmission.Length,
                     air, bandCount, source.X, source.Y, source.Z, speedOfSound, threshold, minDistance,
-                    maxReflections, seed, fixedCapacity, maxWorkers, progressPointer, ref native, native_timings);
+                    maxReflections, seed, fixedCapacity, maxWorkers, progressPointer, ref native, nativeTiming);
                 // The delegate must stay reachable until the native call returns. Only the raw
                 // function pointer is handed over, and without this line the GC could collect the
                 // delegate while native code may still call it.
@@ -495,7 +495,7 @@ namespace Orca.Core.Compute
                 if (progressException != null) throw progressException;
                 // Element 1 of the timing array is the native trace time. It is reported even when
                 // the status check below fails.
-                nativeMilliseconds = native_timings[1];
+                nativeMilliseconds = nativeTiming[1];
                 if (status != 0 || native.RayCount != rayCount || native.HitCount < 0 || native.FixedCapacity < 1 ||
                     native.Hits == IntPtr.Zero || native.HitCounts == IntPtr.Zero ||
                     native.EndPositions == IntPtr.Zero || native.EndTimes == IntPtr.Zero ||
@@ -1142,7 +1142,7 @@ namespace Orca.Core.Compute
                         // Each cell has 101 decay values per band, so band b starts at b *
                         // cellCount * 101 elements. For example, band 2 with 1000 cells starts at
                         // element 202000.
-                        long decaySource = sourceOffset * 101L;
+                        long decaySource = sourceOffset * AcousticField.DecayLevelCount;
                         CopyUShorts(native.Decay, decaySource, field.DecayTimes[absoluteBand]);
                     }
                 }
@@ -1154,7 +1154,7 @@ namespace Orca.Core.Compute
             catch (BadImageFormatException) { LastFieldSummaryError = -1004; return false; }
             finally
             {
-                // The summary buffers are freed whether this call succeeded or failed, because the
+                // The summary buffers are freed whether this call succeeded or failed; on success the
                 // data has already been copied into the field arrays.
                 if (native.Arrival != IntPtr.Zero || native.Decay != IntPtr.Zero)
                 {

@@ -66,9 +66,9 @@ namespace Orca.Core.Compute
 
       // Converts the decay limit from dB to natural-log energy: -60 dB gives -6 * ln 10, about
       // -13.8.
-      double dBLimit = -Math.Abs(tracer.DecayLimitDb) / 10.0 * Math.Log(10.0);
+      double decayLimit = -Math.Abs(tracer.DecayLimitDb) / 10.0 * Math.Log(10.0);
       double speedOfSound = tracer.SpeedOfSound;
-      double[] absorption = tracer.AirAttenuation;
+      double[] airAttenuation = tracer.AirAttenuation;
       GpuTransferTiming total = new GpuTransferTiming();
 
       // Each pass uploads only the rays still alive, so the batch shrinks as rays escape, fade or
@@ -161,7 +161,7 @@ namespace Orca.Core.Compute
               && scatteringRandom[ray].NextDouble() < scattering)
             {
               kind = ReflectionKind.Diffuse;
-              movingDirections[ray] = Cosine(normal, scatteringRandom[ray]);
+              movingDirections[ray] = SampleCosineHemisphere(normal, scatteringRandom[ray]);
             }
             else
             {
@@ -186,10 +186,10 @@ namespace Orca.Core.Compute
             // linearly with distance.
             if (surfaceLoss != null) rayEnergy[band] += surfaceLoss[band];
             double level = rayEnergy[band];
-            if (absorption != null && absorption[band] > 0.0)
-              level -= absorption[band] * travelledDistance[ray];
+            if (airAttenuation != null && airAttenuation[band] > 0.0)
+              level -= airAttenuation[band] * travelledDistance[ray];
             // The ray stays alive while any one band is at or above the limit.
-            if (level >= dBLimit) audible = true;
+            if (level >= decayLimit) audible = true;
           }
 
           if (!audible)
@@ -425,20 +425,20 @@ namespace Orca.Core.Compute
       return path;
     }
 
-    private static Vec3 Cosine(Vec3 normal, Random random)
+    private static Vec3 SampleCosineHemisphere(Vec3 normal, Random random)
     {
       // The helper axis is chosen away from the normal, so the cross product cannot be near zero.
-      Vec3 seed = Math.Abs(normal.X) > 0.9 ? new Vec3(0.0, 1.0, 0.0) : new Vec3(1.0, 0.0, 0.0);
-      Vec3 primary = Vec3.Cross(normal, seed); primary = primary.Normalized();
+      Vec3 helperAxis = Math.Abs(normal.X) > 0.9 ? new Vec3(0.0, 1.0, 0.0) : new Vec3(1.0, 0.0, 0.0);
+      Vec3 primary = Vec3.Cross(normal, helperAxis); primary = primary.Normalized();
       Vec3 secondary = Vec3.Cross(normal, primary);
-      double cosine = random.NextDouble();
+      double u = random.NextDouble();
       double azimuth = 2.0 * Math.PI * random.NextDouble();
       // Cosine-weighted hemisphere sample: the tangent radius is sqrt(u) and the normal part is
       // sqrt(1-u).
-      double radial = Math.Sqrt(cosine);
+      double radial = Math.Sqrt(u);
       Vec3 result = primary * (radial * Math.Cos(azimuth))
         + secondary * (radial * Math.Sin(azimuth))
-        + normal * Math.Sqrt(1.0 - cosine);
+        + normal * Math.Sqrt(1.0 - u);
       return result.Normalized();
     }
   }
