@@ -209,9 +209,9 @@ namespace Orca.Core.Field
                 case FieldMetric.Spl:
                 {
                     if (total <= 0) return double.NaN;
-                    double rho = 1.2; // air density, kg/m3
+                    double rho = AcousticConstants.AirDensity; // air density, kg/m3
                     double c = SpeedOfSoundMps;
-                    double pRef = 20e-6;
+                    double pRef = AcousticConstants.ReferencePressure;
                     // The 1e-12 factor and the source power offset place the stored energy on an
                     // absolute SPL scale; a cell with no energy has no level.
                     return SourcePowerDb + 10.0 * Math.Log10(rho * c * c * total * 1e-12 / (pRef * pRef));

@@ -106,20 +106,20 @@ namespace Orca.Core.Field
                         // Once all energy has been subtracted the level is minus infinity, so the
                         // loop stops and the remaining levels stay NotReached.
                         if (remaining <= 0) break;
-                        double bandEnd = binning.StartOf(i + 1);
+                        double binEnd = binning.StartOf(i + 1);
                         double levelDb = 10.0 * Math.Log10(remaining / total);
                         // One bin may cross several 0.5 dB levels; each is written in order, so
                         // the stored times never decrease.
-                        while (written < AcousticField.DecayLevelCount && levelDb <= -0.5 * written)
+                        while (written < AcousticField.DecayLevelCount && levelDb <= -AcousticField.DecayStepDb * written)
                         {
-                            double target = -0.5 * written;
+                            double target = -AcousticField.DecayStepDb * written;
                             // Linear interpolation in dB within the bin. Example: going from -0.3
                             // to -1.3 dB crosses -0.5 dB at 0.2 of the bin.
                             double fraction = levelDb < previousDb ? (target - previousDb) / (levelDb - previousDb) : 1.0;
-                            decayArr[levelBase + written] = Quantize(levelStart + (bandEnd - levelStart) * fraction);
+                            decayArr[levelBase + written] = Quantize(levelStart + (binEnd - levelStart) * fraction);
                             written++;
                         }
-                        levelStart = bandEnd;
+                        levelStart = binEnd;
                         previousDb = levelDb;
                     }
                     // Levels below the recorded range stay NotReached; they are
@@ -259,20 +259,20 @@ namespace Orca.Core.Field
                             {
                                 remaining -= histogram[histBase + i * stride + b];
                                 if (remaining <= 0) break;
-                                double bandEnd = binning.StartOf(i + 1);
+                                double binEnd = binning.StartOf(i + 1);
                                 double levelDb = 10.0 * Math.Log10(remaining / total[b]);
                                 while (written < AcousticField.DecayLevelCount
-                                    && levelDb <= -0.5 * written)
+                                    && levelDb <= -AcousticField.DecayStepDb * written)
                                 {
-                                    double target = -0.5 * written;
+                                    double target = -AcousticField.DecayStepDb * written;
                                     double fraction = levelDb < previousDb
                                         ? (target - previousDb) / (levelDb - previousDb) : 1.0;
                                     row[decayBase + written] = Quantize(
-                                        levelStart + (bandEnd - levelStart) * fraction);
+                                        levelStart + (binEnd - levelStart) * fraction);
                                     written++;
                                 }
                                 // Below the recorded range: stay NotReached.
-                                levelStart = bandEnd;
+                                levelStart = binEnd;
                                 previousDb = levelDb;
                             }
                             field.TsNumerator[bandIdx][cell] = (float)tsAccum[b];

@@ -42,7 +42,7 @@ namespace Orca.Core.Field
         /// <summary>Worker count used for tracing.</summary>
         public int TraceWorkers { get; internal set; }
 
-        /// <summary>Ray-driven deposit/advance inside the sweep loops.</summary>
+        /// <summary>Ray-driven deposit, summed over the band groups.</summary>
         public long DepositRayMilliseconds { get; internal set; }
         public bool DepositUsedGpu { get; internal set; }
         /// <summary>
@@ -52,7 +52,7 @@ namespace Orca.Core.Field
         public double DepositGpuComputeMilliseconds { get; internal set; }
         public double DepositGpuDownloadMilliseconds { get; internal set; }
 
-        /// <summary>Fixed per-step work (decay and porous attenuation): O(cells x bands).</summary>
+        /// <summary>Fixed work before the ray deposit (the direct-sound arrival hints): O(cells).</summary>
         public long DepositFixedMilliseconds { get; internal set; }
 
         /// <summary>Total of the deposit phase (ray-driven + fixed).</summary>
@@ -67,7 +67,7 @@ namespace Orca.Core.Field
         public double CompressGpuDownloadMilliseconds { get; internal set; }
         public int DepositWorkers { get; internal set; }
 
-        /// <summary>Bands per GPU sweep-loop iteration.</summary>
+        /// <summary>Bands deposited and compressed per group.</summary>
         public int BandGroupSize { get; internal set; }
 
         /// <summary>Rays stopped by the internal-distance cap.</summary>

@@ -129,14 +129,14 @@ namespace Orca.Core.Geometry
         private int PartitionSah(int start, int count, int axis, double cmin, double extent)
         {
             var binBounds = new Aabb[BinCount];
-            var binEnter = new int[BinCount];
+            var binCounts = new int[BinCount];
             for (int i = 0; i < BinCount; i++) binBounds[i] = Aabb.Empty;
 
             for (int i = start; i < start + count; i++)
             {
                 ref var tri = ref _triangles[_order[i]];
                 int b = BinOf(tri.Centroid[axis], cmin, extent);
-                binEnter[b]++;
+                binCounts[b]++;
                 binBounds[b].Union(tri.Bounds);
             }
 
@@ -152,7 +152,7 @@ namespace Orca.Core.Geometry
             for (int i = BinCount - 1; i >= 1; i--)
             {
                 acc.Union(binBounds[i]);
-                rc += binEnter[i];
+                rc += binCounts[i];
                 rightArea[i] = acc.SurfaceArea();
                 rightCount[i] = rc;
             }
@@ -164,7 +164,7 @@ namespace Orca.Core.Geometry
             for (int i = 0; i < BinCount - 1; i++)
             {
                 acc.Union(binBounds[i]);
-                lc += binEnter[i];
+                lc += binCounts[i];
                 // Skip degenerate planes that would leave either child empty; those
                 // are the case handled by the median-split fallback upstream.
                 if (lc == 0 || rightCount[i + 1] == 0) continue;
