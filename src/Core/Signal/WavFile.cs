@@ -33,8 +33,8 @@ public static class WavFile
 
         // Both chunks are built before the file is opened, so a metadata serialization failure
         // leaves no half-written file behind.
-        byte[] orcaChunk = metadata is null ? [] : BuildInfoChunk(metadata);
-        byte[] gacmChunk = metadata is null ? [] : BuildGacmChunk(metadata);
+        byte[] infoChunk = metadata is null ? [] : BuildInfoChunk(metadata);
+        byte[] metadataChunk = metadata is null ? [] : BuildMetadataChunk(metadata);
 
         using var stream = new FileStream(path, FileMode.Create, FileAccess.Write);
         using var writer = new BinaryWriter(stream);
@@ -44,7 +44,7 @@ public static class WavFile
         // RIFF size counts everything after the first 8 bytes: 4 (WAVE) + 24 (fmt) + 8 (data
         // header) = 36, plus samples and trailing chunks. E.g. 1000 samples with no metadata gives
         // 36 + 2000 = 2036.
-        writer.Write(36 + dataBytes + orcaChunk.Length + gacmChunk.Length);
+        writer.Write(36 + dataBytes + infoChunk.Length + metadataChunk.Length);
         writer.Write(Fcc("WAVE"));
         writer.Write(Fcc("fmt "));
         writer.Write(16);                 // PCM fmt chunk is 16 bytes
@@ -72,8 +72,8 @@ public static class WavFile
 
         // Extra chunks go after the data chunk. The reader walks chunks, so it finds them in any
         // order.
-        if (orcaChunk.Length > 0) writer.Write(orcaChunk);
-        if (gacmChunk.Length > 0) writer.Write(gacmChunk);
+        if (infoChunk.Length > 0) writer.Write(infoChunk);
+        if (metadataChunk.Length > 0) writer.Write(metadataChunk);
     }
 
     /// <summary>
@@ -88,7 +88,7 @@ public static class WavFile
     /// renders stay identifiable after they have been detached from the scene that
     /// produced them.
     /// </summary>
-    private static byte[] BuildGacmChunk(SignalMetadata m)
+    private static byte[] BuildMetadataChunk(SignalMetadata m)
     {
         // Written with the id "Orca". The reader also accepts "GAcm", so both ids must keep the
         // same payload layout.
@@ -166,8 +166,8 @@ public static class WavFile
         if (left is null || right is null) throw new ArgumentNullException();
         if (sampleRate <= 0) throw new ArgumentOutOfRangeException(nameof(sampleRate));
 
-        byte[] orcaChunk = metadata is null ? [] : BuildInfoChunk(metadata);
-        byte[] gacmChunk = metadata is null ? [] : BuildGacmChunk(metadata);
+        byte[] infoChunk = metadata is null ? [] : BuildInfoChunk(metadata);
+        byte[] metadataChunk = metadata is null ? [] : BuildMetadataChunk(metadata);
 
         int frames = Math.Max(left.Length, right.Length);
 
@@ -177,7 +177,7 @@ public static class WavFile
         int dataBytes = frames * 4;       // 2 ch * 2 byte/sample
         writer.Write(Fcc("RIFF"));
         // Same 36-byte header arithmetic as mono, with 4 bytes per frame.
-        writer.Write(36 + dataBytes + orcaChunk.Length + gacmChunk.Length);
+        writer.Write(36 + dataBytes + infoChunk.Length + metadataChunk.Length);
         writer.Write(Fcc("WAVE"));
         writer.Write(Fcc("fmt "));
         writer.Write(16);
@@ -196,8 +196,8 @@ public static class WavFile
             writer.Write(ToPcm16(frame < right.Length ? right[frame] : 0f));
         }
 
-        if (orcaChunk.Length > 0) writer.Write(orcaChunk);
-        if (gacmChunk.Length > 0) writer.Write(gacmChunk);
+        if (infoChunk.Length > 0) writer.Write(infoChunk);
+        if (metadataChunk.Length > 0) writer.Write(metadataChunk);
     }
 
     /// <summary>
@@ -216,8 +216,8 @@ public static class WavFile
             if (ch is null) throw new ArgumentNullException(nameof(channels));
         if (sampleRate <= 0) throw new ArgumentOutOfRangeException(nameof(sampleRate));
 
-        byte[] orcaChunk = metadata is null ? [] : BuildInfoChunk(metadata);
-        byte[] gacmChunk = metadata is null ? [] : BuildGacmChunk(metadata);
+        byte[] infoChunk = metadata is null ? [] : BuildInfoChunk(metadata);
+        byte[] metadataChunk = metadata is null ? [] : BuildMetadataChunk(metadata);
 
         int channelCount = channels.Length;
         int frames = 0;
@@ -232,7 +232,7 @@ public static class WavFile
 
         writer.Write(Fcc("RIFF"));
         // 50 = 4 (WAVE) + 26 (fmt with an 18-byte body) + 12 (fact chunk) + 8 (data header).
-        writer.Write(50 + dataBytes + orcaChunk.Length + gacmChunk.Length);   // 50 = header incl. fact
+        writer.Write(50 + dataBytes + infoChunk.Length + metadataChunk.Length);   // 50 = header incl. fact
         writer.Write(Fcc("WAVE"));
         writer.Write(Fcc("fmt "));
         writer.Write(18);                         // non-PCM fmt chunk carries cbSize
@@ -256,8 +256,8 @@ public static class WavFile
             for (int ch = 0; ch < channelCount; ch++)
                 writer.Write(frame < channels[ch].Length ? channels[ch][frame] : 0f);
 
-        if (orcaChunk.Length > 0) writer.Write(orcaChunk);
-        if (gacmChunk.Length > 0) writer.Write(gacmChunk);
+        if (infoChunk.Length > 0) writer.Write(infoChunk);
+        if (metadataChunk.Length > 0) writer.Write(metadataChunk);
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Orca.Core.Acoustics;
 using Orca.Core.Compute;
 using Orca.Core.Geometry;
 using Orca.Core.Scenes;
@@ -67,7 +68,7 @@ namespace Orca.Core.Solver
         /// Rays launched from a point source: N = 6 V / (d^2 * c * dt), with d derived from the
         /// cell size. The result is at least 1000.
         /// </summary>
-        public static int RecommendedRayCount(double volumeM3, double cellSizeM, double speedOfSound = 343.0, double timeStep = 0.001)
+        public static int RecommendedRayCount(double volumeM3, double cellSizeM, double speedOfSound = AcousticConstants.SpeedOfSound, double timeStep = AcousticConstants.DefaultTimeStep)
         {
             if (!(volumeM3 > 0.0) || !(cellSizeM > 0.0)) throw new ArgumentOutOfRangeException();
             if (!(speedOfSound > 0.0) || !(timeStep > 0.0)) throw new ArgumentOutOfRangeException();
@@ -79,7 +80,7 @@ namespace Orca.Core.Solver
             return ClampToInt(6.0 * volumeM3 / (cellDiagonal * cellDiagonal * speedOfSound * timeStep));
         }
 
-        public static int RecommendedRayCountForRadius(double volumeM3, double radiusM, double speedOfSound = 343.0, double timeStep = 0.001)
+        public static int RecommendedRayCountForRadius(double volumeM3, double radiusM, double speedOfSound = AcousticConstants.SpeedOfSound, double timeStep = AcousticConstants.DefaultTimeStep)
         {
             if (!(volumeM3 > 0.0) || !(radiusM > 0.0)) throw new ArgumentOutOfRangeException();
             if (!(speedOfSound > 0.0) || !(timeStep > 0.0)) throw new ArgumentOutOfRangeException();
@@ -99,7 +100,7 @@ namespace Orca.Core.Solver
         /// The smallest receiver radius that a ray count still resolves, from the same criterion
         /// inverted: r = sqrt(6 V / (N c dt)).
         /// </summary>
-        public static double MinReceiverRadius(double volumeM3, int rayCount, double speedOfSound = 343.0, double timeStep = 0.001)
+        public static double MinReceiverRadius(double volumeM3, int rayCount, double speedOfSound = AcousticConstants.SpeedOfSound, double timeStep = AcousticConstants.DefaultTimeStep)
         {
             if (!(volumeM3 > 0.0) || rayCount < 1) throw new ArgumentOutOfRangeException();
             if (!(speedOfSound > 0.0) || !(timeStep > 0.0)) throw new ArgumentOutOfRangeException();
@@ -115,7 +116,7 @@ namespace Orca.Core.Solver
     public sealed class RayTracer
     {
         /// <summary>Speed of sound in model units per second (343 m/s in a metres model).</summary>
-        public double SpeedOfSound { get; set; } = 343.0;
+        public double SpeedOfSound { get; set; } = AcousticConstants.SpeedOfSound;
 
         /// <summary>Seed for the diffuse/transmission draws.</summary>
         public int Seed { get; set; }
@@ -235,11 +236,11 @@ namespace Orca.Core.Solver
             int expectedHitCount = EstimateHitCount(scene, logAbsorption);
             // Support is checked before the attempt so the fallback callback fires only when the
             // GPU path was eligible yet returned null.
-            bool gpuSupportedForFirstVersion = !SuppressGpuTrace
+            bool gpuSupported = !SuppressGpuTrace
                 && GpuRayTracer.CanTrace(scene, directions.Length);
             var gpuPaths = SuppressGpuTrace ? null : GpuRayTracer.TryTrace(this, scene, sourcePosition, directions, logAbsorption);
             if (gpuPaths != null) return gpuPaths;
-            if (gpuSupportedForFirstVersion) GpuFallback?.Invoke();
+            if (gpuSupported) GpuFallback?.Invoke();
 
             var options = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, MaxDegreeOfParallelism) };
             if (progress == null)
@@ -281,7 +282,7 @@ namespace Orca.Core.Solver
             double t = 0.0;          // travelled distance in model units
             // Converts the dB limit to natural-log energy: 60 dB becomes -6 * ln 10, about -13.8,
             // the value each band's log energy is compared against.
-            double limit = -Math.Abs(DecayLimitDb) / 10.0 * Math.Log(10.0);   // K ln(10), negated once
+            double limit = -Math.Abs(DecayLimitDb) / 10.0 * Math.Log(10.0);
             double[] airAttenuation = AirAttenuation;
             int lastTriangle = -1;
             int bands = scene.BandCount;
@@ -428,9 +429,9 @@ namespace Orca.Core.Solver
         /// </summary>
         private int EstimateHitCount(SoundScene scene, double[][] logAbsorption)
         {
-            // Despite its name this holds the smallest nonzero average log loss per hop across
+            // This holds the smallest nonzero average log loss per hop across
             // bands, weighted by the chance of not transmitting.
-            double minPerMeter = double.PositiveInfinity;
+            double minPerHop = double.PositiveInfinity;
             for (int band = 0; band < scene.BandCount; band++)
             {
                 double perHop = 0.0;
@@ -441,15 +442,15 @@ namespace Orca.Core.Solver
                 }
 
                 double averageAbsorption = perHop / scene.Materials.Length;
-                if (averageAbsorption > 0.000000000001 && averageAbsorption < minPerMeter)
-                    minPerMeter = averageAbsorption;
+                if (averageAbsorption > 0.000000000001 && averageAbsorption < minPerHop)
+                    minPerHop = averageAbsorption;
             }
 
-            if (double.IsInfinity(minPerMeter)) return 32;
+            if (double.IsInfinity(minPerHop)) return 32;
             double limit = Math.Abs(DecayLimitDb) / 10.0 * Math.Log(10.0);
             // Hops needed for the slowest-decaying band to reach the limit: a loss of 0.2 per hop
             // with a 60 dB limit gives ceil(13.8 / 0.2) = 70.
-            return Math.Max(8, Math.Min(256, (int)Math.Ceiling(limit / minPerMeter)));
+            return Math.Max(8, Math.Min(256, (int)Math.Ceiling(limit / minPerHop)));
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace Orca.Core.Solver;
 
 /// <summary>
 /// Receiver detection and arrival construction over a <see cref="TraceResult"/>.
-/// Each cached ray contributes to a spherical cell once per contiguous traversal of that cell.
+/// Each cached ray contributes to a spherical cell once per path segment that crosses that cell.
 /// </summary>
 public static class ReceiverSolver
 {
@@ -180,14 +180,14 @@ public static class ReceiverSolver
         SoundScene scene, Directivity?[]? recDir, Directivity? sourceDirectivity)
     {
         List<ReceiverArrival>? hits = null;
-        double outputWeight = sourceDirectivity is null
+        double sourceGain = sourceDirectivity is null
             ? 1.0
             : sourceDirectivity.SignedPressureGain(Vec3.Dot(path.InitialDirection,
                 sourceDirectivity.Axis));
-        // Energy weight is squared pressure gain. The sign is carried separately in sourceSignal,
+        // Energy weight is squared pressure gain. The sign is carried separately in sourceSign,
         // so negative lobes keep their polarity.
-        double sourceWeight = outputWeight * outputWeight;
-        float sourceSignal = outputWeight < 0.0 ? -1f : 1f;
+        double sourceWeight = sourceGain * sourceGain;
+        float sourceSign = sourceGain < 0.0 ? -1f : 1f;
         double energy0 = 1.0, energy1 = 1.0, energy2 = 1.0, energy3 = 1.0, energy4 = 1.0, energy5 = 1.0;
         double traveled = 0.0;
         var segStart = path.Origin;
@@ -229,20 +229,20 @@ public static class ReceiverSolver
                     {
                         // The receiver directivity is evaluated toward where the sound came from,
                         // which is the reverse of the travel direction.
-                        var travelled = -d;
+                        var arrivalDirection = -d;
                         // Distance and time are measured at the point of closest approach. For
                         // example, with c = 343 and xOnSegment = 3.43, the arrival is 0.01 after
                         // segStartTime.
                         double distance = traveled + xOnSegment;
-                        var e0 = ArrivalEnergy(energy0, air[0], distance, sourceWeight, recDir, 0, travelled);
-                        var e1 = ArrivalEnergy(energy1, air[1], distance, sourceWeight, recDir, 1, travelled);
-                        var e2 = ArrivalEnergy(energy2, air[2], distance, sourceWeight, recDir, 2, travelled);
-                        var e3 = ArrivalEnergy(energy3, air[3], distance, sourceWeight, recDir, 3, travelled);
-                        var e4 = ArrivalEnergy(energy4, air[4], distance, sourceWeight, recDir, 4, travelled);
-                        var e5 = ArrivalEnergy(energy5, air[5], distance, sourceWeight, recDir, 5, travelled);
+                        var e0 = ArrivalEnergy(energy0, air[0], distance, sourceWeight, recDir, 0, arrivalDirection);
+                        var e1 = ArrivalEnergy(energy1, air[1], distance, sourceWeight, recDir, 1, arrivalDirection);
+                        var e2 = ArrivalEnergy(energy2, air[2], distance, sourceWeight, recDir, 2, arrivalDirection);
+                        var e3 = ArrivalEnergy(energy3, air[3], distance, sourceWeight, recDir, 3, arrivalDirection);
+                        var e4 = ArrivalEnergy(energy4, air[4], distance, sourceWeight, recDir, 4, arrivalDirection);
+                        var e5 = ArrivalEnergy(energy5, air[5], distance, sourceWeight, recDir, 5, arrivalDirection);
                         (hits ??= new List<ReceiverArrival>()).Add(
                             new ReceiverArrival(segStartTime + xOnSegment / c, d, seg, rayIndex,
-                                interval, new[] { e0, e1, e2, e3, e4, e5 }, sourceSignal));
+                                interval, new[] { e0, e1, e2, e3, e4, e5 }, sourceSign));
                     }
                 }
 
@@ -280,12 +280,12 @@ public static class ReceiverSolver
         SoundScene scene, Directivity?[]? recDir, Directivity? sourceDirectivity, int bandCount)
     {
         List<ReceiverArrival>? hits = null;
-        double outputWeight = sourceDirectivity is null
+        double sourceGain = sourceDirectivity is null
             ? 1.0
             : sourceDirectivity.SignedPressureGain(Vec3.Dot(path.InitialDirection,
                 sourceDirectivity.Axis));
-        double sourceWeight = outputWeight * outputWeight;
-        float sourceSignal = outputWeight < 0.0 ? -1f : 1f;
+        double sourceWeight = sourceGain * sourceGain;
+        float sourceSign = sourceGain < 0.0 ? -1f : 1f;
         var energy = new double[bandCount];
         for (int b = 0; b < bandCount; b++) energy[b] = 1.0;
         double traveled = 0.0;
@@ -315,15 +315,15 @@ public static class ReceiverSolver
 
                     if (interval > 0.0)
                     {
-                        var travelled = -d;
+                        var arrivalDirection = -d;
                         double distance = traveled + xOnSegment;
                         var e = new float[bandCount];
                         for (int b = 0; b < bandCount; b++)
                             e[b] = ArrivalEnergy(energy[b], air[b], distance, sourceWeight,
-                                recDir, b, travelled);
+                                recDir, b, arrivalDirection);
                         (hits ??= new List<ReceiverArrival>()).Add(
                             new ReceiverArrival(segStartTime + xOnSegment / c, d, seg, rayIndex,
-                                interval, e, sourceSignal));
+                                interval, e, sourceSign));
                     }
                 }
 
@@ -377,14 +377,13 @@ public static class ReceiverSolver
         IReadOnlyList<ReceiverArrival> arrivals, Directivity? receiverDirectivity,
         Directivity? sourceDirectivity)
     {
-        var response = new ReceiverResponse(center, radius, arrivals, trace.Bands,
+        return new ReceiverResponse(center, radius, arrivals, trace.Bands,
             trace.SpeedOfSoundUnits, trace.MetersPerUnit, trace.RayCount)
         {
             SourcePosition = trace.SourcePosition,
             ReceiverDirectivity = receiverDirectivity,
             SourceDirectivity = sourceDirectivity
         };
-        return response;
     }
 
     private static Directivity?[]? NormalizeReceiverDirectivities(Directivity?[]? input, int bandCount)
