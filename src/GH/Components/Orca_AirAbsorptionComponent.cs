@@ -104,9 +104,8 @@ namespace Orca.GH.Components
             if (signature != _lastSignature)
             {
                 _lastSignature = signature;
-                var doc = OnPingDocument();
                 // Solve中は1ミリ秒後に通知
-                doc?.ScheduleSolution(1, d =>
+                OnPingDocument()?.ScheduleSolution(1, d =>
                 {
                     foreach (var obj in d.Objects)
                         if (obj is Orca_SolverComponent s) s.ExpireSolution(false);

@@ -130,8 +130,7 @@ namespace Orca.GH.Components
             // path, so the temp folder is used instead.
             if (string.IsNullOrWhiteSpace(folder))
             {
-                var doc = OnPingDocument();
-                string docPath = doc?.FilePath;
+                string docPath = OnPingDocument()?.FilePath;
                 folder = !string.IsNullOrEmpty(docPath) ? Path.GetDirectoryName(docPath) : Path.GetTempPath();
             }
             file = string.IsNullOrWhiteSpace(file) ? "foa_ir" : file.Trim();

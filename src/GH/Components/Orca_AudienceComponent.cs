@@ -123,14 +123,14 @@ namespace Orca.GH.Components
                     Point3d p1 = verts[face.B];
                     Point3d p2 = verts[face.C];
                     Vector3d cross = Vector3d.CrossProduct(p1 - p0, p2 - p0);
-                    double cross2 = cross.Length;
+                    double crossLength = cross.Length;
                     // Near-zero-area (degenerate) faces are skipped and belong to neither mesh.
-                    if (cross2 < 1e-12) continue;
+                    if (crossLength < 1e-12) continue;
                     // cross.Z/|cross| is the cosine between the face normal and +Z; globalFlip
                     // corrects inward-facing closed meshes.
-                    bool isEffective = globalFlip * cross.Z / cross2 >= CosLimit;
+                    bool isEffective = globalFlip * cross.Z / crossLength >= CosLimit;
                     // Quad area split into two triangles; the total is the same.
-                    double areaUnits2 = 0.5 * cross2;
+                    double areaUnits2 = 0.5 * crossLength;
                     if (face.IsQuad)
                     {
                         Point3d p3 = verts[face.D];
@@ -225,15 +225,15 @@ namespace Orca.GH.Components
             var ineffectiveMaterial = new Material(Uniform(bandCount, 0.0), Uniform(bandCount, ScatteringCoef), Uniform(bandCount, 0.0));
 
             // Total seat / person added-absorption area [m2], one value per band (for component parameter recording).
-            var seatAreaPerSeat = new double[bandCount];
-            var personAreaPerPerson = new double[bandCount];
+            var seatAbsorptionAreaM2 = new double[bandCount];
+            var personAbsorptionAreaM2 = new double[bandCount];
             for (int band = 0; band < bandCount; band++)
             {
-                seatAreaPerSeat[band] = effectiveSeats > 0 ? effectiveSeats * seatBase[band] : 0.0;
-                personAreaPerPerson[band] = standing * StandingPerson[band] +
+                seatAbsorptionAreaM2[band] = effectiveSeats > 0 ? effectiveSeats * seatBase[band] : 0.0;
+                personAbsorptionAreaM2[band] = standing * StandingPerson[band] +
                   (effectiveSeats > 0 ? seated * seatedPerson[band] : 0.0);
             }
-            var info = new AudienceInfo(effectiveSeats, personCount, seatAreaPerSeat, personAreaPerPerson);
+            var info = new AudienceInfo(effectiveSeats, personCount, seatAbsorptionAreaM2, personAbsorptionAreaM2);
 
             var results = new List<RoomElement>();
             results.Add(new RoomElement(effective, effectiveMaterial, "Audience", info));

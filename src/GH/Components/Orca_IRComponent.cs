@@ -56,12 +56,12 @@ namespace Orca.GH.Components
         {
             pManager.AddGenericParameter("Rays", "Rays", "Ray trace result (the Rays output of Orca Solver).", GH_ParamAccess.item);
             pManager.AddGenericParameter("Receiver", "RCV", "Receiver sphere object (output of Orca Receiver) carrying center, radius [m] and receiver directivity. A plain Point also works (auto radius, omnidirectional).", GH_ParamAccess.item);
-            int i0 = pManager.AddTextParameter("Freq", "Freq", "EDC display frequency: 125 / 250 / 500 / 1000 / 2000 / 4000 / all (default all; the Orca Frequency dropdown is recommended). The IR outputs are always broadband.", GH_ParamAccess.item, "all");
-            pManager[i0].Optional = true;
-            int i1 = pManager.AddIntegerParameter("SampleRate", "fs", "Sampling frequency [Hz]. Left unset = automatic: the field is filled with the applied value (the Orca Settings panel value, else 48000). Type a value to pin it.", GH_ParamAccess.item);
-            pManager[i1].Optional = true;
-            int i2 = pManager.AddNumberParameter("TimeRange", "Trange", "Maximum of the plot time axis [ms] (shared by both graphs; default 1000).", GH_ParamAccess.item, 1000.0);
-            pManager[i2].Optional = true;
+            int freqIndex = pManager.AddTextParameter("Freq", "Freq", "EDC display frequency: 125 / 250 / 500 / 1000 / 2000 / 4000 / all (default all; the Orca Frequency dropdown is recommended). The IR outputs are always broadband.", GH_ParamAccess.item, "all");
+            pManager[freqIndex].Optional = true;
+            int sampleRateIndex = pManager.AddIntegerParameter("SampleRate", "fs", "Sampling frequency [Hz]. Left unset = automatic: the field is filled with the applied value (the Orca Settings panel value, else 48000). Type a value to pin it.", GH_ParamAccess.item);
+            pManager[sampleRateIndex].Optional = true;
+            int timeRangeIndex = pManager.AddNumberParameter("TimeRange", "Trange", "Maximum of the plot time axis [ms] (shared by both graphs; default 1000).", GH_ParamAccess.item, 1000.0);
+            pManager[timeRangeIndex].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
@@ -290,7 +290,7 @@ namespace Orca.GH.Components
                 return;
             }
 
-            int graphCount = AggregatedProgressItemCount;
+            int receiverCount = AggregatedProgressItemCount;
             int iteration = DA.Iteration;
             // Stale cache entries are pruned once per solution, on its first iteration. Keys at or
             // above the current receiver count belong to receivers that no longer exist.
@@ -298,7 +298,7 @@ namespace Orca.GH.Components
             {
                 var stale = new List<int>();
                 foreach (int key in _receiverCache.Keys)
-                    if (key >= graphCount) stale.Add(key);
+                    if (key >= receiverCount) stale.Add(key);
                 foreach (int key in stale) _receiverCache.Remove(key);
             }
 
@@ -394,25 +394,25 @@ namespace Orca.GH.Components
                 return;
             }
             bool fsFromSettings = autoFs;
-            var rangeLive = 1000.0;
-            DA.GetData(4, ref rangeLive);
+            var timeRangeMs = 1000.0;
+            DA.GetData(4, ref timeRangeMs);
             // A zero or negative time range falls back to 1000 ms.
-            rangeLive = rangeLive > 0 ? rangeLive : 1000.0;
+            timeRangeMs = timeRangeMs > 0 ? timeRangeMs : 1000.0;
 
             // The cache is keyed by iteration. The stored receiving result is reused only when the
             // trace revision, center, radius (within 1e-12 model units) and both receiver and
             // source directivities all match. A change to any of them forces a new detection.
-            bool usePreviewResult = _receiverCache.TryGetValue(iteration, out var cached)
+            bool useCachedResult = _receiverCache.TryGetValue(iteration, out var cached)
                 && cached.TraceRevision == trace.ContentRevision && cached.Center == center
                 && Math.Abs(cached.RadiusUnits - radiusUnits) < 1e-12
                 && SameDirectivities(cached.Directivities, recvDirectivities)
                 && SameDirectivity(cached.SourceDirectivity, trace.SourceDirectivity);
             ReceiverResponse resp;
-            if (usePreviewResult)
+            if (useCachedResult)
             {
                 resp = cached.Response;
                 UI.ProgressRunner.CompleteAggregatedStep(this,
-                    "[CPU] Cached receiving result", iteration, graphCount);
+                    "[CPU] Cached receiving result", iteration, receiverCount);
             }
             else
             {
@@ -422,7 +422,7 @@ namespace Orca.GH.Components
                         report => ReceiverSolver.DetectWithProgress(trace,
                             GhConvert.ToVec3(center), radiusUnits,
                             recvDirectivities, trace.SourceDirectivity, report),
-                        false, iteration, graphCount);
+                        false, iteration, receiverCount);
                 }
                 catch (Exception ex)
                 {
@@ -513,7 +513,7 @@ namespace Orca.GH.Components
             {
                 WaveLine = BuildWaveLine(ir.Samples, 60000),
                 DurationSeconds = ir.Duration,
-                TimeRangeMs = rangeLive,
+                TimeRangeMs = timeRangeMs,
                 FreqMode = freqMode,
             };
 
@@ -575,7 +575,7 @@ namespace Orca.GH.Components
                 : "-";
             double gMid = MidBandAverage(strength);
             var info = $"IR: {ir.Duration * 1000.0:f0} ms / {ir.Samples.Length:n0} samples @ {fs} Hz{(fsFromSettings ? " (from Orca Settings)" : "")}\n" +
-                       $"Receiving: {(usePreviewResult ? "cached" : "recomputed")} / arrivals: {resp.Arrivals.Count:n0} / " +
+                       $"Receiving: {(useCachedResult ? "cached" : "recomputed")} / arrivals: {resp.Arrivals.Count:n0} / " +
                        $"first: {firstArr} / radius: {radius:f3} m{(autoR ? " (auto)" : "")}\n" +
                        $"Receiver directivity: {DirNote(recvDirectivities)} / source directivity: {DirNote(trace.SourceDirectivity)} / " +
                        $"bands: {resp.Bands.Count}\n" +

@@ -85,10 +85,9 @@ namespace Orca.GH.Components
             _presetIndex = index;
             if (HasSelectedPreset)
             {
-                MaterialPreset preset = MaterialPresets.All[_presetIndex];
                 // On an explicit pick the preset overwrites defaults on wired pins too, and the
                 // pins are expired so the new persistent data is read.
-                ApplyPresetDefaults(preset, onlyUnwired: false, expireInputs: true);
+                ApplyPresetDefaults(MaterialPresets.All[_presetIndex], onlyUnwired: false, expireInputs: true);
             }
             UpdateMessage();
             ExpireSolution(true);
@@ -101,8 +100,7 @@ namespace Orca.GH.Components
                 Message = "Manual input";
                 return;
             }
-            MaterialPreset preset = MaterialPresets.All[_presetIndex];
-            Message = preset.Name;
+            Message = MaterialPresets.All[_presetIndex].Name;
         }
 
         public override bool Write(GH_IO.Serialization.GH_IWriter writer)
@@ -197,7 +195,7 @@ namespace Orca.GH.Components
         }
 
         /// <summary>
-        /// 1値→全帯域へ複製／6値→そのまま／それ以外→Messageで案内したうえでnull返却。
+        /// 1値→全帯域へ複製／6値→そのまま／それ以外→エラーメッセージで案内したうえでnull返却。
         /// 入力取りまとめの責務のため、部品側へ置く。
         /// </summary>
         private double[] Expand(System.Collections.Generic.List<double> values, int bands, string name)

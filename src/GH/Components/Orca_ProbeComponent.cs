@@ -468,7 +468,7 @@ namespace Orca.GH.Components
             float barH = Math.Min(vp.Height * 0.45f, 320f);
             // The bar's left edge sits 80 px from the right border, leaving 62 px for tick labels
             // past the 18 px bar.
-            float right = vp.Width - 62f - 18f;   // left edge of the 18 px wide bar
+            float barLeft = vp.Width - 62f - 18f;   // left edge of the 18 px wide bar
             float top = (vp.Height - barH) * 0.5f;
             // The bar is drawn as one 1.5 px horizontal line per pixel row, with at least two
             // rows, so the color position c runs from 1 at the top to 0 at the bottom.
@@ -478,23 +478,23 @@ namespace Orca.GH.Components
                 // top = max, bottom = min
                 double c = 1.0 - i / (double)(steps - 1);
                 float y = top + i;
-                args.Display.Draw2dLine(new PointF(right, y), new PointF(right + 18f, y), ColorMaps.Jet(c), 1.5f);
+                args.Display.Draw2dLine(new PointF(barLeft, y), new PointF(barLeft + 18f, y), ColorMaps.Jet(c), 1.5f);
             }
 
             var frame = ContourColor;
-            args.Display.Draw2dLine(new PointF(right, top), new PointF(right + 18f, top), frame, 1f);
-            args.Display.Draw2dLine(new PointF(right, top + barH), new PointF(right + 18f, top + barH), frame, 1f);
-            args.Display.Draw2dLine(new PointF(right, top), new PointF(right, top + barH), frame, 1f);
-            args.Display.Draw2dLine(new PointF(right + 18f, top), new PointF(right + 18f, top + barH), frame, 1f);
+            args.Display.Draw2dLine(new PointF(barLeft, top), new PointF(barLeft + 18f, top), frame, 1f);
+            args.Display.Draw2dLine(new PointF(barLeft, top + barH), new PointF(barLeft + 18f, top + barH), frame, 1f);
+            args.Display.Draw2dLine(new PointF(barLeft, top), new PointF(barLeft, top + barH), frame, 1f);
+            args.Display.Draw2dLine(new PointF(barLeft + 18f, top), new PointF(barLeft + 18f, top + barH), frame, 1f);
 
             // Ranges of 10 or more are shown as whole numbers, and narrower ranges keep up to two
             // decimals.
             string fmt = Math.Abs(_legendMax - _legendMin) >= 10 ? "0" : "0.##";
             args.Display.Draw2dText(_legendTitle, frame,
-                new Rhino.Geometry.Point2d(right + 9.0, top - 26.0), true, 14);
-            DrawTick(args, right + 18f, top, _legendMax.ToString(fmt));
-            DrawTick(args, right + 18f, top + barH * 0.5f, ((_legendMin + _legendMax) * 0.5).ToString(fmt));
-            DrawTick(args, right + 18f, top + barH, _legendMin.ToString(fmt));
+                new Rhino.Geometry.Point2d(barLeft + 9.0, top - 26.0), true, 14);
+            DrawTick(args, barLeft + 18f, top, _legendMax.ToString(fmt));
+            DrawTick(args, barLeft + 18f, top + barH * 0.5f, ((_legendMin + _legendMax) * 0.5).ToString(fmt));
+            DrawTick(args, barLeft + 18f, top + barH, _legendMin.ToString(fmt));
         }
 
         private static void DrawTick(IGH_PreviewArgs args, float xRight, float y, string text)
@@ -561,16 +561,16 @@ namespace Orca.GH.Components
             if (values.Count - 2 * cut < 1) cut = 0; // approximately for small fields
             double lo = values[cut];
             double hi = values[values.Count - 1 - cut];
-            double center = hi - lo;
+            double spread = hi - lo;
             // The margin is 1.5/7 of the trimmed spread. Example: lo 60 and hi 74 give a spread of
             // 14, a margin of 3, and a range of 57 to 77 before rounding.
-            double margin = center / 7.0 * 1.5; // approximate margin
+            double margin = spread / 7.0 * 1.5; // approximate margin
             min = lo - margin;
             max = hi + margin;
 
             // A zero spread gives a zero-width range, so a fixed per-metric step is used to round
             // it out instead. Example: SPL with every value at 62 becomes 60 to 65.
-            double step = (center > 0 ? NiceStep(max - min, 10) : RoundStep(metric));
+            double step = (spread > 0 ? NiceStep(max - min, 10) : RoundStep(metric));
             min = Math.Floor(min / step) * step;
             max = Math.Ceiling(max / step) * step;
             // If flooring and ceiling still leave an empty range, such as a value already on a

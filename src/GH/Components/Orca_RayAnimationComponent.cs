@@ -173,8 +173,7 @@ namespace Orca.GH.Components
             _maxT = Math.Max(1e-6, tMs / 1000.0);
 
             double tQueryMs = 0;
-            bool hasTime = DA.GetData(2, ref tQueryMs);
-            _static = hasTime;
+            _static = DA.GetData(2, ref tQueryMs);
             if (_static)
             {
                 StopTimer();
@@ -222,8 +221,7 @@ namespace Orca.GH.Components
             // Pressing Play at the end restarts from zero instead of stopping on the next tick.
             if (_currentT >= _maxT) _currentT = 0;   // 末尾から再開するとき
             _playing = true;
-            var timer = EnsureTimer();
-            timer.Start();
+            EnsureTimer().Start();
             RedrawAll();
         }
 

@@ -16,9 +16,9 @@ namespace Orca.GH.Components
     /// </summary>
     public class Orca_ReceiverSphereComponent : GH_Component
     {
-        // GH-side fallback for the automatic radius (settings-free use): the Rhino Orca
-        // Settings default (receiver_radius_m) applied here, else the detection side
-        // resolves r_min (the receiver radius of Orca Solver).
+        // GH-side fallback for the automatic radius (settings-free use): applied here when Orca
+        // Settings gives no ReceiverRadius; the detection side still resolves r_min (the receiver
+        // radius of Orca Solver).
         private const double FallbackRadiusM = 0.3;
 
         /// <summary>

@@ -89,8 +89,8 @@ namespace Orca.GH.Components
             if (string.IsNullOrWhiteSpace(folder))
             {
                 // An unsaved document has no file path, hence the temp-folder fallback.
-                string doc = OnPingDocument()?.FilePath;
-                folder = !string.IsNullOrEmpty(doc) ? Path.GetDirectoryName(doc) : Path.GetTempPath();
+                string docPath = OnPingDocument()?.FilePath;
+                folder = !string.IsNullOrEmpty(docPath) ? Path.GetDirectoryName(docPath) : Path.GetTempPath();
             }
             file = string.IsNullOrWhiteSpace(file) ? "orca_report" : file.Trim();
             // The ".html" check ignores case, so "Report.HTML" keeps its extension and "room"

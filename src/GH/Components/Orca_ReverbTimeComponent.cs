@@ -118,7 +118,7 @@ namespace Orca.GH.Components
 
             var settingsComp = Orca_SettingsComponent.FindIn(OnPingDocument());
             // Falls back to 343 m/s when no settings panel is on the canvas or it has no value.
-            double c = (settingsComp != null && settingsComp.SpeedOfSound != null) ? settingsComp.SpeedOfSound.Value : 343.0;
+            double c = (settingsComp != null && settingsComp.SpeedOfSound != null) ? settingsComp.SpeedOfSound.Value : AcousticConstants.SpeedOfSound;
 
             var airComp = Orca_AirAbsorptionComponent.FindIn(OnPingDocument());
             // Band layout and air attenuation follow the air-absorption panel; otherwise octave
@@ -227,12 +227,12 @@ namespace Orca.GH.Components
             var eyring = new double[bandCount];
             for (int band = 0; band < bandCount; band++)
             {
-                double areaM = weightedAbsorption[band] * metersPerUnit * metersPerUnit;
-                double mPerM3 = bands.AirAttenuation[band];
-                sabine[band] = ReverberationEstimate.Sabine(volumeM3, areaM, mPerM3, c);
+                double absorptionAreaM2 = weightedAbsorption[band] * metersPerUnit * metersPerUnit;
+                double airAttenuationPerMeter = bands.AirAttenuation[band];
+                sabine[band] = ReverberationEstimate.Sabine(volumeM3, absorptionAreaM2, airAttenuationPerMeter, c);
                 // Both terms are in m², so a = A/S is dimensionless. Eyring may return Infinity or
                 // NaN, e.g. at a >= 1; FmtT prints these as "-".
-                eyring[band] = ReverberationEstimate.Eyring(volumeM3, surfaceM2, areaM / surfaceM2, mPerM3, c);
+                eyring[band] = ReverberationEstimate.Eyring(volumeM3, surfaceM2, absorptionAreaM2 / surfaceM2, airAttenuationPerMeter, c);
             }
 
             for (int band = 0; band < bandCount; band++)

@@ -380,7 +380,7 @@ namespace Orca.GH.Components
                 SimplePlanes = true,
                 ClosedObjectPostProcess = true
             };
-            // A zero tolerance means the tolerance passed to the constructor is kept.
+            // A zero tolerance means the default tolerance of the meshing parameters is kept.
             if (tolerance > 0.0)
                 p.Tolerance = tolerance;
 

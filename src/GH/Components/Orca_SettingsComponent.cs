@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Text;
 using Grasshopper.Kernel;
+using Orca.Core.Acoustics;
 
 namespace Orca.GH.Components
 {
@@ -142,11 +143,11 @@ namespace Orca.GH.Components
             v = 0; ReceiverRadiusM = DA.GetData(7, ref v) && v > 0 ? (double?)v : null;
 
             var info = new StringBuilder();
-            info.AppendLine($"c = {SpeedOfSound ?? 343.0:f1} m/s" +
+            info.AppendLine($"c = {SpeedOfSound ?? AcousticConstants.SpeedOfSound:f1} m/s" +
                             (SpeedOfSound.HasValue ? "" : " (default)"));
-            info.AppendLine($"dt (Rays) = {TimeStepRays ?? 0.001:g3} s" +
+            info.AppendLine($"dt (Rays) = {TimeStepRays ?? AcousticConstants.DefaultTimeStep:g3} s" +
                             (TimeStepRays.HasValue ? "" : " (default)"));
-            info.AppendLine($"dt (Field) = {TimeStepField ?? 0.01:g3} s" +
+            info.AppendLine($"dt (Field) = {TimeStepField ?? AcousticConstants.DefaultTimeStepField:g3} s" +
                             (TimeStepField.HasValue ? "" : " (default)"));
             info.AppendLine("Reverb-time mapping (T20/T30/EDT/Ts) = " + (MapReverbTime ? "ON" : "OFF"));
             info.AppendLine($"Field memory limit = {MaxFieldMemoryGb ?? 4.0:g3} GB" +

@@ -86,8 +86,8 @@ namespace Orca.GH.Components
             // the temp folder.
             if (string.IsNullOrWhiteSpace(folder))
             {
-                string doc = OnPingDocument()?.FilePath;
-                folder = !string.IsNullOrEmpty(doc) ? Path.GetDirectoryName(doc) : Path.GetTempPath();
+                string docPath = OnPingDocument()?.FilePath;
+                folder = !string.IsNullOrEmpty(docPath) ? Path.GetDirectoryName(docPath) : Path.GetTempPath();
             }
 
             // Content counts as a table only if every input is text or an index table (written as
@@ -97,9 +97,9 @@ namespace Orca.GH.Components
             foreach (object io in inputs)
             {
                 if (GhConvert.Unwrap<IndexTable>(io) is IndexTable table) { lines.AddRange(table.ToCsvLines()); continue; }
-                string ts = AsString(io);
-                if (ts == null) { allText = false; break; }
-                lines.Add(ts);
+                string text = AsString(io);
+                if (text == null) { allText = false; break; }
+                lines.Add(text);
             }
             // A single existing .wav path is passed on as an audio input rather than written as a
             // one-line CSV, so a WAV path can be re-exported.

@@ -95,9 +95,9 @@ namespace Orca.GH.Components
             BandDefinition bands = Orca_AirAbsorptionComponent.FindIn(document)?.ToBandDefinition()
                                    ?? BandDefinition.OctaveBands125To4k();
             Orca_GpuComponent.FindIn(document)?.Apply();
-            double c = settings?.SpeedOfSound ?? 343.0;
-            double dtRays = settings?.TimeStepRays ?? 0.001;
-            double dtField = settings?.TimeStepField ?? 0.01;
+            double c = settings?.SpeedOfSound ?? AcousticConstants.SpeedOfSound;
+            double dtRays = settings?.TimeStepRays ?? AcousticConstants.DefaultTimeStep;
+            double dtField = settings?.TimeStepField ?? AcousticConstants.DefaultTimeStepField;
             bool mapReverb = settings?.MapReverbTime ?? false;
             double maxGb = settings?.MaxFieldMemoryGb ?? 4.0;
             double? gridRadiusM = settings?.ReceiverRadiusM;

@@ -177,15 +177,15 @@ namespace Orca.GH.Components
         private void Extract(object obj, List<Entry> sink)
         {
             // receiver response -> receiver directivity + source directivity
-            ReceiverResponse a = GhConvert.Unwrap<ReceiverResponse>(obj);
+            ReceiverResponse response = GhConvert.Unwrap<ReceiverResponse>(obj);
             // Responses are tried first. The branches return on the first type that unwraps, so an
             // object matching several types is taken by the earliest one.
-            if (a != null)
+            if (response != null)
             {
-                sink.Add(new Entry(GhConvert.ToPoint3d(a.Center), a.ReceiverDirectivity, "receiver"));
+                sink.Add(new Entry(GhConvert.ToPoint3d(response.Center), response.ReceiverDirectivity, "receiver"));
                 // A response without a source position adds only the receiver entry.
-                if (a.SourcePosition != null)
-                    sink.Add(new Entry(GhConvert.ToPoint3d(a.SourcePosition.Value), a.SourceDirectivity, "source"));
+                if (response.SourcePosition != null)
+                    sink.Add(new Entry(GhConvert.ToPoint3d(response.SourcePosition.Value), response.SourceDirectivity, "source"));
                 return;
             }
 
@@ -208,10 +208,10 @@ namespace Orca.GH.Components
             }
 
             // raw Directivity -> no position, draw it at the origin (with a notice)
-            Directivity den = GhConvert.Unwrap<Directivity>(obj);
-            if (den != null)
+            Directivity rawDirectivity = GhConvert.Unwrap<Directivity>(obj);
+            if (rawDirectivity != null)
             {
-                sink.Add(new Entry(Point3d.Origin, den, "origin"));
+                sink.Add(new Entry(Point3d.Origin, rawDirectivity, "origin"));
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "A standalone Directivity has no position, so it is shown at the origin.");
                 // An object that unwraps to none of the four types adds nothing, so unsupported
                 // inputs drop out silently and surface only as the empty-result warning.
@@ -289,21 +289,21 @@ namespace Orca.GH.Components
             // u is a unit vector. The dot product equals the cosine only when the axis is also
             // unit length.
             double cosPhi = Vec3.Dot(u, ax);                         // angle between direction and axis
-            double gainVoltage = dir.SignedPressureGain(cosPhi);     // signed pressure g(phi)
-            double mag = System.Math.Abs(gainVoltage);               // |g| = normalized pressure-gain magnitude 0..1+
+            double pressureGain = dir.SignedPressureGain(cosPhi);    // signed pressure g(phi)
+            double mag = System.Math.Abs(pressureGain);              // |g| = normalized pressure-gain magnitude 0..1+
 
-            double safe, nv;
+            double radiusScale, nv;
             Color col;
             switch (type)
             {
                 default:        // linear(pressure): signed pressure g — red positive / blue negative
                     // Linear pressure draws the magnitude as the radius, so a negative lobe folds
                     // onto the positive side and only the colour shows the sign.
-                    safe = mag; nv = mag; col = gainVoltage >= 0 ? PosColor : NegColor;
+                    radiusScale = mag; nv = mag; col = pressureGain >= 0 ? PosColor : NegColor;
                     break;
                 case ViewType.LinearPower:   // linear(power): pressure gain squared g^2 (jet)
                     // Squaring shrinks side lobes, for example g = 0.5 gives 0.25 of the radius.
-                    safe = mag * mag; nv = safe; col = ColorMaps.Jet(nv);
+                    radiusScale = mag * mag; nv = radiusScale; col = ColorMaps.Jet(nv);
                     break;
                 case ViewType.LevelPower:    // level(power): dB of the gain, mapped to 0..1 (jet)
                     {
@@ -313,13 +313,13 @@ namespace Orca.GH.Components
                         // Example: -40 dB or less maps to 0, -20 dB to 0.5, and 0 dB to 1. Gains
                         // above 1 clamp to full radius.
                         nv = System.Math.Max(0.0, System.Math.Min(1.0, (db + LevelRangeDb) / LevelRangeDb));
-                        safe = nv; col = ColorMaps.Jet(nv);
+                        radiusScale = nv; col = ColorMaps.Jet(nv);
                     }
                     break;
             }
 
             // radius = mode value × rUnits (model length units)
-            Point3d pt = origin + new Vector3d(u.X, u.Y, u.Z) * (rUnits * safe);
+            Point3d pt = origin + new Vector3d(u.X, u.Y, u.Z) * (rUnits * radiusScale);
             mesh.Vertices.Add(pt);
             mesh.VertexColors.Add(Color.FromArgb(LobeAlpha, col));   // fixed transparency
         }
