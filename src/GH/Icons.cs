@@ -497,11 +497,11 @@ namespace Orca.GH
             return pts;
         }
 
-        static Bitmap _sineWave;
+        static Bitmap _signalMath;
         /// <summary>Signal Math glyph — one-period sine wave with a plus and a minus mark.</summary>
         public static Bitmap SignalMath
         {
-            get { return _sineWave ?? (_sineWave = Create(24, g =>
+            get { return _signalMath ?? (_signalMath = Create(24, g =>
             {
                 using (var p = new Pen(Blue, 1.8f)) g.DrawLines(p, Sine(2, 22, 13, 6.0f, 48));
                 using (var p = new Pen(Outline, 1.8f))

@@ -27,8 +27,6 @@ namespace Orca.GH.Audio
         public bool Prepare(ImpulseResponse ir, out string error)
         {
             if (ir == null) throw new ArgumentNullException(nameof(ir));
-            // Left and right share one scale from their common peak, so the balance between ears
-            // is kept.
             float peak = Peak(ir.Samples);
             // A zero peak would make the scale infinite, so silent input is rejected first.
             if (peak <= 0f) return ClearWithError("The IR is silent.", out error);
@@ -52,6 +50,8 @@ namespace Orca.GH.Audio
         public bool Prepare(StereoImpulseResponse ir, out string error)
         {
             if (ir == null) throw new ArgumentNullException(nameof(ir));
+            // Left and right share one scale from their common peak, so the balance between ears
+            // is kept.
             float peak = Math.Max(Peak(ir.Left), Peak(ir.Right));
             if (peak <= 0f) return ClearWithError("The stereo IR is silent.", out error);
             try

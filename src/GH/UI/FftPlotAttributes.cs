@@ -62,18 +62,18 @@ namespace Orca.GH.UI
             const float Block = 306f;
             // Only widens, never shrinks; a component already 306 px wide or more keeps its width
             // and slot positions.
-            float side = Math.Max(0f, Block - b.Width);
-            if (side > 0f)
+            float growWidth = Math.Max(0f, Block - b.Width);
+            if (growWidth > 0f)
             {
                 foreach (var o in Owner.Params.Output)
                     if (o.Attributes != null)
                     {
-                        o.Attributes.Pivot = new PointF(o.Attributes.Pivot.X + side, o.Attributes.Pivot.Y);
+                        o.Attributes.Pivot = new PointF(o.Attributes.Pivot.X + growWidth, o.Attributes.Pivot.Y);
                         RectangleF ob = o.Attributes.Bounds;
-                        ob.X += side;
+                        ob.X += growWidth;
                         o.Attributes.Bounds = ob;
                     }
-                b.Width += side;
+                b.Width += growWidth;
             }
 
             // Panel below the component, after the title strip.

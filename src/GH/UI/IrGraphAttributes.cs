@@ -101,18 +101,18 @@ namespace Orca.GH.UI
 
             // Every output is pushed right by the full gap, and the body widens by the same
             // amount, so the outputs stay flush with the body's right edge.
-            float widthBefore = HeaderGap;
+            float addedWidth = HeaderGap;
             foreach (IGH_Param output in Owner.Params.Output)
             {
                 if (output.Attributes == null) continue;
                 // Pivot and Bounds are moved together. Moving only one would misplace the grip or
                 // the wires of the output.
-                output.Attributes.Pivot = new PointF(output.Attributes.Pivot.X + widthBefore, output.Attributes.Pivot.Y);
+                output.Attributes.Pivot = new PointF(output.Attributes.Pivot.X + addedWidth, output.Attributes.Pivot.Y);
                 RectangleF b = output.Attributes.Bounds;
-                b.X += widthBefore;
+                b.X += addedWidth;
                 output.Attributes.Bounds = b;
             }
-            bounds.Width += widthBefore;
+            bounds.Width += addedWidth;
 
             // Kept as the body's bottom edge before the graphs are added. Everything below the
             // body is laid out from this value, because the final Bounds extend well past it.
@@ -120,7 +120,7 @@ namespace Orca.GH.UI
 
             // --- Top table: fixed 5 rows in the added width, vertically centered
             // over the body.
-            float tableW = widthBefore - 8f;
+            float tableW = addedWidth - 8f;
             // The table is capped at its natural 92 px but never exceeds the body height less 4
             // px. On a short body the rows keep their fixed 16 px height, so they can run past a
             // shrunken border.

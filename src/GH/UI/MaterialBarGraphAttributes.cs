@@ -215,8 +215,8 @@ namespace Orca.GH.UI
                     SizeF size = g.MeasureString(label, labelFont);
                     // Keeps the value label from rising above the plot top for values near 1.0,
                     // where it would overlap the title.
-                    float maxBottom = Math.Max(plot.Top, barRect.Y - size.Height - 1f);
-                    g.DrawString(label, labelFont, labelBrush, x + (barWidth - size.Width) / 2f, maxBottom);
+                    float labelY = Math.Max(plot.Top, barRect.Y - size.Height - 1f);
+                    g.DrawString(label, labelFont, labelBrush, x + (barWidth - size.Width) / 2f, labelY);
                 }
             }
         }

@@ -589,8 +589,7 @@ namespace Orca.GH.UI
         {
             if (fraction < 0) fraction = 0;
             if (fraction > 1) fraction = 1;
-            string displayPhase = UpdateBackend(phase ?? string.Empty);
-            _label.Text = displayPhase;
+            _label.Text = UpdateBackend(phase ?? string.Empty);
             _percentLabel.Text = $"{fraction * 100:f0}%";
             // The fraction is clamped above so the bar value stays within 0..1000, e.g. 0.4567
             // gives 456.
