@@ -212,7 +212,7 @@ namespace Grasshopper.Kernel
         internal abstract IEnumerable<GH_ActiveObject> Downstream();
 
         internal static GH_ActiveObject TopLevel(IGH_Param param)
-            => (GH_ActiveObject)((IGH_ParamData)param).Owner ?? (GH_ActiveObject)param;
+            => ((IGH_ParamData)param).Owner ?? (GH_ActiveObject)param;
     }
 
     public sealed class GH_ComponentParamServer

@@ -107,9 +107,9 @@ namespace Rhino.Geometry
         public static BoundingBox Empty => new BoundingBox(Point3d.Unset, Point3d.Unset);
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
 
-        /// <summary>Grows this box to hold <paramref name="other"/>; an invalid box takes the other as it is.</summary>
         public void Union(Point3d point) => Union(new BoundingBox(point, point));
 
+        /// <summary>Grows this box to hold <paramref name="other"/>; an invalid box takes the other as it is.</summary>
         public void Union(BoundingBox other)
         {
             if (!other.IsValid) return;
