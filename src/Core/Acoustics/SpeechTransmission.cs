@@ -149,7 +149,7 @@ namespace Orca.Core.Acoustics
                         double levelBelowDb = totalLevelsDb[b - 1];
                         double maskDb = AuditoryMaskingLevelDb(levelBelowDb);
                         termB = Math.Pow(10.0, maskDb / 10.0)
-                                * Math.Pow(10.0, totalLevelsDb[b - 1] / 10.0);
+                                * Math.Pow(10.0, levelBelowDb / 10.0);
                     }
                     double termC = Math.Pow(10.0, ReceptionThresholdDb[b] / 10.0);
 

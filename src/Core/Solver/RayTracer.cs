@@ -429,8 +429,8 @@ namespace Orca.Core.Solver
         /// </summary>
         private int EstimateHitCount(SoundScene scene, double[][] logAbsorption)
         {
-            // This holds the smallest nonzero average log loss per hop across
-            // bands, weighted by the chance of not transmitting.
+            // The smallest nonzero average log loss per hop across bands, weighted by the chance of
+            // not transmitting.
             double minPerHop = double.PositiveInfinity;
             for (int band = 0; band < scene.BandCount; band++)
             {
